@@ -1,0 +1,10 @@
+using DebugUtil;
+
+namespace EvsaVik
+{
+	public class gProKIdx
+	{
+		
+	}
+
+}

@@ -1,0 +1,11 @@
+using DebugUtil;
+
+
+namespace EvsaVik
+{
+	public class gProZIdx
+	{
+			
+	}
+
+}
