@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Threading;
 using System.IO;
-using DebugUtil;
 using xdbrtlib;
 
 namespace EvsaVik

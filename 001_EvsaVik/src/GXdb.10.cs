@@ -1,5 +1,4 @@
 using System;
-using DebugWindow;
 
 namespace EvsaVik
 {
@@ -374,7 +373,7 @@ namespace EvsaVik
 		// 追加するデータクラス
 		public class AddDataRec
 		{
-			public GXdb.MemInfo mi;
+			public MemInfo mi;
 			public string xdat;
 			
 			// コンストラクタ

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Windows.Forms;
-using DebugUtil;
 using System.Text;
 
 namespace EvsaVik{

@@ -4,7 +4,6 @@ namespace EvsaVik
 	using System.Collections;
 	using System.Windows.Forms;
 
-	using DebugLib;
 
 	// ------------------------------------------------------------------------------------------------
 	public partial class GXdb{

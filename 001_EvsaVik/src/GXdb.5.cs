@@ -3,9 +3,6 @@ using System.Collections;
 using System.Text;
 using System.IO;
 using System.Xml;
-using TclXml;
-using xdbLib;
-using trcLib;
 
 namespace EvsaVik {
 	public partial class GXdb {

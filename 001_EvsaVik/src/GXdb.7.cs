@@ -7,7 +7,6 @@ using System.Collections;
 using System.ServiceProcess;
 using System.Xml;
 using xdbrtlib;
-using DebugUtil;
 
 namespace EvsaVik {
     /// <summary>

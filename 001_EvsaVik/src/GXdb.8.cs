@@ -7,9 +7,7 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Security.Principal;
-using DebugUtil;
 
-using xdb;
 
 namespace EvsaVik
 {
@@ -408,12 +406,6 @@ namespace EvsaVik
 				ret = -1;
 			}
 			return ret;
-		}
-
-		public class RunkDat
-		{
-			public double val;
-			public string xdat;
 		}
 
 		public void AddRanking(ArrayList ar, double ff, string xdat, int nn)

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.IO;
 using gMail;
-using DebugUtil;
 
 namespace EvsaVik
 {

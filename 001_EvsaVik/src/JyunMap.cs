@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using gMail;
-using DebugUtil;
 
 namespace EvsaVik
 {

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using Minolio;
 
 namespace EvsaVik
 {

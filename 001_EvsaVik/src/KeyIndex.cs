@@ -11,7 +11,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Design;
 using xdbrtlib;
 using EvsaVik;
-using DebugUtil;
 
 namespace EvsaVik
 {

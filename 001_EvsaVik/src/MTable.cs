@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Text;
 
-using ITableLib;
-using XdbLib;
 
 namespace EvsaVik {
 	/// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Collections;
 using System.Xml;
-using EvsaVik.Function;
 
 namespace EvsaVik
 {

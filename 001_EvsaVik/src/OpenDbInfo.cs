@@ -1,8 +1,6 @@
 /*   Util Library Functions*/
 
 using System.Windows.Forms;
-using xdb;
-using dbg;
 
 namespace EvsaVik
 {

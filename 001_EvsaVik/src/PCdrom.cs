@@ -3,8 +3,6 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Collections;
-using xslt_vb;
-using DebugUtil;
 
 namespace EvsaVik
 {

@@ -1,5 +1,4 @@
 using System;
-using DebugUtil;
 
 namespace EvsaVik
 {

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Text;
 using System.Xml;
 using System.Xml.XPath;
-using DebugUtil;
 using System.Net.Sockets;
 
 namespace EvsaVik

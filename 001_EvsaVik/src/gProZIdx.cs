@@ -1,4 +1,3 @@
-using DebugUtil;
 
 
 namespace EvsaVik

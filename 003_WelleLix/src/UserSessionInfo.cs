@@ -1,9 +1,6 @@
 using System.Web;
 using System.Collections;
-using myUsefullUtility.Crypt;
-using myUsefullUtility.db.SQL;
 
-using GproUtility;
 
 namespace WelleLix
 {
