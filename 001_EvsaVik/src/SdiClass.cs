@@ -21,7 +21,7 @@ namespace EvsaVik
 		{
 			// The trailing separator keeps a sibling such as "SDI2" from passing as inside "SDI".
 			// Both sides go through GetFullPath so that ".." segments are resolved first.
-			string b = Path.GetFullPath(folder).TrimEnd('\\', '/') + "\\";
+			string b = Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 			return Path.GetFullPath(path).StartsWith(b, StringComparison.OrdinalIgnoreCase);
 		}
 
