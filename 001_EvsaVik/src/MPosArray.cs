@@ -21,7 +21,7 @@ namespace EvsaVik
 			public int m_epos = -1;
 		}
 
-		private const string DIGIT62 = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
+		private static StringUtil m_su = new StringUtil();
 
 		public MPosArray()
 		{
@@ -101,10 +101,10 @@ namespace EvsaVik
 				{
 					sb.Append(',');
 				}
-				sb.Append(ToNum62(r.m_bpos));
+				sb.Append(m_su.ToNumString62(r.m_bpos));
 				if (r.m_epos != -1)
 				{
-					sb.Append('-').Append(ToNum62(r.m_epos));
+					sb.Append('-').Append(m_su.ToNumString62(r.m_epos));
 				}
 			}
 			return sb.ToString();
@@ -124,11 +124,11 @@ namespace EvsaVik
 				string[] be = p.Split('-');
 				if (be.Length == 1)
 				{
-					poss.Add(new KeyIndexPos(FromNum62(be[0])));
+					poss.Add(new KeyIndexPos(m_su.ToNumInteger62(be[0])));
 				}
 				else
 				{
-					poss.Add(new KeyIndexPos(FromNum62(be[0]), FromNum62(be[1])));
+					poss.Add(new KeyIndexPos(m_su.ToNumInteger62(be[0]), m_su.ToNumInteger62(be[1])));
 				}
 			}
 		}
@@ -142,27 +142,6 @@ namespace EvsaVik
 					bf.bm_set(map, pos);
 				}
 			}
-		}
-
-		private static string ToNum62(int v)
-		{
-			string s = "";
-			do
-			{
-				s = DIGIT62[v % 62] + s;
-				v /= 62;
-			} while (v > 0);
-			return s;
-		}
-
-		private static int FromNum62(string s)
-		{
-			int v = 0;
-			foreach (char c in s)
-			{
-				v = v * 62 + DIGIT62.IndexOf(c);
-			}
-			return v;
 		}
 	}
 }
