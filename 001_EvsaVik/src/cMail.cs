@@ -102,7 +102,7 @@ namespace EvsaVik {
 				gMail gmail = new gMail();
 
 				// Any exception from sending becomes -1.
-				gmail.SendMail(dhi.smtp, 25, dhi.to, rmail.orgfrom, rmail.subject, rmail.body, "Delivery");
+				stat = gmail.SendMail(dhi.smtp, dhi.sport, dhi.sauth == 0 ? "" : dhi.login, dhi.passwd, dhi.to, rmail.orgfrom, gmail.MakeSendMailData(dhi.to, rmail.orgfrom, rmail.subject, "", "", rmail.body, null, "", "", 0, "Delivery"));
 			} catch {
 				stat = -1;
 			}
@@ -142,7 +142,7 @@ namespace EvsaVik {
 					if (dhi.stat == 0) {
 						m_toolStripStatusLabel1.Text = "<" + dhi.id + ">メール受信中";
 						msg = "";
-						rmail = gmail.ReceiveMail(dhi.pop, 110, dhi.login, dhi.passwd, false, null, ref msg);
+						rmail = gmail.ReceiveMail(dhi.pop, dhi.pport, dhi.login, dhi.passwd, false, null, ref msg);
 						// An empty msg means the receive succeeded. Any text is shown in the
 						// message box instead.
 						if (msg == "") {
@@ -170,7 +170,9 @@ namespace EvsaVik {
 										// can be reused on the next iteration.
 										this.m_form.Invoke(new AddLogDelegate(AddLog));
 										SaveReciveMail(dhi.id, rmail[i]);
-										ExeDeliCheck(dhi, rmail[i]);
+										if (ExeDeliCheck(dhi, rmail[i])) {
+											DeliveryMail(dhi, rmail[i]);
+										}
 										rmi = new RecMailInfo();
 										rmi.fid = rmail[i].fid;
 										rmi.cmail = 1;

@@ -62,6 +62,7 @@ namespace WelleLix
 									string body = XmlUtil.GetInnerText(sfNode,"mail/body","");
 									body = ExChangeMoji(body,ada[0],adaa[0],xdoc);
 									gMail gnail = new gMail();
+									gnail.SendMail(smtpNode.InnerText,XmlUtil.GetInnerInt(smtpNode.ParentNode,"port",25),"","",ada[1],adaa[1],gnail.MakeSendMailData(ada[1],adaa[1],subject,"","",body,null,"","",0,""));
 
 								}
 

@@ -8,7 +8,7 @@ using xdbrtlib;
 
 using EvsaVik;
 using SyriRel;
-using GproUtil.gMail;
+using RecMail = EvsaVik.gMail.RecMail;
 using WelleLix;
 
 
