@@ -31,7 +31,7 @@ namespace EvsaVik
 				if (!Directory.Exists(m_dn+"\\"+m_co+"\\"+m_table+"\\zkey"+kdoc.m_skey)) {
 					Directory.CreateDirectory(m_dn+"\\"+m_co+"\\"+m_table+"\\zkey"+kdoc.m_skey) ;
 				}
-				kdoc.m_gdb = new brariMexDB(m_dn, m_co+"\\"+m_table+"\\zkey"+kdoc.m_skey) ;
+				kdoc.m_gdb = new gProDB(m_dn, m_co+"\\"+m_table+"\\zkey"+kdoc.m_skey) ;
 			}
 			return kdoc ;
 		}
@@ -95,7 +95,7 @@ namespace EvsaVik
 				if (!Directory.Exists(m_dn+"\\"+m_co+"\\"+m_table+"\\zkey"+kdx.m_skey)) {
 					Directory.CreateDirectory(m_dn+"\\"+m_co+"\\"+m_table+"\\zkey"+kdx.m_skey) ;
 				}
-				kdx.m_gdb = new brariMexDB(m_dn, m_co+"\\"+m_table+"\\zkey"+kdx.m_skey) ;
+				kdx.m_gdb = new gProDB(m_dn, m_co+"\\"+m_table+"\\zkey"+kdx.m_skey) ;
 				kdx.m_gdb.m_lvl = kdx.m_lvl ;
 				int lm = GetLoadMemoryValue(m_dn+"\\"+m_co+"\\"+m_table+"\\zkey"+kdx.m_skey) ;
 				if (lm > 0) {

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.IO;
-using gMail;
+using RecMail = EvsaVik.gMail.RecMail;
 
 namespace EvsaVik
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using gMail;
+using RecMail = EvsaVik.gMail.RecMail;
 
 namespace EvsaVik
 {

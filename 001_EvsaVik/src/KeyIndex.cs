@@ -26,7 +26,7 @@ public class KeyIndex
 		public int wpos = -1;
 	}
 	public int m_type;
-	public brariMexDB m_gdb;
+	public gProDB m_gdb;
 	public SubObject m_subobj;
 	public int m_lvl;
 	public int m_press;

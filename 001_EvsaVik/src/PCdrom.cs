@@ -4064,13 +4064,13 @@ namespace EvsaVik
 			return ret;
 		}
 		/// <summary>
-		/// Builds the full-text index only when its folder for GetCdId is missing, and returns true
+		/// Builds the full-text index only when its folder for GetCdTohId is missing, and returns true
 		/// either way. Remove the folder to rebuild.
 		/// </summary>
 		public bool MakeKaniIndex()
 		{
 			string fdir = m_zidxpath;
-			string cid = GetCdId();
+			string cid = GetCdTohId();
 			if (!System.IO.Directory.Exists(fdir+@"\"+cid))
 			{
 				System.IO.Directory.CreateDirectory(fdir+@"\"+cid);

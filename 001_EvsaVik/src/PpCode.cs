@@ -51,13 +51,13 @@ namespace EvsaVik
 		public PpCode(Byte[] rb)
 		{
 			incode = rb;
-			pos = 0;
+			pos = (incode.Length > 0) ? 0 : -1;
 		}
 
 		public PpCode(String msg)
 		{
 			incode = enc.GetBytes(msg);
-			pos = 0;
+			pos = (incode.Length > 0) ? 0 : -1;
 		}
 
 		////////////////////////////////////////////////////////////
