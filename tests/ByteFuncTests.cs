@@ -76,8 +76,8 @@ public class ByteFuncTests
 		bf.bm_set(a, 19);
 		bf.bm_set(b, 9);
 		bf.bm_set(b, 12);
-		Assert.Equal(0x80, a[0]);
-		Assert.Equal(0x40, a[1]);
+		Assert.Equal(0x01, a[0]);
+		Assert.Equal(0x02, a[1]);
 		byte[] and = bf.bm_copy(a);
 		bf.bm_and(and, b, 0);
 		bf.bm_or(a, b, 0);

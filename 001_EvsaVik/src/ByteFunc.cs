@@ -9,7 +9,7 @@ namespace EvsaVik
 	/// <summary>
 	/// Packing of numbers and strings into byte arrays, position lists and bitmaps.
 	/// Numbers are big-endian (short 2, int 4, long 8 bytes); strings default to Shift-JIS.
-	/// A bitmap holds one bit per record: record n is byte n/8, mask 0x80 &gt;&gt; (n%8).
+	/// A bitmap holds one bit per record: record n is byte n/8, mask 1 &lt;&lt; (n%8), lowest bit first as TohCdInfo, SubObject and GXdb.7 set them.
 	/// A position list (DocBlock types 2 and 3) is a run of varints, one per position, each the
 	/// zigzag-coded difference from the previous position (the first from the base: minpos, or 0
 	/// without one), 7 bits a byte, low bits first, high bit set on every byte but the last.
@@ -356,11 +356,11 @@ namespace EvsaVik
 		/// </summary>
 		public void bm_set(byte[] buf, int off, int no)
 		{
-			buf[off + no / 8] |= (byte)(0x80 >> (no % 8));
+			buf[off + no / 8] |= (byte)(1 << (no % 8));
 		}
 		public void bm_unset(byte[] map, int no)
 		{
-			map[no / 8] &= (byte)~(0x80 >> (no % 8));
+			map[no / 8] &= (byte)~(1 << (no % 8));
 		}
 		public int bm_qus(byte[] map, int no)
 		{
@@ -376,14 +376,14 @@ namespace EvsaVik
 			{
 				return 0;
 			}
-			return (buf[p] & (0x80 >> (no % 8))) != 0 ? 1 : 0;
+			return (buf[p] & (1 << (no % 8))) != 0 ? 1 : 0;
 		}
 		public void bm_set(MemoryStream ms, int no)
 		{
 			ms.Position = no / 8;
 			int b = ms.ReadByte();
 			ms.Position = no / 8;
-			ms.WriteByte((byte)((b < 0 ? 0 : b) | (0x80 >> (no % 8))));
+			ms.WriteByte((byte)((b < 0 ? 0 : b) | (1 << (no % 8))));
 		}
 		public void bm_unset(MemoryStream ms, int no)
 		{
@@ -392,14 +392,14 @@ namespace EvsaVik
 			if (b > 0)
 			{
 				ms.Position = no / 8;
-				ms.WriteByte((byte)(b & ~(0x80 >> (no % 8))));
+				ms.WriteByte((byte)(b & ~(1 << (no % 8))));
 			}
 		}
 		public int bm_qus(MemoryStream ms, int no)
 		{
 			ms.Position = no / 8;
 			int b = ms.ReadByte();
-			return b > 0 && (b & (0x80 >> (no % 8))) != 0 ? 1 : 0;
+			return b > 0 && (b & (1 << (no % 8))) != 0 ? 1 : 0;
 		}
 		/// <summary>
 		/// map &amp;= map2 from byte off on; bytes of map past the end of map2 are cleared.

@@ -124,15 +124,15 @@ namespace EvsaVik
 				}
 				no = 0;
 			}
-			// bc[k] is the mask for bit k, highest bit first, as ByteFunc reads the maps.
-			bc[0] = 128;
-			bc[1] = 64;
-			bc[2] = 32;
-			bc[3] = 16;
-			bc[4] = 8;
-			bc[5] = 4;
-			bc[6] = 2;
-			bc[7] = 1;
+			// bc[k] is the mask for bit k, lowest bit first.
+			bc[0] = 1;
+			bc[1] = 2;
+			bc[2] = 4;
+			bc[3] = 8;
+			bc[4] = 16;
+			bc[5] = 32;
+			bc[6] = 64;
+			bc[7] = 128;
 		}
 
 		public int InitTohCd()
