@@ -130,7 +130,7 @@ namespace lorsaLin
 					try
 					{
 						System.Drawing.Color cl = System.Drawing.ColorTranslator.FromHtml(tNode.ChildNodes[i].InnerText);
-						ret.colortable[i] = new EvsaVik.PdfRGB((double)cl.R,(double)cl.G,(double)cl.B);
+						ret.colortable[i] = new EvsaVik.PdfRGB((double)cl.R/255,(double)cl.G/255,(double)cl.B/255);
 					}
 					catch
 					{
