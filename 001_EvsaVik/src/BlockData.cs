@@ -350,6 +350,26 @@ namespace EvsaVik
 		}
 
 
+		/// <summary>
+		/// Puts into dat[cid] the records of key dat[0], one line of XML each. It runs on worker
+		/// threads while the caller holds the table's mutex, so it reads through the non-locking
+		/// readers; ino keeps the data division last read.
+		/// </summary>
+		public void ReadKeyData(GXdb gdb,ByteFunc bf,int flg,string[] dat,Encoding enc,Regcmp reg,ref int ino,int cid) {
+			HTable ht=new HTable();
+			ReadKeyList(bf,ht,flg,dat[0],1,0,enc,reg);
+			if(ht.hsidx.Count>0) {
+				WsString ws=new WsString();
+				ArrayList poss=((HTable.HTableObj)ht.hsidx[0]).objs;
+				for(int i=0;i<poss.Count;i++) {
+					int pos=(int)poss[i];
+					MemInfo m=(MemInfo)gdb.GetDataToArray(0,pos);
+					ws.Write(gdb.GetRXmlNode(gdb.GetOuterXml(m,pos,ref ino),gdb.m_baseNode.InnerXml)+"\r\n");
+				}
+				dat[cid]=ws.GetString();
+			}
+		}
+
 		////vb.netの方のbindexで作ったものを、内部からidxを作り捕獲できるように改造
 		public string MakeOwnKey(string key,int len) {
 			string ret=key;

@@ -654,8 +654,8 @@ namespace EvsaVik{
         }
 
         /// <summary>
-        /// Removes mi's values from every m_hkey index. The values are read from mi's stored XML
-        /// via GetOuterXml. When m_mkey is non-empty, m_hkey must be set, or m_hkey[i] throws.
+        /// Removes mi's values from every m_keyindex or else m_hkey index. The values are read
+        /// from mi's stored XML via GetOuterXml.
         /// Empty pieces are not skipped here.
         /// </summary>
         public  void DeleteKey(MemInfo mi,int flg){
@@ -667,7 +667,7 @@ namespace EvsaVik{
                 for(i=0;i<sk.Length;i++){
                     char[] cc={':'};
                     string[] sm=sk[i].Split(cc);
-                    if(m_hkey[i]!=null){
+                    if(m_keyindex!=null || m_hkey[i]!=null){
                         int ndat=-1;
                         string sx=GetOuterXml(mi,mi.id,ref ndat);
                         string m_y=GetDataFromXml(sm[0],sx);
@@ -675,7 +675,8 @@ namespace EvsaVik{
                             char[] tt={'\t'};
                             string[] tm=m_y.Split(tt);
                             for(j=0;j<tm.Length;j++){
-                                DeleteKeyData(m_hkey[i],sm[0],tm[j],mi.id);
+                                if(m_keyindex!=null) m_keyindex[i].DeleteKeyData(tm[j],mi.id);
+                                else DeleteKeyData(m_hkey[i],sm[0],tm[j],mi.id);
                             }
                         }
                     }

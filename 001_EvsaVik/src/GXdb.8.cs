@@ -172,6 +172,25 @@ namespace EvsaVik
 		}
 
 		/// <summary>
+		/// Puts into column cid of each row the records found by its key in column 0, through the
+		/// key index or key doc named by column sid.
+		/// </summary>
+		public void GetTreeDatasByDatas(string[][] paths, string[][] dat, int sid, int cid, Hashtable sht)
+		{
+			MemLock(0);
+			KeyIndex ki = GetKeyIndex(paths[sid][1]);
+			if (ki != null) {
+				ki.GetTreeDatasByDatas(null, dat, sht, this, cid);
+			} else {
+				KeyDoc kf = GetKeyDoc(paths[sid][1]);
+				if (kf != null) {
+					kf.GetTreeDatasByDatas(dat, sht, this, cid);
+				}
+			}
+			MemUnLock(0);
+		}
+
+		/// <summary>
 		/// All or nothing: if any key column lacks a KeyDoc, null is returned so the caller falls
 		/// back to another lookup.
 		/// </summary>

@@ -698,7 +698,8 @@ namespace EvsaVik
 
 		/// <summary>
 		/// This resets nextid to 0 and lowers every id by one in data0 to data999, stopping at the
-		/// first missing file. For example, id="5" becomes id="4". Every line must hold id=".
+		/// first missing file. For example, id="5" becomes id="4". Empty lines (deleted records)
+		/// stay.
 		/// </summary>
 		public void MenteData()
 		{
@@ -729,11 +730,14 @@ namespace EvsaVik
 						{
 							//id="～"を取り出す
 							int pos = line.IndexOf("id=\"");
-							int epos = line.IndexOf('"',pos+5);
-							string num = line.Substring(pos+4,epos-pos-4);
-							int nnum = Convert.ToInt32(num) - 1;
-							line = line.Substring(0,pos+4) + nnum + line.Substring(epos) + "\r\n";
-							ws.Write(line);
+							if (pos > -1)
+							{
+								int epos = line.IndexOf('"',pos+5);
+								string num = line.Substring(pos+4,epos-pos-4);
+								int nnum = Convert.ToInt32(num) - 1;
+								line = line.Substring(0,pos+4) + nnum + line.Substring(epos);
+							}
+							ws.Write(line + "\r\n");
 							line = lf.ReadLine();
 						}
 						lf.Close();

@@ -246,6 +246,22 @@ namespace EvsaVik
             return strArray;
         }
 
+        public string[] GetCoNames()
+        {
+            this.ReLoad();
+            string[] strArray = null;
+            if (this.topNode != null)
+            {
+                XmlNodeList list = this.topNode.SelectNodes("cos/co");
+                strArray = new string[list.Count];
+                for (int i = 0; i < list.Count; i++)
+                {
+                    strArray[i] = XmlUtil.GetInnerText(list[i], "id", "") + "," + XmlUtil.GetInnerText(list[i], "name", "");
+                }
+            }
+            return strArray;
+        }
+
         public XmlNode GetCoTable(string co)
         {
             CheckName(co);
@@ -1229,7 +1245,7 @@ namespace EvsaVik
                             KeyIndex keyIndex = this.GetKeyIndex(bkeyindexs, buf[0]);
                             if (keyIndex == null)
                             {
-                                keyIndex = odi.m_xdb.ReadKeyIndex(odi.m_xdb.m_dn + @"\" + co + @"\" + innerText, buf);
+                                keyIndex = odi.m_xdb.ReadKeyIndex(odi.m_xdb.m_dn + @"\" + co + @"\" + odi.m_table, buf);
                             }
                             odi.m_xdb.m_keyindex[n] = keyIndex;
                         }
@@ -1254,7 +1270,7 @@ namespace EvsaVik
                             KeyDoc doc = this.GetKeyDoc(bkeydocs, array[0]);
                             if (doc == null)
                             {
-                                doc = odi.m_xdb.ReadKeyDoc(odi.m_xdb.m_dn + @"\" + co + @"\" + innerText, array);
+                                doc = odi.m_xdb.ReadKeyDoc(odi.m_xdb.m_dn + @"\" + co + @"\" + odi.m_table, array);
                             }
                             odi.m_xdb.m_keydoc[m] = doc;
                         }
@@ -1461,7 +1477,7 @@ namespace EvsaVik
                 if (coTable != null)
                 {
                     XmlNode node2 = coTable.SelectSingleNode("/top");
-                    int newdb = XmlUtil.GetInnerInt(node2, "new", 0);
+                    int newdb = XmlUtil.GetInnerInt(node2, "new", 2);
                     int zload = XmlUtil.GetInnerInt(node2, "LoadZKey", 0);
                     int zcount = XmlUtil.GetInnerInt(node2, "ZCount", 0);
                     int newnextid = XmlUtil.GetInnerInt(node2, "newnextid", 1);
@@ -1477,7 +1493,7 @@ namespace EvsaVik
             XmlNode node1 = this.GetCoTable(co);
             if (node1 != null)
             {
-                int num = 0;
+                int num = 2;
                 XmlNode node3 = node1.SelectSingleNode("/top/new");
                 if (node3 != null)
                 {

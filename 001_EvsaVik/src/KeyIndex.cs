@@ -89,6 +89,8 @@ public class KeyIndex
 			ht = new HTable();
 		}
 		public void ReadBlock(StringUtil su,string dn,string lkey,Encoding enc,string ob){
+			// A block a lookup left loaded is read afresh, not appended to.
+			ht = new HTable();
 			string fn = dn + "\\" + lkey + "\\dat-" + bno.ToString() + ".dat" + ob;
 			StreamReader sr = new StreamReader(fn,enc);
 			string tmp = "";
@@ -432,13 +434,13 @@ public class KeyIndex
 			for(int i=0;i<tar.Count;i++){//ブロック毎にループ
 				TreeDataBy by = (TreeDataBy)tar[i];
 				if(by.cno > -1){
-					KeyIndexBlock kib = (KeyIndexBlock)m_block.Get(by.cno);
-					MyArray block = GetKeyRec(remote,kib);
+					BlockHead kib = (BlockHead)m_bheads[by.cno];
+					kib.ReadBlock(new StringUtil(),m_dn,"ki" + m_skey,m_enc,"");
 					for(int j=0;j<by.ar.Count;j++){
 						string[] temp = (string[])by.ar[j];
-						KeyIndexRec kir = GetKeyIndexRec(block,temp[0]);
-						if(kir != null){
-							temp[cid] = GetXmlDataByMposArray(bf,kir.m_poss,gdb);
+						ArrayList poss = kib.ht.GetHsKeyObject(temp[0]);
+						if(poss != null){
+							temp[cid] = GetXmlDataByMposArray(bf,poss,gdb);
 						}
 					}
 				}
@@ -1727,6 +1729,7 @@ public class KeyIndex
 	/// Queues a deletion in m_dds, using the same block structure and split rule as additions.
 	/// </summary>
 	public void LocalDeleteKeyData(string dat,int mpos){
+		m_dht.HTableAddObject(dat,mpos);
 		byte[] datdat = GetBytes(dat);
 		if(m_dds.Count == 0){
 			KeyIndexBlock kib = new KeyIndexBlock();
@@ -2465,12 +2468,57 @@ public class KeyIndex
 	}
 
 	/// <summary>
-	/// Merges every queued addition into the block files, then empties the queue. A failure inside
-	/// MargeBlock leaves the queue intact.
+	/// Takes the positions queued in ht out of their keys in the block files under dn\key; a
+	/// key left with none is dropped.
+	/// </summary>
+	public void DeleteBlockData(StringUtil su,string dn,string key,HTable ht,Encoding enc){
+		BlockHead bh = null;
+		for(int i = 0;i < ht.hsidx.Count;i++){
+			HTable.HTableObj hto = (HTable.HTableObj)ht.hsidx[i];
+			int bno = GetFBlock(hto.key);
+			if(bno > -1){
+				if(bh != m_bheads[bno]){
+					if(bh != null){
+						bh.SaveBlock(su,dn,key,enc);
+					}
+					bh = (BlockHead)m_bheads[bno];
+					bh.ReadBlock(su,dn,key,enc,"");
+				}
+				int ins = -1;
+				int no = bh.ht.GetHsKeyNo(hto.key,ref ins,0);
+				if(no > -1){
+					HTable.HTableObj bhto = (HTable.HTableObj)bh.ht.hsidx[no];
+					ArrayList left = new ArrayList();
+					foreach(MPosArray.MPosArraayRec r in bhto.objs){
+						for(int pos = r.m_bpos;pos <= Math.Max(r.m_bpos,r.m_epos);pos++){
+							if(hto.objs.IndexOf(pos) == -1){
+								left.Add(pos);
+							}
+						}
+					}
+					bhto.objs.Clear();
+					bh.ht.m_mpa.AddMPosArray(bhto.objs,left);
+					if(left.Count == 0){
+						bh.ht.hsidx.RemoveAt(no);
+					}
+				}
+			}
+		}
+		if(bh != null){
+			bh.SaveBlock(su,dn,key,enc);
+			WriteCtrlDat(su,dn,key,enc);
+		}
+	}
+
+	/// <summary>
+	/// Takes every queued deletion out of the block files and merges every queued addition into
+	/// them, then empties the queues. A failure inside MargeBlock leaves the additions intact.
 	/// </summary>
 	public void Save(){
 		StringUtil su = new StringUtil();
 		Encoding enc = Encoding.GetEncoding("SHIFT-JIS");
+		DeleteBlockData(su,m_dn,"ki" + m_skey,m_dht,enc);
+		m_dht = new HTable();
 		MargeBlock(su,m_dn,"ki" + m_skey,m_uht,enc);
 		m_uht = new HTable();
 	}

@@ -3746,6 +3746,48 @@ namespace EvsaVik
 				}
 			}
 		}
+		/// <summary>
+		/// One row of a document for paths of GetPathInfo ("main.wpn", "keys.IC" or a key code):
+		/// its main field or its key data, several values joined by tabs.
+		/// </summary>
+		public void SetDatasByMainInfo(string[] dat,MainInfo mi,string[][] paths)
+		{
+			for (int i = 0; i < paths.Length; i++)
+			{
+				string key = paths[i][0].Substring(paths[i][0].IndexOf('.') + 1);
+				ArrayList ar = new ArrayList();
+				switch (key)
+				{
+					case "bk": ar.Add(mi.bk); break;
+					case "pn": ar.Add(mi.pn); break;
+					case "wpn": ar.Add(mi.wpn); break;
+					case "an": ar.Add(mi.an); break;
+					case "title": ar.Add(mi.title); break;
+					case "file": ar.Add(mi.file); break;
+					case "ks": ar.Add(mi.ks); break;
+					case "cdno": ar.Add(mi.dvdno.ToString()); break;
+					case "hdate": ar.Add(hdate); break;
+					case "dockey": ar.Add(mi.ks + "@" + mi.file); break;
+					case "fimg": ar.Add(mi.fimg.ToString()); break;
+					case "sis": ar = mi.si; break;
+					case "ipcs": ar = mi.ipc; break;
+					case "pas":
+						foreach (CdPaInfo pa in mi.pa)
+						{
+							ar.Add(pa.name);
+						}
+						break;
+					default:
+						MainKeyInfo mki = mi.GetMainKeyInfo(key);
+						if (mki != null)
+						{
+							ar = mki.datar;
+						}
+						break;
+				}
+				dat[i] = String.Join("\t", (string[])ar.ToArray(typeof(string)));
+			}
+		}
 		public string[][] GetDatasByMap(string[][] paths,ArrayList ksar)
 		{
 			ByteFunc bf = new ByteFunc();
