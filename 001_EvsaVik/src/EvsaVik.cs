@@ -512,28 +512,28 @@ namespace EvsaVik
 			{
 				if(this.m_pver == 0)
 				{
-					this.m_txtfs = new FileStream(fname+".TXT",FileMode.Open,FileAccess.Read);
+					this.m_txtfs = new FileStream(fname+".txt",FileMode.Open,FileAccess.Read);
 					this.m_txtlen = (Int32)this.m_txtfs.Length;
-					if(File.Exists(fname+".IMG"))
+					if(File.Exists(fname+".img"))
 					{
-						this.m_imgfs = new FileStream(fname+".IMG",FileMode.Open,FileAccess.Read);
+						this.m_imgfs = new FileStream(fname+".img",FileMode.Open,FileAccess.Read);
 						this.m_imglen = (Int32)this.m_imgfs.Length;
 					}
-					this.m_posfs = new FileStream(fname+".POS",FileMode.Open,FileAccess.Read);
+					this.m_posfs = new FileStream(fname+".pos",FileMode.Open,FileAccess.Read);
 					this.m_poslen = (Int32)this.m_posfs.Length;
 					this.m_headlen = 0;
 					bl = true;
 				}
 				else if(this.m_pver == 1)
 				{
-					this.m_txtfs = new FileStream(fname+".XML",FileMode.Open,FileAccess.Read);
+					this.m_txtfs = new FileStream(fname+".xml",FileMode.Open,FileAccess.Read);
 					this.m_txtlen = (Int32)this.m_txtfs.Length;
-					if(File.Exists(fname+".TIF"))
+					if(File.Exists(fname+".tif"))
 					{
-						this.m_imgfs = new FileStream(fname+".TIF",FileMode.Open,FileAccess.Read);
+						this.m_imgfs = new FileStream(fname+".tif",FileMode.Open,FileAccess.Read);
 						this.m_imglen = (Int32)this.m_imgfs.Length;
 					}
-					this.m_posfs = new FileStream(fname+".POS",FileMode.Open,FileAccess.Read);
+					this.m_posfs = new FileStream(fname+".pos",FileMode.Open,FileAccess.Read);
 					this.m_poslen = (Int32)this.m_posfs.Length;
 					this.m_headlen = 0;
 					bl = true;
@@ -542,7 +542,7 @@ namespace EvsaVik
 			else
 			{
 				this.m_headlen = 12;
-				this.m_fs = new FileStream(fname+".DOC",FileMode.Open,FileAccess.Read);
+				this.m_fs = new FileStream(fname+".doc",FileMode.Open,FileAccess.Read);
 				byte[] bb = new byte[this.m_headlen];
 				this.m_fs.Read(bb,0,this.m_headlen);
 				this.m_txtlen  = ByteFunc.SubInt(bb,0);

@@ -17,7 +17,7 @@ namespace EvsaVik
 		public class HTableDat
 		{
 			public string key;
-			public object dat;
+			public string dat;
 		}
 		public class HTableNum
 		{
@@ -116,7 +116,7 @@ namespace EvsaVik
 		/// <summary>
 		/// Keeps the first dat given for a key.
 		/// </summary>
-		public void HTableAdd(string key, object dat)
+		public void HTableAdd(string key, string dat)
 		{
 			HTableDat hd = new HTableDat();
 			hd.key = key;

@@ -1752,7 +1752,7 @@ namespace EvsaVik
 		{
 			int err = 0;
 			m_dn = dn;
-			string fname = dn + "\\ABSTRACT.csv";
+			string fname = dn + "\\ABSTRACT.CSV";
 			if  (System.IO.File.Exists(fname))
 			{
 				string[] tmps;
@@ -2203,10 +2203,10 @@ namespace EvsaVik
 		public MainInfo GetMainInfo(string ks,int mpos)
 		{
 			MainInfo mi = null;
-			string fname = m_dn + "\\DOCUMENT\\" + ks + "\\CONTENTS1.csv";
+			string fname = m_dn + "\\DOCUMENT\\" + ks + "\\CONTENTS1.CSV";
 			if (!System.IO.File.Exists(fname))
 			{
-				fname = m_dn + "\\DOCUMENT\\" + ks + "\\CONTENTS.csv";
+				fname = m_dn + "\\DOCUMENT\\" + ks + "\\CONTENTS.CSV";
 				if (!System.IO.File.Exists(fname))
 				{
 					fname = m_dn + "\\DOCUMENT\\" + ks + "\\CONTENTS" + m_extendkey;
@@ -2350,7 +2350,7 @@ namespace EvsaVik
 		/// </summary>
 		public void ReadKsContents(CdKsInfo cki)
 		{
-			string fname = m_dn + "\\DOCUMENT\\" + cki.ks + "\\CONTENTS1.csv";
+			string fname = m_dn + "\\DOCUMENT\\" + cki.ks + "\\CONTENTS1.CSV";
 			if (System.IO.File.Exists(fname))
 			{
 				PatReki.KsInfo ksinf = m_pr.GetKsInfo("key",cki.ks.ToUpper());
@@ -2430,7 +2430,7 @@ namespace EvsaVik
 			}
 			else
 			{
-				fname = m_dn + "\\DOCUMENT\\" + cki.ks + "\\CONTENTS.csv";
+				fname = m_dn + "\\DOCUMENT\\" + cki.ks + "\\CONTENTS.CSV";
 				if (System.IO.File.Exists(fname))
 				{
 					LineFile lf = new LineFile();

@@ -5,7 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using EvsaVik;
-using GproUtil.myuPatDoc;
+using static EvsaVik.myuPatDoc;
 using SyriRel;
 
 namespace zallaRen
