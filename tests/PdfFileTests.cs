@@ -231,7 +231,7 @@ public class PdfFileTests
 		Directory.Delete(dn,true);
 	}
 
-	static string Bbox(string bbox,string word)
+	internal static string Bbox(string bbox,string word)
 	{
 		foreach (string line in bbox.Split('\n'))
 		{

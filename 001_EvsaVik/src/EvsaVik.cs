@@ -482,7 +482,6 @@ namespace EvsaVik
 		public bool Open(PatReki pr,string fname,int doctype,string stype)
 		{
 			bool bl = false;
-			this.SetTDir(pr,fname);
 			if(doctype == -1)
 			{
 				if(File.Exists(fname+".doc"))
@@ -507,6 +506,7 @@ namespace EvsaVik
 					}
 				}
 			}
+			this.SetTDir(pr,fname);
 			this.m_doctype = doctype;
 			if(doctype == 0)
 			{

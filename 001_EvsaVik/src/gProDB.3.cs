@@ -98,7 +98,7 @@ namespace EvsaVik
 			byte[] rba = null;
 			string lay = dn + "\\MakeLayout-" + Guid.NewGuid().ToString() + ".xml";
 			StringUtil su = new StringUtil();
-			su.WriteFileString(lay,xmsg);
+			su.WriteFileString(lay,xmsg,System.Text.Encoding.UTF8);
 			SyourokuInfo si = new SyourokuInfo(lay);
 			File.Delete(lay);
 			MakePdf mp = new MakePdf();

@@ -120,4 +120,116 @@ public class PCdromTests
 		Assert.Equal(-1, pc.GetFirstImageNo("A",mi.file,1));
 		Assert.Equal(-1, new PCdrom(DiscTests.Data("common/PatDocReki.xml")).Open(DiscTests.Data("common")));
 	}
+
+	// A document as PDF, as OutPdfForm asks for it with the licence's IsAppInfo() for Sample.
+	[Fact]
+	public void ADocumentAsPdf()
+	{
+		PCdrom pc = OpenDisc();
+		MainInfo mi = (MainInfo)pc.m_cdlst[0];
+		string dn = PdfFileTests.TempDir();
+		string fn = Path.Combine(dn,"doc.pdf");
+		File.WriteAllBytes(fn,pc.GetPdfData(mi,null,999999999,"ＭＳ 明朝",false));
+		Assert.Matches("Pages: +3\n",PdfFileTests.Run("pdfinfo","\"" + fn + "\""));
+		string txt = PdfFileTests.Run("pdftotext","-enc UTF-8 \"" + fn + "\" -");
+		foreach (string s in new string[] { "【発明の名称】画像検索装置", "【請求項１】画像の特徴量を索引に持つ画像検索装置。", "【図１】", "Sam" })
+		{
+			Assert.Contains(s,txt);
+		}
+		// the running header from page 2
+		txt = PdfFileTests.Run("pdftotext","-f 2 -l 2 -enc UTF-8 \"" + fn + "\" -");
+		Assert.Contains("(2)",txt);
+		Assert.Contains("012345",txt);
+		// the drawings only, one page with the G4 image; licensed: no mark
+		File.WriteAllBytes(fn,pc.GetPdfData(mi,new string[] {"DRJ"},1,"",true));
+		Assert.Matches("Pages: +1\n",PdfFileTests.Run("pdfinfo","\"" + fn + "\""));
+		txt = PdfFileTests.Run("pdftotext","-enc UTF-8 \"" + fn + "\" -");
+		Assert.Contains("【図１】",txt);
+		Assert.DoesNotContain("Sam",txt);
+		Assert.Matches("120 +80 .*ccitt",PdfFileTests.Run("pdfimages","-list \"" + fn + "\""));
+		Directory.Delete(dn,true);
+	}
+
+	// A version 0 (text) document: its gaiji come from the disc's GAIJI and reach the page.
+	[Fact]
+	public void GaijiOfATextDocumentAreDrawn()
+	{
+		string dn = PdfFileTests.TempDir();
+		Directory.CreateDirectory(Path.Combine(dn,"GAIJI"));
+		byte[] font = new byte[128];
+		for (int i = 0; i < font.Length; i++)
+		{
+			font[i] = 0xFF;
+		}
+		File.WriteAllBytes(Path.Combine(dn,"GAIJI","font.32"),font);
+		File.WriteAllBytes(Path.Combine(dn,"GAIJI","GAIINDEX"),new byte[] { 0xF5, 0xA1 });
+		MainInfo mi = new MainInfo();
+		mi.ks = "A";
+		mi.file = "2005012345";
+		string path = mi.GetPatPath(dn,0);
+		Directory.CreateDirectory(Path.GetDirectoryName(path.Replace('\\','/')));
+		File.WriteAllBytes(path + ".txt",new byte[] { 0xA4, 0xA2, 0xF5, 0xA1 });
+		byte[] pos = new byte[34 * 3];
+		string[] cmds = { "DP  ", "SDO ABJ   ", "TXF ABJ   " };
+		int[][] vals = { new int[] { 1, 0, 0, 0, 0, 0 }, new int[] { 0, 4, 0, 0, 0, 0 }, new int[] { 0, 4, 100, 150, 1900, 40 } };
+		for (int r = 0; r < 3; r++)
+		{
+			ByteFunc.SetString(cmds[r].PadRight(10),pos,r * 34,10);
+			for (int k = 0; k < 6; k++)
+			{
+				ByteFunc.SetInt(vals[r][k],pos,r * 34 + 10 + k * 4);
+			}
+		}
+		File.WriteAllBytes(path + ".pos",pos);
+		myuPatDoc md = new myuPatDoc();
+		Assert.True(md.Open(null,path));
+		md.SetSgml(-1,null,null,null,null,-1);
+		string warn = "";
+		string fn = Path.Combine(dn,"g.pdf");
+		File.WriteAllBytes(fn,md.GetPdf(null,"",-1,-1,-1,"",0,ref warn));
+		md.Close();
+		// あ at x 100, the gaiji (32 wide, solid) after it
+		PdfFileTests.Near(Color.Black,PdfFileTests.At(PdfFileTests.Render(fn),145,165));
+		Directory.Delete(dn,true);
+	}
+
+	// The shipped abstract layout: two documents in the slots of one page, then as gProDB.MakePdfDatas
+	// makes it from the layout's XML.
+	[Fact]
+	public void AbstractLayoutAsPdf()
+	{
+		PCdrom pc = OpenDisc();
+		SyourokuInfo si = new SyourokuInfo(DiscTests.Data("common/Extract/PatAdm/３件抄録.xml"));
+		si.SetMi((MainInfo)pc.m_cdlst[0]);
+		si.SetMi((MainInfo)pc.m_cdlst[3]);
+		pc.GetSyourokuInfo(si);
+		MakePdf mp = new MakePdf();
+		Assert.True(mp.Open(""));
+		byte[][] gaiji = pc.GetGaiji();
+		mp.StartPage();
+		mp.SetPdfLayout(si,gaiji[0],gaiji[1]);
+		mp.EndPage();
+		string dn = PdfFileTests.TempDir();
+		string fn = Path.Combine(dn,"lay.pdf");
+		File.WriteAllBytes(fn,mp.Close());
+		Assert.Matches("Pages: +1\n",PdfFileTests.Run("pdfinfo","\"" + fn + "\""));
+		string txt = PdfFileTests.Run("pdftotext","-enc UTF-8 \"" + fn + "\" -");
+		foreach (string s in new string[] { "012345", "東京精機株式会社", "【課題】画像を速く探す。", "ペン立て" })
+		{
+			Assert.Contains(s,txt);
+		}
+		// each title at y 220 of its slot, the second slot 900 (255 points) lower
+		string bbox = PdfFileTests.Run("pdftotext","-bbox \"" + fn + "\" -");
+		Assert.Contains("yMin=\"62.",PdfFileTests.Bbox(bbox,"画像検索装置"));
+		Assert.Contains("yMin=\"317.",PdfFileTests.Bbox(bbox,"ペン立て"));
+		// the web's #MakeLayout: the layout's XML text, a page a document
+		System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+		doc.Load(DiscTests.Data("common/Extract/PatAdm/３件抄録.xml"));
+		string disc = DiscTests.Data("disc");
+		File.WriteAllBytes(fn,new gProDB(dn,"x").MakePdfDatas(doc.DocumentElement.OuterXml,
+			new string[][] { new string[] { "A", "2005012345", disc }, new string[] { "U", "2005000101", disc } },1,dn));
+		Assert.Matches("Pages: +2\n",PdfFileTests.Run("pdfinfo","\"" + fn + "\""));
+		Assert.Contains("ペン立て",PdfFileTests.Run("pdftotext","-f 2 -l 2 -enc UTF-8 \"" + fn + "\" -"));
+		Directory.Delete(dn,true);
+	}
 }
