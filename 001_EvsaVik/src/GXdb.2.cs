@@ -32,6 +32,7 @@ namespace EvsaVik
 					Directory.CreateDirectory(m_dn+"\\"+m_co+"\\"+m_table+"\\zkey"+kdoc.m_skey) ;
 				}
 				kdoc.m_gdb = new gProDB(m_dn, m_co+"\\"+m_table+"\\zkey"+kdoc.m_skey) ;
+				kdoc.m_gdb.m_lvl = kdoc.m_lvl ;
 			}
 			return kdoc ;
 		}

@@ -464,14 +464,15 @@ namespace EvsaVik
 						CdMapInfo cap = (CdMapInfo )ar[i];
 						if ( cap.marge == 1 ) {	
 							if ( cap.press == 1 ) {
-								byte[] tm = new byte[8];
+								byte[] tm = new byte[13];
 								pfs[k].Read(tm, 0, tm.Length);
-								int ofsp = ByteFunc.SubInt(tm, 0);
-								int ofsl = ByteFunc.SubInt(tm, 4);
+								int flg = ByteFunc.SubByte(tm, 0);
+								long ofsp = ByteFunc.SubLong(tm, 1);
+								int ofsl = ByteFunc.SubInt(tm, 9);
 								tm = new byte[ofsl];
 								sfs[k].Seek(ofsp, System.IO.SeekOrigin.Begin);
 								sfs[k].Read(tm, 0, ofsl);
-								tm = bf.DeCompress(tm, ( cap.count - 1 ) / 8 + 1);
+								if ( flg == 1 ) tm = bf.DeCompress(tm, ( cap.count - 1 ) / 8 + 1);
 								for ( int h = 0 ; h < cap.count ; h++ ) {
 									if ( bf.bm_qus(tm, h) == 1 ) bf.bm_set(rec, h + I);
 								}

@@ -195,6 +195,7 @@ namespace EvsaVik {
                             ms0 = bf.ReadMap(ms);
                         } else if (ki.m_keytype == 5) {
                             ms0 = ki.m_gdb.Kensaku((string)dr.rpar[i], null, GetCount(), sht,null,m_zcount,m_zload);
+                            bm = GetCount();
                         }
                         r0.SetObject(i, ms0);
                     }

@@ -95,6 +95,15 @@ namespace EvsaVik
             }
             if (n == 0)
             {
+                // the table's full-text index takes RtObject's GetAddFileNo, AddFile and EndTohCd
+                foreach (KeyIndex ki in info.m_xdb.m_keyindex ?? new KeyIndex[0])
+                {
+                    info.m_gdb = ki.m_gdb ?? info.m_gdb;
+                }
+                foreach (KeyDoc kd in info.m_xdb.m_keydoc ?? new KeyDoc[0])
+                {
+                    info.m_gdb = kd.m_gdb ?? info.m_gdb;
+                }
                 dblst.Add(info);
             }
         }
@@ -129,6 +138,7 @@ namespace EvsaVik
             {
                 int newdb = 2;
                 XmlNode node = coTable.SelectSingleNode("/top");
+                newdb = XmlUtil.GetInnerInt(node, "new", newdb);
                 int zload = XmlUtil.GetInnerInt(node, "LoadZKey", 0);
                 int zcount = XmlUtil.GetInnerInt(node, "ZCount", 0);
                 int newnextid = XmlUtil.GetInnerInt(node, "newnextid", 1);
