@@ -1,5 +1,3 @@
-// Waits for RtObject.cs and PCdrom.cs in the build (pdf2), and for tests/XdbTests.cs (XdbServerFixture,
-// from tests/pending/XdbTests.cs.txt) with its XdbStart reference in tests/Tests.csproj.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,3 @@
-// Waits for RtObject.cs in the build. Needs in tests/Tests.csproj:
-//   <ProjectReference Include="../007_xdbrtlib/XdbStart/XdbStart.csproj" />  (puts XdbStart.exe beside Tests.dll)
 using System;
 using System.Diagnostics;
 using System.IO;
