@@ -219,7 +219,7 @@ namespace EvsaVik
                     pp[np]	= CalcKenItem(s,pp,np);
                     // Replace swaps every identical bracketed text at once, so repeated groups
                     // share one result.
-                    ronri	= ronri.Replace("("+s+")",np.ToString());
+                    ronri	= ronri.Replace("("+s+")",(np+1).ToString());
                     np	   ++;
                 }
                 else

@@ -156,8 +156,8 @@ public partial class Funcs {
 						szKey = xcon.Value;
 						iType = 12;
 					}
-					// Everything below this point runs only when some attribute has supplied a
-					// key. Elements without a key skip all of the per-element actions.
+					// Elements with a key take the search branches below; the others run the
+					// per-element steps of the last branch.
 					if ( szKey != "" ) {
 
 						string szIt = "";
@@ -420,6 +420,7 @@ public partial class Funcs {
 								ChildCnvData ( xfile , pr , topNode.ChildNodes[ic] , "mxp-childcnv" );
 								SaveNodeData ( xserver , xfile , flow , topNode , topNode.ChildNodes[ic] , "mx-save" , pr );
 							}
+						}
 							else if ( ji == 2 ) {
 								// 入力の再表示
 								SetChildNodeByMapAddRonri ( xfile , null , blib , topNode , topNode.ChildNodes[ic] , "" , pr );
@@ -742,7 +743,6 @@ public partial class Funcs {
 							SaveSession ( xcon.Value , topNode.ChildNodes[ic] ) ;
 						}
 
-					}
 				}
 			}
 		}

@@ -79,7 +79,7 @@ namespace WelleLix
 			if(xa!=null)
 			{
 				string[] da = xa.Value.Split(':');
-				da[2] = ConvertData(da[2],pNode);
+				da[2] = ConvertData(da[2],pNode,null);
 				string fn = xfile.m_envpath+"\\"+da[0] + "\\FlowEnv.xml";
 				if(File.Exists(fn)==true)
 				{
@@ -96,7 +96,7 @@ namespace WelleLix
 							string sid = XmlUtil.GetInnerText(saNode,"id","");
 							if(table != "" && sid != "")
 							{
-								sid = ConvertData(sid,pNode);
+								sid = ConvertData(sid,pNode,null);
 								if(sid != "")
 								{
 									XmlNode snNode = GetSaveFlowNode(saNode);
@@ -168,7 +168,7 @@ namespace WelleLix
 
 		public void SaveXmlNodeFunc(XdbFile xfile,ArrayList far,XmlNode pNode,XmlAttribute xa,XmlNode rsNode)
 		{
-			string smwk = ConvertDataDiv(xa.Value,'^');
+			string smwk = ConvertDataDiv(xa.Value,'^',pNode);
 			RtObject rtb = xfile.GetMyRtObject(smwk);
 			if(rtb != null)
 			{
@@ -298,7 +298,7 @@ namespace WelleLix
 									if(xa != null)
 									{
 
-										string rtab = ConvertDataDiv(xa.Value,'^');
+										string rtab = ConvertDataDiv(xa.Value,'^',pNode);
 										RtObject rtb = xfile.GetMyRtObject(rtab);
 										if(rtb != null)
 										{
@@ -382,7 +382,7 @@ namespace WelleLix
 							if(xa != null && pNode.InnerXml != "")
 							{
 								SetXmlData(xserver,xfile,flow,pNode,pr);
-								string rtab = ConvertDataDiv(xa.Value,'^');
+								string rtab = ConvertDataDiv(xa.Value,'^',pNode);
 								RtObject rtb = xfile.GetMyRtObject(rtab);
 								if(rtb != null)
 								{
@@ -696,7 +696,7 @@ namespace WelleLix
 
 		public string InsBr(string nai,XmlNode pNode,string dat)
 		{
-			dat = ConvertData(dat,pNode);
+			dat = ConvertData(dat,pNode,null);
 			int len = Convert.ToInt32(dat);
 			XmlDocument zdoc = new XmlDocument();
 			zdoc.LoadXml("<top>" + nai + "</top>");
@@ -736,7 +736,7 @@ namespace WelleLix
 				{
 					if(xa.Value != "")
 					{
-						string sdo = ConvertData(xa.Value,fNode);
+						string sdo = ConvertData(xa.Value,fNode,null);
 						if(sdo != "")
 						{
 							sodNode = sdo.Split(',');
@@ -799,7 +799,7 @@ namespace WelleLix
 		public void SetsChildData(string dat,XmlNode pNode)
 		{
 			string[] das = dat.Split(',');
-			das[0] = ConvertData(das[0],pNode);
+			das[0] = ConvertData(das[0],pNode,null);
 			if(das[0] != null)
 			{
 				string nd = das[1];
@@ -809,7 +809,7 @@ namespace WelleLix
 				if(xa != null)
 				{
 					das = xa.Value.Split('=');
-					das[0] = ConvertData(das[0],pNode);
+					das[0] = ConvertData(das[0],pNode,null);
 					done = das[0].Split(',');
 				}
 				for(int i=0;i<dd.Length;i++)
@@ -876,7 +876,7 @@ namespace WelleLix
 				if(das.Length == 2)
 				{
 					string[] ds = das[0].Split(':');
-					ds[1] = ConvertData(ds[1],pNode);
+					ds[1] = ConvertData(ds[1],pNode,null);
 					if(ds[1] != null)
 					{
 						int nashi = 0;
@@ -886,7 +886,7 @@ namespace WelleLix
 							{
 								nashi = 1;
 								ds = das[1].Split(':');
-								ds[1] = ConvertData(ds[1],pNode);
+								ds[1] = ConvertData(ds[1],pNode,null);
 								xa = pNode.ChildNodes[i].Attributes[ds[0]];
 								if(xa == null)
 								{
@@ -902,7 +902,7 @@ namespace WelleLix
 							XmlNode pdNode = pNode.OwnerDocument.CreateNode(XmlNodeType.Element,ds[0],"");
 							pdNode.InnerText = ds[1];
 							ds = das[1].Split(':');
-							ds[1] = ConvertData(ds[1],pNode);
+							ds[1] = ConvertData(ds[1],pNode,null);
 							if(ds[1] != null)
 							{
 								xa = pNode.OwnerDocument.CreateAttribute(ds[0]);

@@ -141,7 +141,7 @@ namespace WelleLix
 										}
 										else
 										{
-											string [][]paths = remote.GetPathInfo(xtable, null);
+											string [][]paths = remote.GetPathInfo(xtable, null, 0);
 											if (paths != null)
 												tags = MakeTagArray(paths);
 										}
@@ -175,7 +175,7 @@ namespace WelleLix
 								}
 								else
 								{
-									string [][]paths4 = remote.GetPathInfo(xtable, null);
+									string [][]paths4 = remote.GetPathInfo(xtable, null, 0);
 									if (paths4 != null)
 										tags = MakeTagArray(paths4);
 								}
@@ -204,7 +204,7 @@ namespace WelleLix
 						// id, no 以外の検索要求の場合
 						else if (sa2[0] != "")
 						{
-							string[][] paths = remote.GetPathInfo(xtable, null);
+							string[][] paths = remote.GetPathInfo(xtable, null, 0);
 							string[] tags = null;
 							if (path != "")
 							{

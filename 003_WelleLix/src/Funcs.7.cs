@@ -1030,7 +1030,7 @@ namespace WelleLix
             try
             {
                 string b = Path.GetFullPath(baseDir);
-                if (!b.EndsWith("\\")) b += "\\";
+                b = b.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 return Path.GetFullPath(path).StartsWith(b, StringComparison.OrdinalIgnoreCase);
             }
             catch

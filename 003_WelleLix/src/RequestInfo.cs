@@ -560,6 +560,8 @@ namespace WelleLix
 			fn.m_usInfo = usInfo;
 			fn.m_tempdn = tmpdn;
 			fn.m_xserver = xserver;
+			fn.m_envpath = m_xfile.m_envpath;
+			fn.m_flow = flow;
 			if ( Request.Params["xmlform"] != null )
 				xmlform = Request.Params["xmlform"];
 			if ( flow != null && xmlform != null ){

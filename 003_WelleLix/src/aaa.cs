@@ -353,7 +353,7 @@ namespace WelleLix {
 													tidat = rtObj.GetDatasByMap(dargs[0],pathinfo,map,loc,len);
 
 													if (tidat != null) {
-														int[][] amap;
+														string[][] amap;
 														string[] atable;
 														amap = null;
 														atable = null;

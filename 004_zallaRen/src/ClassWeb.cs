@@ -414,7 +414,7 @@ namespace zallaRen
 				{
 					Hdat += "Set-Cookie: myuID="+usInfo.m_sessionid+";path=/\r\n";
 				}
-
+				Hdat +=  "\r\n";
 			}
 			else 
 			{
