@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using System.Xml;
+using Xunit;
+
+/// <summary>
+/// The xdb server and the web start as processes on copies of data/xdb and data/common, on free
+/// ports of 127.0.0.1; Post sends one request as a browser does.
+/// </summary>
+public class WebServiceFixture : IDisposable
+{
+	string m_dn = Path.Combine(Path.GetTempPath(), "webtest" + Guid.NewGuid().ToString("N"));
+	int m_port = MailServers.FreePort();
+	List<Process> m_procs = new List<Process>();
+
+	public WebServiceFixture()
+	{
+		string bin = AppDomain.CurrentDomain.BaseDirectory;
+		string xdn = Path.Combine(m_dn, "xdb"), cdn = Path.Combine(m_dn, "common");
+		CopyDir(Path.Combine(bin, "../../../data/xdb"), xdn);
+		CopyDir(Path.Combine(bin, "../../../data/common"), cdn);
+		string xport = MailServers.FreePort().ToString();
+		SetText(Path.Combine(xdn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", xport);
+		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
+		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
+		Start(Path.Combine(bin, "XdbStart.exe"), xdn, Convert.ToInt32(xport));
+		Start(Path.Combine(bin, "WebStart.exe"), cdn, m_port);
+	}
+	static void CopyDir(string src, string dst)
+	{
+		Directory.CreateDirectory(dst);
+		foreach (string f in Directory.GetFiles(src))
+			File.Copy(f, Path.Combine(dst, Path.GetFileName(f)));
+		foreach (string d in Directory.GetDirectories(src))
+			CopyDir(d, Path.Combine(dst, Path.GetFileName(d)));
+	}
+	static void SetText(string fname, string path, string val)
+	{
+		XmlDocument doc = new XmlDocument();
+		doc.Load(fname);
+		doc.SelectSingleNode(path).InnerText = val;
+		doc.Save(fname);
+	}
+	void Start(string exe, string dn, int port)
+	{
+		ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + dn + "\"");
+		psi.UseShellExecute = false;
+		psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+		m_procs.Add(Process.Start(psi));
+		for (int i = 0; i < 100; i++)
+		{
+			try
+			{
+				new TcpClient("127.0.0.1", port).Close();
+				return;
+			}
+			catch (SocketException)
+			{
+				Thread.Sleep(100);
+			}
+		}
+	}
+	/// <summary>
+	/// Status, session cookie and page of a POST of body to path, logged in as login
+	/// ("user:password") in the session cookie.
+	/// </summary>
+	public string[] Post(string path, string body, string login, string cookie)
+	{
+		using (TcpClient tc = new TcpClient("127.0.0.1", m_port))
+		{
+			NetworkStream ns = tc.GetStream();
+			byte[] b = Encoding.ASCII.GetBytes("POST " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nAuthorization: Basic "
+				+ Convert.ToBase64String(Encoding.ASCII.GetBytes(login)) + "\r\nCookie: myuID=" + cookie
+				+ "\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+			ns.Write(b, 0, b.Length);
+			MemoryStream ms = new MemoryStream();
+			ns.CopyTo(ms);
+			string res = Encoding.GetEncoding("Shift_JIS").GetString(ms.ToArray());
+			int p = res.IndexOf("\r\n\r\n");
+			return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4) };
+		}
+	}
+	public void Dispose()
+	{
+		foreach (Process p in m_procs)
+		{
+			p.Kill();
+			p.WaitForExit();
+		}
+		Directory.Delete(m_dn, true);
+	}
+}
+
+public class WebTests : IClassFixture<WebServiceFixture>
+{
+	WebServiceFixture m_fx;
+
+	public WebTests(WebServiceFixture fx)
+	{
+		m_fx = fx;
+	}
+	string Page(string path, string body)
+	{
+		return m_fx.Post(path, body, "sample:sample", "x")[2];
+	}
+	static string Matches(string page, string re)
+	{
+		string s = "";
+		foreach (Match m in Regex.Matches(page, re))
+			s += m.Groups[1].Value + " ";
+		return s.Trim();
+	}
+	static string Docs(string page)
+	{
+		return Matches(page, "class=\"(?:wpn|pn)\">([^<]+)<");
+	}
+	static string Enc(string s)
+	{
+		return HttpUtility.UrlEncode(s);
+	}
+	/// <summary>
+	/// The hidden fields that carry the steps of a search page, as form data.
+	/// </summary>
+	static string Steps(string page)
+	{
+		string s = "";
+		foreach (Match m in Regex.Matches(page, "name=\"(h_\\w+)\" value=\"([^\"]*)\""))
+			s += m.Groups[1].Value + "=" + Enc(HttpUtility.HtmlDecode(m.Groups[2].Value)) + "&";
+		return s;
+	}
+
+	[Fact]
+	public void LoginChecksTheUsersPasswordWhichTheUserChanges()
+	{
+		Assert.Contains("/Patent/Menu.myu", Page("/index.htm", ""));
+		Assert.Contains("404 Not Found", Page("/none.htm", ""));
+		Assert.Equal("401", m_fx.Post("/Patent/Menu.myu", "", "sample:wrong", "x")[0]);
+		string[] r = m_fx.Post("/Patent/Menu.myu", "", "sample:sample", "x");
+		Assert.Equal("200", r[0]);
+		Assert.Contains("サンプル", r[2]);
+		Assert.Contains("パスワードが違います", Page("/Patent/Passwd.myu", "oldpw=bad&newpw=pw2&change=1"));
+		Assert.Contains("変更しました", Page("/Patent/Passwd.myu", "oldpw=sample&newpw=pw2&change=1"));
+		Assert.Equal("401", m_fx.Post("/Patent/Menu.myu", "", "sample:sample", "x")[0]);
+		Assert.Contains("変更しました", m_fx.Post("/Patent/Passwd.myu", "oldpw=pw2&newpw=sample&change=1", "sample:pw2", "x")[2]);
+	}
+
+	[Fact]
+	public void StepsOfASearchAreCombinedByTheExpression()
+	{
+		string p = Page("/Patent/Search.myu", "key=IC&val=G06F*&keytable=keys&search=1");
+		Assert.Equal("2005012345 2005012346", Docs(p));
+		// the page carries its steps back, as a browser posts its hidden fields
+		string steps = Steps(p);
+		p = Page("/Patent/Search.myu", steps + "ronri=1&key=PA&val=" + Enc("東京*") + "&keytable=keys&search=1");
+		Assert.Contains("value=\"1+2\"", p);
+		Assert.Equal("2005012345 2005012346 2005012347", Docs(p));
+		steps = Steps(p);
+		Assert.Equal("2005012345", Docs(Page("/Patent/Search.myu", steps + "ronri=" + Enc("1*2") + "&recalc=1")));
+		Assert.Equal("2005012345 2005012346", Docs(Page("/Patent/Search.myu", steps + "ronri=" + Enc("1*(1+2)") + "&recalc=1")));
+	}
+
+	[Fact]
+	public void KeywordsAreCountedAndListed()
+	{
+		Assert.Contains("id=\"cnt\">3<", Page("/Patent/Keyword.myu", "q=" + Enc("G06F* 2004100003") + "&lor=or"));
+		string p = Page("/Patent/Keyword.myu", "q=" + Enc("G06F* PA=東京*") + "&lor=and");
+		Assert.Contains("id=\"cnt\">1<", p);
+		Assert.Equal("2005012345", Docs(p));
+		Assert.Equal("2005012345 2005012347", Docs(Page("/Patent/Keyword.myu", "pa=" + Enc("東京*"))));
+	}
+
+	[Fact]
+	public void AResultIsListedByPages()
+	{
+		string p = Page("/Patent/Search.myu", "key=IC&val=G06F*&keytable=keys&search=1");
+		string list = Regex.Match(p, "id=\"listlink\" href=\"([^\"]+)\"").Groups[1].Value;
+		// the list link, as a browser follows it
+		p = Page("/Patent/" + list + "&start=1&cnt=1", "");
+		Assert.Contains("id=\"cnt\">2<", p);
+		Assert.Equal("2005012346", Docs(p));
+	}
+
+	[Fact]
+	public void ASavedFormulaIsReadBack()
+	{
+		string c = m_fx.Post("/Patent/Siki.myu", "", "sample:sample", "x")[1];
+		Page2(c, "key=IC&nao=0&val=G06F*&add=1&ronri=");
+		Assert.Contains("value=\"1+2\"", Page2(c, "key=PA&nao=0&val=" + Enc("東京*") + "&add=1&ronri=1"));
+		Assert.Contains("id=\"cnt\">1<", Page2(c, "ronri=" + Enc("1*2") + "&calc=1"));
+		Page2(c, "ronri=" + Enc("1*2") + "&title=f1&write=1");
+		// in a new session
+		string p = Page("/Patent/Siki.myu", "title=f1&read=1");
+		Assert.Contains("value=\"1*2\"", p);
+		Assert.Contains("id=\"cnt\">1<", p);
+		Assert.Equal("特開2005-012345", Docs(p));
+	}
+	string Page2(string cookie, string body)
+	{
+		return m_fx.Post("/Patent/Siki.myu", body, "sample:sample", cookie)[2];
+	}
+}
