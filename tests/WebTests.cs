@@ -68,7 +68,7 @@ public class WebServiceFixture : IDisposable
 		}
 	}
 	/// <summary>
-	/// Status, session cookie and page of a POST of body to path, logged in as login
+	/// Status, session cookie, page and headers of a POST of body to path, logged in as login
 	/// ("user:password") in the session cookie.
 	/// </summary>
 	public string[] Post(string path, string body, string login, string cookie)
@@ -84,7 +84,7 @@ public class WebServiceFixture : IDisposable
 			ns.CopyTo(ms);
 			string res = Encoding.GetEncoding("Shift_JIS").GetString(ms.ToArray());
 			int p = res.IndexOf("\r\n\r\n");
-			return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4) };
+			return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4), res.Substring(0, p) };
 		}
 	}
 	public void Dispose()

@@ -807,8 +807,8 @@ namespace WelleLix
 							}
 						}else if ( spro[0] == "#Text" ){
 							type = 10;
-							resp = enc.GetBytes(xslout);
-							filename = spro[1];
+							resp = enc.GetBytes(xslout.Substring(xslout.IndexOf('\n') + 1));
+							title = spro[1];
 						}else if ( spro[0] == "#Ranking" ){
 							int rtype = -1;
 							int fname = 10;
