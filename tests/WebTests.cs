@@ -205,4 +205,31 @@ public class WebTests : IClassFixture<WebServiceFixture>
 	{
 		return m_fx.Post("/Patent/Siki.myu", body, "sample:sample", cookie)[2];
 	}
+
+	[Fact]
+	public void AResultIsShownAsATreeWhoseItemsNarrowIt()
+	{
+		string p = Page("/Patent/Search.myu", "key=IC&val=G06F*&keytable=keys&search=1");
+		p = Page("/Patent/" + Regex.Match(p, "id=\"listlink\" href=\"([^\"]+)\"").Groups[1].Value, "");
+		// the tree link, as a browser follows it
+		p = Page("/Patent/" + HttpUtility.HtmlDecode(Regex.Match(p, "href=\"(Tree.myu[^\"]+)\"").Groups[1].Value), "");
+		Assert.Contains(">公開</a> (2)", p);
+		Assert.Contains(">A</a> (2)", p);
+		Assert.Contains(">U</a> (0)", p);
+		Assert.Equal("2005012345 2005012346", Docs(p));
+		string u = Regex.Match(p, "href=\"([^\"]+)\">U<").Groups[1].Value;
+		Assert.Contains("id=\"cnt\">0<", Page("/Patent/" + HttpUtility.HtmlDecode(u), ""));
+		string a = Regex.Match(p, "href=\"([^\"]+)\">A<").Groups[1].Value;
+		Assert.Equal("2005012345 2005012346", Docs(Page("/Patent/" + HttpUtility.HtmlDecode(a), "")));
+	}
+
+	[Fact]
+	public void AWordIsFoundInTheTextOfTheDocuments()
+	{
+		string p = Page("/Patent/Keyword.myu", "q=" + Enc("特徴量") + "&lor=and");
+		Assert.Contains("id=\"cnt\">1<", p);
+		Assert.Equal("2005012345", Docs(p));
+		Assert.Equal("2005012347 2005000101", Docs(Page("/Patent/Keyword.myu", "q=" + Enc("ローラ ペン") + "&lor=or")));
+		Assert.Equal("", Docs(Page("/Patent/Keyword.myu", "q=" + Enc("ローラ PA=大阪*") + "&lor=and")));
+	}
 }

@@ -694,10 +694,14 @@ public class KeyIndex
 		ByteFunc bf = new ByteFunc();
 		byte[][] ret = null;
 		if(dats == null){
-			ArrayList[] tar = new ArrayList[m_block.Count];
-			for(int i=0;i<m_block.Count;i++){
-				KeyIndexBlock kib = (KeyIndexBlock)m_block.Get(i);
-				tar[i] = GetKeyDataMap(remote,bf,kib,kcnt);
+			ArrayList[] tar = new ArrayList[m_bheads.Count];
+			for(int i=0;i<m_bheads.Count;i++){
+				BlockHead kib = (BlockHead)m_bheads[i];
+				kib.ReadBlock(new StringUtil(),m_dn,"ki" + m_skey,m_enc,"");
+				tar[i] = new ArrayList();
+				foreach(HTable.HTableObj hto in kib.ht.hsidx){
+					tar[i].Add(new byte[][]{GetBytes(hto.key),GetMposMap(bf,hto.objs,kcnt)});
+				}
 			}
 			int cnt = 0;
 			for(int i=0;i<tar.Length;i++){

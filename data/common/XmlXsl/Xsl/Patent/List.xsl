@@ -9,7 +9,7 @@
 <tr><td class="wpn"><xsl:value-of select="wpn"/></td><td><xsl:value-of select="title"/></td></tr>
 </xsl:for-each>
 </table>
-<a href="Tree.myu?result={result}">ツリー</a>
+<a href="Tree.myu?result={result}&amp;pdb=PatDB">ツリー</a>
 </body></html>
 </xsl:template>
 </xsl:stylesheet>

@@ -13,7 +13,7 @@
 </body></html>
 </xsl:template>
 <xsl:template match="treelist">
-<li><a href="Tree.myu?result={/top/result}&amp;item={pid}-{id}"><xsl:value-of select="title"/></a> (<xsl:value-of select="cnt"/>)
+<li><a href="Tree.myu?result={/top/result}&amp;pdb=PatDB&amp;item={pid}-{id}"><xsl:value-of select="title"/></a> (<xsl:value-of select="cnt"/>)
 <xsl:if test="treelists"><ul><xsl:apply-templates select="treelists/treelist"/></ul></xsl:if></li>
 </xsl:template>
 </xsl:stylesheet>
