@@ -36,8 +36,10 @@ public class PCdromTests
 		MainInfo mi = (MainInfo)pc.m_cdlst[3];
 		Assert.Equal(new string[] {"U","2005000101","実開2005-000101","ペン立て","山田花子"}, new string[] {mi.ks,mi.file,mi.wpn,mi.title,((CdPaInfo)mi.pa[0]).name});
 		Assert.Equal("PN,IC,PA", String.Join(",",Array.ConvertAll(pc.keyar.ToArray(),o => ((CdKeyListInfo)o).key)));
-		// CONTENTS1 is read as text, so the binary reader has nothing
-		Assert.Null(pc.GetMainInfo("A",0));
+		// a record by its byte position in CONTENTS1.CSV, as the key index keeps it
+		Assert.Equal("紙送り機構", pc.GetMainInfo("A",230).title);
+		Assert.Null(pc.GetMainInfo("A",5));
+		Assert.Equal(3, ((CdKsInfo)pc.ksar[0]).contentsar.Count);
 		pc.Close();
 		Assert.Equal(0, pc.Count);
 	}

@@ -16,8 +16,9 @@ using Xunit;
 /// </summary>
 public class WebServiceFixture : IDisposable
 {
-	string m_dn = Path.Combine(Path.GetTempPath(), "webtest" + Guid.NewGuid().ToString("N"));
+	public string m_dn = Path.Combine(Path.GetTempPath(), "webtest" + Guid.NewGuid().ToString("N"));
 	int m_port = MailServers.FreePort();
+	public string m_xport = MailServers.FreePort().ToString();
 	List<Process> m_procs = new List<Process>();
 
 	public WebServiceFixture()
@@ -26,8 +27,10 @@ public class WebServiceFixture : IDisposable
 		string xdn = Path.Combine(m_dn, "xdb"), cdn = Path.Combine(m_dn, "common");
 		CopyDir(Path.Combine(bin, "../../../data/xdb"), xdn);
 		CopyDir(Path.Combine(bin, "../../../data/common"), cdn);
-		string xport = MailServers.FreePort().ToString();
+		CopyDir(Path.Combine(bin, "../../../data/disc"), Path.Combine(m_dn, "disc"));
+		string xport = m_xport;
 		SetText(Path.Combine(xdn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", xport);
+		SetText(Path.Combine(xdn, "data/ZMapInfo.xml"), "/top/ZMapInfos/ZMapInfo/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
 		Start(Path.Combine(bin, "XdbStart.exe"), xdn, Convert.ToInt32(xport));
@@ -73,6 +76,16 @@ public class WebServiceFixture : IDisposable
 	/// </summary>
 	public string[] Post(string path, string body, string login, string cookie)
 	{
+		byte[] r = Raw(path, body, login, cookie);
+		string res = Encoding.GetEncoding("Shift_JIS").GetString(r);
+		int p = res.IndexOf("\r\n\r\n");
+		return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4) };
+	}
+	/// <summary>
+	/// The whole response (head and body) of a POST of body to path, logged in as login.
+	/// </summary>
+	public byte[] Raw(string path, string body, string login, string cookie)
+	{
 		using (TcpClient tc = new TcpClient("127.0.0.1", m_port))
 		{
 			NetworkStream ns = tc.GetStream();
@@ -82,9 +95,7 @@ public class WebServiceFixture : IDisposable
 			ns.Write(b, 0, b.Length);
 			MemoryStream ms = new MemoryStream();
 			ns.CopyTo(ms);
-			string res = Encoding.GetEncoding("Shift_JIS").GetString(ms.ToArray());
-			int p = res.IndexOf("\r\n\r\n");
-			return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4) };
+			return ms.ToArray();
 		}
 	}
 	public void Dispose()

@@ -2197,8 +2197,9 @@ namespace EvsaVik
 			return ret;
 		}
 		/// <summary>
-		/// Reads one document record at byte offset mpos of the binary CONTENTS file. Returns null
-		/// when CONTENTS1.csv or CONTENTS.csv exists, or when the prefix is blank.
+		/// Reads one document record at byte offset mpos of the binary CONTENTS file, or of
+		/// CONTENTS1.CSV (as ReadKsContents reads it, m_pr set). Returns null when CONTENTS.csv
+		/// exists, when the prefix is blank or no record starts at mpos.
 		/// </summary>
 		public MainInfo GetMainInfo(string ks,int mpos)
 		{
@@ -2338,6 +2339,21 @@ namespace EvsaVik
 							}
 						}
 						fs.Close();
+					}
+				}
+			}
+			else if (GetKsInfo(ks) != null)
+			{
+				CdKsInfo cki = GetKsInfo(ks);
+				if (cki.contentsar.Count == 0)
+				{
+					ReadKsContents(cki);
+				}
+				foreach (MainInfo m in cki.contentsar)
+				{
+					if (m.pos == mpos)
+					{
+						mi = m;
 					}
 				}
 			}

@@ -718,7 +718,7 @@ namespace WelleLix
                     }
                     if (pno > -1)
                     {
-                        PCdrom pcd = new PCdrom();
+                        PCdrom pcd = new PCdrom(m_sdn + "\\PatDocReki.xml");
                         pcd.m_extendkey = "1";
                         if (pcd.Open(dvrec.Dirctory + "\\" + dvrec.Dn) == 0)
                         {

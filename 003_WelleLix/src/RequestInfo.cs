@@ -648,7 +648,7 @@ namespace WelleLix
 							}else if ( spro[0] == "#PdfSLayout" ){
 								string[] srs = spro[1].Split('/');
 								if ( srs[0] != "" ){
-									int dvdno = StringUtil.ConvertToInt32(spro[1],-1);
+									int dvdno = StringUtil.ConvertToInt32(srs[0],-1);
 									DvdListRec dln = m_dvdlst.GetDvdRec(dvdno);
 									if ( dln != null ){
 										MainInfo navi = new MainInfo();
@@ -670,7 +670,7 @@ namespace WelleLix
 													string sClj = pDoc.GetSdoString(ar,"CLJ");
 													string sDej = pDoc.GetSdoString(ar,"DEJ");
 													int imgNo = GetFirstImageNo(dln.Dirctory + @"\" + dln.Dn + @"\" + @"ChoosenImgList.xml",navi.ks,navi.file);
-													byte[][] mdat = GetGaiji(dln.Dirctory);
+													byte[][] mdat = GetGaiji(dln.Dirctory + @"\" + dln.Dn);
 													si.GetLayoutData(pDoc,si.m_items,sBij,sAbj,sClj,sDej,1,imgNo);
 													mp.SetPdfLayout(si,mdat[0],mdat[1]);
 													mp.EndPage();
@@ -720,12 +720,13 @@ namespace WelleLix
 									RtObject ro = xserver.GetMyObject("PatDB") as RtObject;
 									if ( ro != null ){
 										resp = ro.GetPdfData(llist,null,1);
+										type = 3;
 									}
 								}
 							}else if ( spro[0] == "#Image" ){
 								string[] srs = spro[1].Split('/');
 								if ( srs[0] != "" ){
-									int dvdno = StringUtil.ConvertToInt32(spro[1],-1);
+									int dvdno = StringUtil.ConvertToInt32(srs[0],-1);
 									DvdListRec dln = m_dvdlst.GetDvdRec(dvdno);
 									if ( dln != null ){
 										MainInfo navi = new MainInfo();
@@ -816,13 +817,14 @@ namespace WelleLix
 							if ( vEntrys != null ){
 								gProDB gpro = new gProDB("","");
 								resp = gpro.GetRankng(vEntrys,rtype,fname);
-								rtype = 3;
+								type = 3;
 							}else
-								rtype = 0;
+								type = 0;
 						}else if ( spro[0] == "#MakeGraph" ){
 							string[] vEntrys = xslout.Substring(11).Split('#');
 							if ( vEntrys.Length == 4 ){
 								resp = MakeGraph(xserver,vEntrys[0],vEntrys[1],vEntrys[2],vEntrys[3]);
+								type = 3;
 							}
 						}
 					}else{

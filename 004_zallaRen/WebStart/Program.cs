@@ -9,8 +9,9 @@ namespace zallaRen
 	/// <summary>
 	/// The web and mail service: WebStart cdn [sdn]. Settings in sdn\myuPMain.xml (Profile):
 	/// Xdb/Host, Xdb/Port of the xdb server, Web/Port (not 80), Web/Data for session files and
-	/// Web/DvdList; where Mail/Host is given, ClassMail runs as well on Mail/Port, Login, Passwd
-	/// (StringUtil.Scramble), SHost, SPort, SLogin, SPasswd, Sender.
+	/// Web/DvdList (a disc's Dirctory relative to sdn); where Mail/Host is given, ClassMail runs
+	/// as well on Mail/Port, Login, Passwd (StringUtil.Scramble), SHost, SPort, SLogin, SPasswd,
+	/// Sender.
 	/// </summary>
 	public class Program
 	{
@@ -26,6 +27,10 @@ namespace zallaRen
 			xs.Open(host, port);
 			DvdListInfo dl = new DvdListInfo();
 			dl.LoadList(sdn + "\\" + pf.GetProfileString("Web", "DvdList", "DvdList.xml"));
+			foreach (DvdListRec r in dl.Dvds)
+			{
+				r.Dirctory = Path.GetFullPath(Path.Combine(sdn, r.Dirctory));
+			}
 
 			ClassWeb cw = new ClassWeb();
 			cw.m_cdn = cdn;

@@ -1,0 +1,5 @@
+<?xml version="1.0" encoding="UTF-8"?>
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
+<xsl:output method="text"/>
+<xsl:template match="/top"><xsl:value-of select="concat('#MakeGraph,',idx,'#',dvd,'#',user,'#',path)"/></xsl:template>
+</xsl:stylesheet>
