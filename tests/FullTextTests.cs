@@ -10,6 +10,8 @@ using Xunit;
 /// XdbServer.CreatePatDB keeps its field zindex (key l, "zindex|3|p") in a level index that
 /// records saved between BeginTohCd and EndTohCd go into, as DbTohInfo copies a disc.
 /// </summary>
+// RtObject keeps the server in static fields: tests that open it in this process run one at a time.
+[Collection("xdb in process")]
 public class FullTextTests : IClassFixture<XdbServerFixture>
 {
 	XdbServerFixture m_fx;

@@ -16,8 +16,9 @@ using Xunit;
 /// </summary>
 public class WebServiceFixture : IDisposable
 {
-	string m_dn = Path.Combine(Path.GetTempPath(), "webtest" + Guid.NewGuid().ToString("N"));
+	public string m_dn = Path.Combine(Path.GetTempPath(), "webtest" + Guid.NewGuid().ToString("N"));
 	int m_port = MailServers.FreePort();
+	public string m_xport = MailServers.FreePort().ToString();
 	List<Process> m_procs = new List<Process>();
 
 	public WebServiceFixture()
@@ -26,8 +27,10 @@ public class WebServiceFixture : IDisposable
 		string xdn = Path.Combine(m_dn, "xdb"), cdn = Path.Combine(m_dn, "common");
 		CopyDir(Path.Combine(bin, "../../../data/xdb"), xdn);
 		CopyDir(Path.Combine(bin, "../../../data/common"), cdn);
-		string xport = MailServers.FreePort().ToString();
+		CopyDir(Path.Combine(bin, "../../../data/disc"), Path.Combine(m_dn, "disc"));
+		string xport = m_xport;
 		SetText(Path.Combine(xdn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", xport);
+		SetText(Path.Combine(xdn, "data/ZMapInfo.xml"), "/top/ZMapInfos/ZMapInfo/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
 		Start(Path.Combine(bin, "XdbStart.exe"), xdn, Convert.ToInt32(xport));
@@ -68,10 +71,20 @@ public class WebServiceFixture : IDisposable
 		}
 	}
 	/// <summary>
-	/// Status, session cookie, page and headers of a POST of body to path, logged in as login
+	/// Status, session cookie, page and head of a POST of body to path, logged in as login
 	/// ("user:password") in the session cookie.
 	/// </summary>
 	public string[] Post(string path, string body, string login, string cookie)
+	{
+		byte[] r = Raw(path, body, login, cookie);
+		string res = Encoding.GetEncoding("Shift_JIS").GetString(r);
+		int p = res.IndexOf("\r\n\r\n");
+		return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4), res.Substring(0, p) };
+	}
+	/// <summary>
+	/// The whole response (head and body) of a POST of body to path, logged in as login.
+	/// </summary>
+	public byte[] Raw(string path, string body, string login, string cookie)
 	{
 		using (TcpClient tc = new TcpClient("127.0.0.1", m_port))
 		{
@@ -82,9 +95,7 @@ public class WebServiceFixture : IDisposable
 			ns.Write(b, 0, b.Length);
 			MemoryStream ms = new MemoryStream();
 			ns.CopyTo(ms);
-			string res = Encoding.GetEncoding("Shift_JIS").GetString(ms.ToArray());
-			int p = res.IndexOf("\r\n\r\n");
-			return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4), res.Substring(0, p) };
+			return ms.ToArray();
 		}
 	}
 	public void Dispose()
@@ -204,5 +215,32 @@ public class WebTests : IClassFixture<WebServiceFixture>
 	string Page2(string cookie, string body)
 	{
 		return m_fx.Post("/Patent/Siki.myu", body, "sample:sample", cookie)[2];
+	}
+
+	[Fact]
+	public void AResultIsShownAsATreeWhoseItemsNarrowIt()
+	{
+		string p = Page("/Patent/Search.myu", "key=IC&val=G06F*&keytable=keys&search=1");
+		p = Page("/Patent/" + Regex.Match(p, "id=\"listlink\" href=\"([^\"]+)\"").Groups[1].Value, "");
+		// the tree link, as a browser follows it
+		p = Page("/Patent/" + HttpUtility.HtmlDecode(Regex.Match(p, "href=\"(Tree.myu[^\"]+)\"").Groups[1].Value), "");
+		Assert.Contains(">公開</a> (2)", p);
+		Assert.Contains(">A</a> (2)", p);
+		Assert.Contains(">U</a> (0)", p);
+		Assert.Equal("2005012345 2005012346", Docs(p));
+		string u = Regex.Match(p, "href=\"([^\"]+)\">U<").Groups[1].Value;
+		Assert.Contains("id=\"cnt\">0<", Page("/Patent/" + HttpUtility.HtmlDecode(u), ""));
+		string a = Regex.Match(p, "href=\"([^\"]+)\">A<").Groups[1].Value;
+		Assert.Equal("2005012345 2005012346", Docs(Page("/Patent/" + HttpUtility.HtmlDecode(a), "")));
+	}
+
+	[Fact]
+	public void AWordIsFoundInTheTextOfTheDocuments()
+	{
+		string p = Page("/Patent/Keyword.myu", "q=" + Enc("特徴量") + "&lor=and");
+		Assert.Contains("id=\"cnt\">1<", p);
+		Assert.Equal("2005012345", Docs(p));
+		Assert.Equal("2005012347 2005000101", Docs(Page("/Patent/Keyword.myu", "q=" + Enc("ローラ ペン") + "&lor=or")));
+		Assert.Equal("", Docs(Page("/Patent/Keyword.myu", "q=" + Enc("ローラ PA=大阪*") + "&lor=and")));
 	}
 }

@@ -70,6 +70,8 @@ public class XdbServerFixture : IDisposable
 	}
 }
 
+// RtObject keeps the server in static fields: tests that open it in this process run one at a time.
+[Collection("xdb in process")]
 public class XdbTests : IClassFixture<XdbServerFixture>
 {
 	XdbServerFixture m_fx;
