@@ -87,7 +87,9 @@ public class GProDBTests
 	public void RankingCountsLines()
 	{
 		string[] lines = { "A社,1", "B社,2", "A社,3", "C社,4", "B社,5", "A社,6" };
-		byte[] r = new gProDB("", "").GetRankng(lines, 0, 2);
-		Assert.Equal("A社,3\r\nB社,2\r\n", Encoding.GetEncoding(932).GetString(r));
+		string fn = Path.Combine(PdfFileTests.TempDir(), "rank.pdf");
+		File.WriteAllBytes(fn, new gProDB("", "").GetRankng(lines, 0, 2));
+		string txt = PdfFileTests.Run("pdftotext", "-layout -enc UTF-8 \"" + fn + "\" -");
+		Assert.Matches("1 +A社 +3\\s+2 +B社 +2\\s*$", txt);
 	}
 }

@@ -154,7 +154,9 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 		object[] r = Get("/Patent/PaRanking.myu", "result=" + result);
 		// sent with the response type #Ranking sets (3)
 		Assert.Equal("application/pdf", r[0]);
-		Assert.Equal("東京精機株式会社,1\r\n大阪電工株式会社,1\r\n", Encoding.GetEncoding("Shift_JIS").GetString((byte[])r[1]));
+		string fn = Path.Combine(PdfFileTests.TempDir(), "rank.pdf");
+		File.WriteAllBytes(fn, (byte[])r[1]);
+		Assert.Matches("1 +東京精機株式会社 +1\\s+2 +大阪電工株式会社 +1\\s*$", PdfFileTests.Run("pdftotext", "-layout -enc UTF-8 \"" + fn + "\" -"));
 		// records by the growth of their count from one month to another of the same year
 		RtObject rt = Xdb("sample", "doc");
 		rt.WriteTableXml("sample", "rank", "<table><fname>rank</fname><tag>rank</tag><mkey></mkey></table>",

@@ -434,8 +434,9 @@ namespace EvsaVik
 		// -----
 		/// <summary>
 		/// Counts the lines by their comma field number type (the whole line when type is -1 or
-		/// past the fields) and returns the n most frequent as "value,count" lines in Shift_JIS,
-		/// the most frequent first and equal counts in the order they first came.
+		/// past the fields) and returns a PDF of the n most frequent, one "rank value count" line
+		/// each, the most frequent first and equal counts in the order they first came (the web's
+		/// #Ranking sends it as a PDF).
 		/// </summary>
 		public byte[] GetRankng(string[] lines,int type,int n)
 		{
@@ -465,12 +466,18 @@ namespace EvsaVik
 				}
 				rank.Insert(k,keys[i]);
 			}
-			WsString ws = new WsString();
+			PdfFile pdf = new PdfFile("","");
+			pdf.createPDF();
+			int font = pdf.CreatePdfFont("GothicBBB-Medium",0,"EUC-H");
+			pdf.BeginPdfPage(2100,2970);
 			for (int i = 0;i < rank.Count && i < n;i++)
 			{
-				ws.Write((string)rank[i] + "," + ht[rank[i]].ToString() + "\r\n");
+				pdf.ShowPdfTextBox((i + 1).ToString(),150,150 + i * 60,100,50,"right","",font,40);
+				pdf.ShowPdfTextBox((string)rank[i],300,150 + i * 60,1400,50,"left","",font,40);
+				pdf.ShowPdfTextBox(ht[rank[i]].ToString(),1700,150 + i * 60,250,50,"right","",font,40);
 			}
-			return Encoding.GetEncoding("SHIFT-JIS").GetBytes(ws.GetString());
+			pdf.EndPdfPage();
+			return pdf.makePDF();
 		}
 	}
 }
