@@ -110,6 +110,7 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 			Assert.Equal(new Size(120, 80), im.Size);
 		}
 		r = Get("/Patent/Output.myu", "cmd=ShowImage&zid=0&no=1" + doc);
+		Assert.Equal("image/gif", r[0]);
 		using (Image im = Image.FromStream(new MemoryStream((byte[])r[1])))
 		{
 			Assert.Equal(new Size(120, 80), im.Size);

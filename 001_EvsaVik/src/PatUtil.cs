@@ -82,7 +82,7 @@ namespace EvsaVik
 			}
 		}
 		/// <summary>
-		/// Image ino of the document fname (its path without extension) as PNG, after 8 bytes of
+		/// Image ino of the document fname (its path without extension) as GIF, after 8 bytes of
 		/// width and height in pixels; null without it.
 		/// </summary>
 		public byte[] GetImageData(PatReki pr,string fname,int ino)

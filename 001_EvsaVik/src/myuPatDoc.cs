@@ -440,7 +440,7 @@ namespace EvsaVik
 			return ti.GetRawData(m_img);
 		}
 		/// <summary>
-		/// The image decoded and written as PNG.
+		/// The image decoded and written as GIF, as the web's #Image and #ShowImage send it.
 		/// </summary>
 		public MemoryStream GetImageOne(TiffItem ti)
 		{
@@ -455,7 +455,7 @@ namespace EvsaVik
 				img.SelectActiveFrame(FrameDimension.Page,ti.m_no - 1);
 			}
 			MemoryStream ms = new MemoryStream();
-			img.Save(ms,ImageFormat.Png);
+			img.Save(ms,ImageFormat.Gif);
 			img.Dispose();
 			ms.Seek(0,SeekOrigin.Begin);
 			return ms;
