@@ -9,8 +9,9 @@ namespace EvsaVik
 	/// records the disc in its "cdinfo" table (key name: cdtype + hdate; column 9: the disc folder) and
 	/// starts its full-text index, each Toh saves one document of m_cdlst into "main" (the columns
 	/// MainInfo reads: 1 the copy date, 3 bk, 4 wpn, 5 an, 6 title, 7 file, 8 ks, 9 to 11 si, ipc
-	/// and pa as XML, 12 the disc number, 15 dockey, 16 first image) with its sections' text, and
-	/// End closes the index.
+	/// and pa as XML, 12 the disc number, 13 its date, 15 dockey, 16 first image) with its sections'
+	/// text and its key data into "keys" (3 dockey, then one column a key code), and End commits
+	/// the tables, which closes the index.
 	/// </summary>
 	public class DbTohInfo
 	{
@@ -71,6 +72,7 @@ namespace EvsaVik
 				dat[11] += "<pa><co>" + pa.co + "</co><name>" + pa.name + "</name><num>" + pa.num + "</num></pa>";
 			}
 			dat[12] = m_dvdno.ToString();
+			dat[13] = cdrom.hdate;
 			dat[15] = mi.ks + "@" + mi.file;
 			dat[16] = cdrom.GetFirstImageNo(mi.ks,mi.file,-1).ToString();
 			string[][] sdotxt = null;
@@ -87,10 +89,25 @@ namespace EvsaVik
 				md.Close();
 			}
 			rt.SaveData(m_co,"main",paths,dat,sdotxt);
+			RtObject krt = m_xserver.GetMyObject(m_co,"keys");
+			string[][] kpaths = krt.GetPathInfo(m_co,"keys",null,0);
+			string[] kdat = NewRow(kpaths.Length);
+			kdat[3] = dat[15];
+			for (int i = 4; i < kpaths.Length; i++)
+			{
+				MainKeyInfo mki = mi.GetMainKeyInfo(kpaths[i][0]);
+				if (mki != null)
+				{
+					kdat[i] = String.Join("\t",(string[])mki.datar.ToArray(typeof(string)));
+				}
+			}
+			krt.SaveData(m_co,"keys",kpaths,kdat,null);
 		}
 		public void DbCopyFromDvdEnd()
 		{
-			m_xserver.GetMyObject(m_co,"main").EndTohCd(m_co,"main");
+			m_xserver.GetMyObject(m_co,"cdinfo").Commit(m_co,"cdinfo");
+			m_xserver.GetMyObject(m_co,"main").Commit(m_co,"main");
+			m_xserver.GetMyObject(m_co,"keys").Commit(m_co,"keys");
 		}
 		private static string[] NewRow(int len)
 		{

@@ -1226,7 +1226,6 @@ namespace zallaRen
                 // pieces are joined as raw strings.
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xmlstr);
-                doc.Save("d:\\DustBox\\CreateGraph.xml");
 
                 GraphUtil outraph = new GraphUtil();
                 byte[] bs = outraph.CreatePdfFileData(doc);

@@ -81,7 +81,7 @@ namespace zallaRen
             public Hashtable m_keys = new Hashtable();
 
             /// <summary>
-            /// Builds the index for one disc from jdn\JCode\&lt;cdtype&gt;\&lt;hdate&gt;.xml. Every
+            /// Builds the index for one disc from jdn\JCode\&lt;cdtype&gt;&lt;hdate&gt;.xml. Every
             /// defined code gets an entry, even if empty, so that lookups can tell a defined code
             /// from an unknown one.
             /// </summary>
@@ -100,9 +100,9 @@ namespace zallaRen
                     ckc.Key = kis[i].Key;
                     m_keys[kis[i].Key] = ckc;
                 }
-                // With cdtype "A" and hdate "20000105" the path is jdn\JCode\A\20000105.xml. A
+                // With cdtype "A" and hdate "20000105" the path is jdn\JCode\A20000105.xml. A
                 // missing file leaves every code with an empty index.
-                String sw = jdn + "\\JCode\\" + cdrom.cdtype + "\\" + cdrom.hdate + ".xml";
+                String sw = jdn + "\\JCode\\" + cdrom.cdtype + cdrom.hdate + ".xml";
                 if (File.Exists(sw))
                 {
                     XmlDocument xmlDoc = new XmlDocument();

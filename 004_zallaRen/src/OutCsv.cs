@@ -467,6 +467,8 @@ namespace zallaRen
 				if (File.Exists(fname))
 					return;
 			}
+			if (oci.Header == false)
+				return;
 			// Kugiri 1 selects tab separation, and any other value selects comma.
 			string kugiri = ",";
 			if (oci.Kugiri == 1)

@@ -241,6 +241,8 @@ namespace zallaRen
 		public void InputSubPort()
 		{
 			string ss = "";
+			if( comboBox1.Items.IndexOf(comboBox1.Text) < 0 )
+				comboBox1.Items.Add(comboBox1.Text);
 			for( int i = 1; i < comboBox1.Items.Count; i++ )
 			{
 				if( ss != "" )

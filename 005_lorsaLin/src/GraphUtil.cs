@@ -653,9 +653,9 @@ namespace lorsaLin
 			{
 				int no = GetXYRWHTNo(Type);
 				LocationSize ls = (LocationSize)xyrwht[no];
-				ls.X = EvsaVik.XmlUtil.GetInnerInt(gNode,"Location/X",ls.X);
-				ls.Y = EvsaVik.XmlUtil.GetInnerInt(gNode,"Location/Y",ls.Y);
-				ls.R = EvsaVik.XmlUtil.GetInnerInt(gNode,"Location/R",ls.R);
+				ls.X = EvsaVik.XmlUtil.GetInnerInt(gNode,"Position/X",ls.X);
+				ls.Y = EvsaVik.XmlUtil.GetInnerInt(gNode,"Position/Y",ls.Y);
+				ls.R = EvsaVik.XmlUtil.GetInnerInt(gNode,"Position/R",ls.R);
 				ls.Width = EvsaVik.XmlUtil.GetInnerInt(gNode,"Size/Width",ls.Width);
 				ls.Height = EvsaVik.XmlUtil.GetInnerInt(gNode,"Size/Height",ls.Height);
 				ls.Tall = EvsaVik.XmlUtil.GetInnerInt(gNode,"Size/Tall",ls.Tall);

@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using EvsaVik;
+using SyriRel;
+using xdbrtlib;
+using zallaRen;
+
+namespace FormsExample
+{
+	/// <summary>
+	/// The forms example, run from the repository root:
+	///   FormsExample GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]
+	/// It does the host's part only: the settings (a Profile in the user's folder), the sample
+	/// data (data/common, data/disc) and, for GraphForm, the xdb server (started on data/xdb and
+	/// data/common), whose PatDB database it fills from the sample disc on first use.
+	/// </summary>
+	public class Program
+	{
+		[STAThread]
+		public static void Main(string[] args)
+		{
+			string cdn = Path.GetFullPath("data/common");
+			string arg = args.Length > 1 ? args[1] : "";
+			Profile pf = new Profile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FormsExample"), "FormsExample");
+			PatReki pr = new PatReki(cdn + "\\PatDocReki.xml");
+			Form f = null;
+			switch (args.Length > 0 ? args[0] : "")
+			{
+				case "GraphForm":
+					XdbServer xs = new XdbServer();
+					if (!xs.Open(arg.Split(':')[0], arg.Split(':')[arg.Split(':').Length - 1]))
+					{
+						Console.WriteLine("no xdb server at " + arg);
+						return;
+					}
+					GraphForm gf = new GraphForm();
+					gf.m_pfile = pf;
+					gf.m_pr = pr;
+					gf.m_cdn = cdn;
+					gf.m_xserver = xs;
+					gf.m_login = Environment.UserName;
+					gf.m_idx = new string[] { "PatDB" };
+					gf.m_seldvd = ImportDisc(pf, pr, cdn, xs);
+					f = gf;
+					break;
+				case "OutCsv":
+					f = CsvHost(pf, cdn);
+					break;
+				case "HelpForm":
+					HelpForm hf = new HelpForm();
+					hf.m_pfile = pf;
+					if (arg != "")
+						hf.webBrowser1.Navigate(arg);
+					f = hf;
+					break;
+				case "UpdPatDbSubItem":
+					UpdPatDbSubItem us = new UpdPatDbSubItem();
+					us.m_pfile = pf;
+					f = us;
+					break;
+				case "MailView":
+					MailView mv = new MailView();
+					mv.rmail = new gMail.RecMail(File.ReadAllText(arg != "" ? arg : "examples/FormsExample/Sample.eml"));
+					mv.Text = mv.rmail.subject;
+					mv.textBox1.Text = mv.rmail.body;
+					mv.toolStripLabel5.Text = mv.rmail.from;
+					mv.toolStripLabel7.Text = mv.rmail.to;
+					f = mv;
+					break;
+				default:
+					Console.WriteLine("FormsExample GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]");
+					return;
+			}
+			Application.Run(f);
+			pf.SaveProfile();
+		}
+
+		static PCdrom Disc(string cdn)
+		{
+			PCdrom cd = new PCdrom(cdn + "\\PatDocReki.xml");
+			cd.Open(Path.GetFullPath("data/disc"));
+			return cd;
+		}
+
+		/// <summary>
+		/// Imports the sample disc into the server's PatDB database once (WaitForm WaitType 3) and
+		/// returns its discs as GraphForm takes them: "index number,disc number,disc name".
+		/// </summary>
+		static string[] ImportDisc(Profile pf, PatReki pr, string cdn, XdbServer xs)
+		{
+			if (xs.GetMyObject("PatDB", "main") == null)
+			{
+				xs.CreatePatDB("PatDB", "特許", 0);
+				WaitForm wf = new WaitForm();
+				wf.m_pfile = pf;
+				wf.m_pr = pr;
+				wf.m_cdn = cdn;
+				wf.m_xserver = xs;
+				wf.m_patdb = "PatDB";
+				wf.WaitType = 3;
+				wf.m_cdroms = new PCdrom[] { Disc(cdn) };
+				wf.ShowDialog();
+			}
+			RtObject rt = xs.GetMyObject("PatDB", "cdinfo");
+			string[][] paths = rt.GetPathInfo("PatDB", "cdinfo", null, 0);
+			string[] seldvd = new string[rt.GetCount("PatDB", "cdinfo")];
+			for (int i = 0; i < seldvd.Length; i++)
+			{
+				string[] d = rt.GetDataByNo("PatDB", "cdinfo", paths, i);
+				seldvd[i] = "0," + d[2] + "," + d[3];
+			}
+			return seldvd;
+		}
+
+		/// <summary>
+		/// The documents of the sample disc (read by WaitForm WaitType 2) in a myListView; the
+		/// button writes the selected ones, or all, through OutCsv.
+		/// </summary>
+		static Form CsvHost(Profile pf, string cdn)
+		{
+			WaitForm wf = new WaitForm();
+			wf.m_pfile = pf;
+			wf.WaitType = 2;
+			wf.m_cdroms = new PCdrom[] { Disc(cdn) };
+			wf.ShowDialog();
+			myListView lv = new myListView();
+			lv.Dock = DockStyle.Fill;
+			lv.View = View.Details;
+			lv.FullRowSelect = true;
+			lv.Columns.Add("文献番号", 120);
+			lv.Columns.Add("発明の名称", 200);
+			for (int i = 0; i < wf.m_cdlsts[0].Count; i++)
+			{
+				MainInfo mi = (MainInfo)wf.m_cdlsts[0][i];
+				myListView.Item itm = new myListView.Item(mi.wpn, 0, i);
+				itm.SubItems.Add(mi.title);
+				lv.Items.Add(itm);
+			}
+			Button b = new Button();
+			b.Text = "CSV出力";
+			b.Dock = DockStyle.Bottom;
+			b.Click += delegate
+			{
+				OutCsv oc = new OutCsv();
+				oc.m_pfile = pf;
+				oc.m_cdn = cdn;
+				oc.m_cdroms = wf.m_cdroms;
+				if (oc.ShowDialog() == DialogResult.OK && oc.m_outcsv == 1)
+					oc.GoOutCsv(lv);
+			};
+			Form f = new Form();
+			f.Text = "FormsExample";
+			f.Controls.Add(lv);
+			f.Controls.Add(b);
+			return f;
+		}
+	}
+}
