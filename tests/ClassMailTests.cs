@@ -1,62 +1,94 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text;
+using System.Threading;
 using EvsaVik;
 using Xunit;
-using zallaRen;
 
-// Pending: compiles once ClassMail.cs is in the build (it waits for RtObject, MainInfo,
-// myuPatDoc, EvsaVik.cs). Rename to tests/ClassMailTests.cs then. Uses MailServers of MailTests.cs.
-public class ClassMailTests
+/// <summary>
+/// The xdb server and the web and mail start as WebServiceFixture starts them, with Mail settings
+/// for the box cmd@localhost of MailServers, polled without a pause (Mail/Check 0), and a DvdList
+/// of the sample disc as number 0.
+/// </summary>
+public class MailServiceFixture : WebServiceFixture
 {
-	static void Send(MailServers ms, string from, string body)
+	public MailServers Ms = new MailServers();
+
+	protected override void Settings(string xdn, string cdn)
+	{
+		Profile pf = new Profile(cdn, "myuPMain");
+		pf.WriteProfileString("Mail", "Host", "127.0.0.1");
+		pf.WriteProfileString("Mail", "Port", Ms.Pop.ToString());
+		pf.WriteProfileString("Mail", "Login", "cmd@localhost");
+		pf.WriteProfileString("Mail", "Passwd", new StringUtil().Scramble("secret"));
+		pf.WriteProfileString("Mail", "SPort", Ms.Smtp.ToString());
+		pf.WriteProfileString("Mail", "Check", "0");
+		pf.SaveProfile();
+		File.WriteAllText(Path.Combine(cdn, "DvdList.xml"), "<top><Dvds><Dvd><No>0</No><Dirctory>"
+			+ Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../data")) + "</Dirctory><Dn>disc</Dn><Pver>0</Pver></Dvd></Dvds></top>");
+	}
+	public override void Dispose()
+	{
+		base.Dispose();
+		Ms.Dispose();
+	}
+}
+
+[Collection("web service")]
+public class ClassMailTests : IClassFixture<MailServiceFixture>
+{
+	MailServers m_ms;
+
+	public ClassMailTests(MailServiceFixture fx)
+	{
+		m_ms = fx.Ms;
+	}
+	void Send(string from, string body)
 	{
 		gMail g = new gMail();
-		Assert.Equal(0, g.SendMail("127.0.0.1", ms.Smtp, "", "", "cmd@localhost", from,
+		Assert.Equal(0, g.SendMail("127.0.0.1", m_ms.Smtp, "", "", "cmd@localhost", from,
 			g.MakeSendMailData("cmd@localhost", from, "コマンド", "", "", body, null, "", "SN", 0, "test")));
 	}
-	static ArrayList Answers(MailServers ms)
+	ArrayList Box(string cmd)
 	{
 		ArrayList al = new ArrayList();
 		string msg = "";
-		foreach (gMail.RecMail rm in new gMail().ReceiveMail("127.0.0.1", ms.Pop, "cmd@localhost", "secret", false, null, ref msg))
+		foreach (gMail.RecMail rm in new gMail().ReceiveMail("127.0.0.1", m_ms.Pop, "cmd@localhost", "secret", false, null, ref msg))
 		{
-			if (rm.subject.StartsWith("myuメールコマンド"))
+			if (rm.subject == "myuメールコマンド(" + cmd + ")回答")
 				al.Add(rm);
 		}
 		return al;
+	}
+	/// <summary>
+	/// The answers to cmd in the box, once the first has come and the service has polled on.
+	/// </summary>
+	ArrayList Answers(string cmd)
+	{
+		for (int i = 0; i < 300 && Box(cmd).Count == 0; i++)
+			Thread.Sleep(100);
+		Thread.Sleep(3000);
+		return Box(cmd);
 	}
 
 	[Fact]
 	public void HelpFromAUserIsAnsweredOnce()
 	{
-		using (MailServers ms = new MailServers())
-		{
-			ClassMail cm = new ClassMail();
-			cm.m_host = cm.m_shost = "127.0.0.1";
-			cm.m_port = ms.Pop.ToString();
-			cm.m_sport = ms.Smtp.ToString();
-			cm.m_login = "cmd@localhost";
-			cm.m_passwd = "secret";
-			cm.m_sender = "cmd@localhost";
-			cm.m_cdn = ms.Dir;
-			cm.m_humi = new HUserMailId(cm.m_host, null, cm.m_cdn);
-			RecMailUserInfo u = new RecMailUserInfo();
-			u.user = "u1";
-			u.maddress = "taro@example.jp";
-			ArrayList users = new ArrayList { u };
+		Send("サンプル <Sample@localhost>", "cmd help");
+		Send("other@localhost", "cmd help");
+		gMail.RecMail a = (gMail.RecMail)Assert.Single(Answers("help"));
+		Assert.Equal("sample@localhost", new StringUtil().TrimFrom(a.to));
+		Assert.Contains("getsdilist", a.body);
+	}
 
-			Send(ms, "山田 <Taro@example.jp>", "help");
-			Send(ms, "other@example.jp", "help");
-			Assert.Equal(0, cm.RecMailFunc(1, users, cm.m_sn));
-			gMail.RecMail a = (gMail.RecMail)Assert.Single(Answers(ms));
-			Assert.Equal("taro@example.jp", new StringUtil().TrimFrom(a.to));
-			Assert.Contains("getsdilist", a.body);
-
-			// The same mails again: their Message-IDs are remembered, so no second answer.
-			cm.m_humi = new HUserMailId(cm.m_host, null, cm.m_cdn);
-			Assert.Equal(0, cm.RecMailFunc(1, users, cm.m_sn));
-			Assert.Single(Answers(ms));
-		}
+	[Fact]
+	public void GetpdfIsAnsweredWithThePdf()
+	{
+		Send("sample@localhost", "cmd getpdf 0 A 2005012345 1");
+		gMail.RecMail a = (gMail.RecMail)Assert.Single(Answers("getpdf"));
+		MailFile.TempFileRec r = (MailFile.TempFileRec)Assert.Single(a.tar);
+		Assert.Equal("A-2005012345.pdf", r.fname);
+		Assert.StartsWith("%PDF", Encoding.ASCII.GetString(r.tdat));
 	}
 }

@@ -10,6 +10,7 @@ using Xunit;
 /// XdbServer.CreatePatDB keeps its field zindex (key l, "zindex|3|p") in a level index that
 /// records saved between BeginTohCd and EndTohCd go into, as DbTohInfo copies a disc.
 /// </summary>
+[Collection("RtObject in process")]
 public class FullTextTests : IClassFixture<XdbServerFixture>
 {
 	XdbServerFixture m_fx;

@@ -7,12 +7,14 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using EvsaVik;
+using xdbrtlib;
 using Xunit;
 
 /// <summary>
 /// Debian's dovecot (POP3) and aiosmtpd (SMTP) on free ports of 127.0.0.1, sharing one Maildir
 /// in a temp folder: a mail sent by SMTP is served by POP3 to the user "cmd@localhost" (password
-/// "secret"). Runs as root (dovecot serves the mail as its own user "dovecot").
+/// "secret"; SMTP takes the same by AUTH PLAIN, or no AUTH). Runs as root (dovecot serves the mail
+/// as its own user "dovecot").
 /// </summary>
 public class MailServers : IDisposable
 {
@@ -35,7 +37,10 @@ public class MailServers : IDisposable
 			+ "mail_location = maildir:" + Dir + "/Maildir\n"
 			+ "service pop3-login {\n inet_listener pop3 {\n  port = " + Pop + "\n }\n}\n");
 		m_pop = Run("/usr/sbin/dovecot", "-F -c " + Dir + "/dovecot.conf");
-		m_smtp = Run("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + Smtp + " -c aiosmtpd.handlers.Mailbox " + Dir + "/Maildir");
+		m_smtp = Run("/usr/bin/python3", "-c \"import sys,time;from aiosmtpd.controller import Controller;from aiosmtpd.handlers import Mailbox;"
+			+ "from aiosmtpd.smtp import AuthResult;Controller(Mailbox(sys.argv[1]),hostname='127.0.0.1',port=int(sys.argv[2]),auth_require_tls=False,"
+			+ "authenticator=lambda s,se,e,m,d:AuthResult(success=(d.login,d.password)==(b'cmd@localhost',b'secret'),handled=False)).start();"
+			+ "time.sleep(1e9)\" " + Dir + "/Maildir " + Smtp);
 		Wait(Pop);
 		Wait(Smtp);
 	}
@@ -122,6 +127,30 @@ public class MailTests
 			Assert.Null(g.ReceiveMail("127.0.0.1", ms.Pop, "cmd@localhost", "wrong", false, null, ref msg));
 			Assert.NotEqual("", msg);
 			Assert.Equal(-1, new MailFile().Open("127.0.0.1", MailServers.FreePort(), "a", "b", MailFile.POP, 0));
+		}
+	}
+
+	[Fact]
+	public void GoTestMailSendsWithTheServersSettings()
+	{
+		using (MailServers ms = new MailServers())
+		using (XdbServerFixture fx = new XdbServerFixture())
+		{
+			XdbServer xs = new XdbServer();
+			xs.Open("127.0.0.1", fx.m_port);
+			xs.SaveServiceParam("param/sendmail/smtphost", "127.0.0.1", 0);
+			xs.SaveServiceParam("param/sendmail/smtpport", ms.Smtp.ToString(), 0);
+			xs.SaveServiceParam("param/sendmail/login", "cmd@localhost", 1);
+			xs.SaveServiceParam("param/sendmail/passwd", "wrong", 1);
+			xs.SaveServiceParam("param/sendmail/address", "cmd@localhost", 0);
+			Assert.Equal(-1, xs.GoTestMail());
+			xs.SaveServiceParam("param/sendmail/passwd", "secret", 1);
+			Assert.Equal(0, xs.GoTestMail());
+			Assert.Contains("<passwd>" + new StringUtil().Scramble("secret") + "</passwd>", File.ReadAllText(fx.m_dn + "/serviceenv.xml"));
+			string msg = "";
+			gMail.RecMail rm = Assert.Single(new gMail().ReceiveMail("127.0.0.1", ms.Pop, "cmd@localhost", "secret", false, null, ref msg));
+			Assert.Equal("テストメール送信", rm.subject);
+			Assert.Equal("cmd@localhost", rm.from);
 		}
 	}
 

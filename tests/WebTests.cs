@@ -30,8 +30,15 @@ public class WebServiceFixture : IDisposable
 		SetText(Path.Combine(xdn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
+		Settings(xdn, cdn);
 		Start(Path.Combine(bin, "XdbStart.exe"), xdn, Convert.ToInt32(xport));
 		Start(Path.Combine(bin, "WebStart.exe"), cdn, m_port);
+	}
+	/// <summary>
+	/// A derived fixture's own settings in the copies, before the programs start.
+	/// </summary>
+	protected virtual void Settings(string xdn, string cdn)
+	{
 	}
 	static void CopyDir(string src, string dst)
 	{
@@ -87,7 +94,7 @@ public class WebServiceFixture : IDisposable
 			return new string[] { res.Substring(9, 3), Regex.Match(res.Substring(0, p), "myuID=(\\w+)").Groups[1].Value, res.Substring(p + 4) };
 		}
 	}
-	public void Dispose()
+	public virtual void Dispose()
 	{
 		foreach (Process p in m_procs)
 		{
@@ -98,6 +105,7 @@ public class WebServiceFixture : IDisposable
 	}
 }
 
+[Collection("web service")]
 public class WebTests : IClassFixture<WebServiceFixture>
 {
 	WebServiceFixture m_fx;

@@ -70,6 +70,7 @@ public class XdbServerFixture : IDisposable
 	}
 }
 
+[Collection("RtObject in process")]
 public class XdbTests : IClassFixture<XdbServerFixture>
 {
 	XdbServerFixture m_fx;

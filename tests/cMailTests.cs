@@ -1,42 +1,136 @@
 using System;
 using System.IO;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using EvsaVik;
 using Xunit;
 
-// Pending: compiles once cMail.cs is in the build (it waits for EvsaVik.cs, which waits for
-// PatReki and PatUtil). Rename to tests/cMailTests.cs then. Uses MailServers of MailTests.cs.
+/// <summary>
+/// cMail as its window runs it: the polling thread reports through m_form.Invoke while the window's
+/// thread pumps messages. Uses MailServers of MailTests.cs.
+/// </summary>
 public class cMailTests
 {
+	static string Host(MailServers ms, string id, string passwd)
+	{
+		return "<Host><id>" + id + "</id><stat>0</stat><pop>127.0.0.1</pop><pport>" + ms.Pop + "</pport><login>cmd@localhost</login><passwd>"
+			+ new StringUtil().Scramble(passwd) + "</passwd><smtp>127.0.0.1</smtp><sport>" + ms.Smtp
+			+ "</sport><to>boss@localhost</to><delis><deli><addr>taro@</addr></deli></delis><recs/><lists/></Host>";
+	}
+	static cMail Open(string dn, string xml)
+	{
+		File.WriteAllText(Path.Combine(dn, "mail.xml"), "<top><NextFID>0</NextFID>" + xml + "</top>");
+		cMail c = new cMail();
+		Assert.Equal(0, c.Open(dn, "mail.xml"));
+		c.m_form = new Form();
+		Assert.NotEqual(IntPtr.Zero, c.m_form.Handle);
+		c.m_listView1 = new ListView();
+		c.m_mbox = new MsgBox();
+		c.m_toolStripStatusLabel1 = new ToolStripStatusLabel();
+		return c;
+	}
+
 	[Fact]
-	public void MailFromARuleIsForwarded()
+	public void PolledMailIsListedSavedAndForwardedByItsRule()
 	{
 		using (MailServers ms = new MailServers())
 		{
-			File.WriteAllText(ms.Dir + "/mail.xml", "<top><NextFID>0</NextFID><Hosts><Host><id>h1</id><stat>0</stat>"
-				+ "<pop>127.0.0.1</pop><pport>" + ms.Pop + "</pport><login>cmd@localhost</login><passwd>"
-				+ new StringUtil().Scramble("secret") + "</passwd><smtp>127.0.0.1</smtp><sport>" + ms.Smtp
-				+ "</sport><to>boss@localhost</to><delis><deli><addr>taro@</addr></deli></delis><recs/><lists/></Host></Hosts></top>");
-			cMail c = new cMail();
-			Assert.Equal(0, c.Open(ms.Dir, "mail.xml"));
-			c.InitDeliHosts();
-			c.GetDeliHosts();
-			DeliHostInfo dhi = c.DeliHostInfos(0);
 			gMail g = new gMail();
 			g.SendMail("127.0.0.1", ms.Smtp, "", "", "cmd@localhost", "taro@example.jp",
 				g.MakeSendMailData("cmd@localhost", "taro@example.jp", "転送テスト", "", "", "本文", null, "", "SN", 0, "test"));
 			g.SendMail("127.0.0.1", ms.Smtp, "", "", "cmd@localhost", "jiro@example.jp",
 				g.MakeSendMailData("cmd@localhost", "jiro@example.jp", "その他", "", "", "本文", null, "", "SN", 0, "test"));
+			// h2 has a wrong password: its failure shows in the modeless MsgBox. One round a minute.
+			cMail c = Open(ms.Dir, "<Connect><Check>1</Check></Connect><Hosts>" + Host(ms, "h1", "secret") + Host(ms, "h2", "wrong") + "</Hosts>");
+			Thread t = new Thread(c.RecMailFunc);
+			t.Start();
+			int n = 0;
+			for (int i = 0; i < 400 && n < 2; i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(50);
+				lock (c.m_doc)
+				{
+					n = c.m_doc.SelectNodes("/top/Hosts/Host/lists/list").Count;
+				}
+			}
+			t.Abort();
 
+			Assert.Equal(2, c.m_listView1.Items.Count);
+			Assert.Equal("転送テスト", c.m_listView1.Items[0].SubItems[4].Text);
+			Assert.True(c.m_mbox.Visible);
+			Assert.StartsWith("127.0.0.1:ログインできません", c.m_mbox.label1.Text);
+			string[] tag = ((string)c.m_listView1.Items[1].Tag).Split('\t');
+			Assert.Equal("h1", tag[0]);
+			Assert.Equal("その他", c.GetMailInfo(tag[0], tag[1]).subject);
+			// The rule "taro@" forwards only taro's mail; both Message-IDs are kept in the file.
 			string msg = "";
-			gMail.RecMail[] rm = g.ReceiveMail(dhi.pop, dhi.pport, dhi.login, dhi.passwd, false, null, ref msg);
-			Assert.Equal(2, rm.Length);
-			Assert.True(c.ExeDeliCheck(dhi, rm[0]));
-			Assert.False(c.ExeDeliCheck(dhi, rm[1]));
-			Assert.Equal(0, c.DeliveryMail(dhi, rm[0]));
-			rm = g.ReceiveMail(dhi.pop, dhi.pport, dhi.login, dhi.passwd, false, null, ref msg);
+			gMail.RecMail[] rm = g.ReceiveMail("127.0.0.1", ms.Pop, "cmd@localhost", "secret", false, null, ref msg);
 			Assert.Equal(3, rm.Length);
 			Assert.Equal("転送テスト", rm[2].subject);
 			Assert.Equal("boss@localhost", rm[2].to);
+			cMail c2 = new cMail();
+			c2.Open(ms.Dir, "mail.xml");
+			Assert.Equal(2, c2.m_doc.SelectNodes("/top/Hosts/Host[id='h1']/recs/rec").Count);
 		}
+	}
+
+	[Fact]
+	public void AnImportedMailIsShownAndItsFilesSaved()
+	{
+		string dn = Path.Combine(Path.GetTempPath(), "shift" + Path.GetRandomFileName());
+		Directory.CreateDirectory(Path.Combine(dn, "Inbox.box"));
+		Directory.CreateDirectory(Path.Combine(dn, "out"));
+		Encoding jis = Encoding.GetEncoding("iso-2022-jp");
+		// another mailer's box: Entry.lst names m1.ALM, a raw mail (ISO-2022-JP) with two files
+		File.WriteAllText(Path.Combine(dn, "Inbox.box", "Entry.lst"), "m1=1\r\n");
+		File.WriteAllBytes(Path.Combine(dn, "Inbox.box", "m1.ALM"), jis.GetBytes("From: taro@example.jp\r\nTo: cmd@localhost\r\n"
+			+ "Subject: 公報\r\nDate: Tue, 2 Jul 2024 10:00:00 +0900\r\nMessage-ID: <m1@x>\r\n"
+			+ "Content-Type: multipart/mixed; boundary=\"B\"\r\n\r\n--B\r\nContent-Type: text/plain; charset=ISO-2022-JP\r\n\r\n"
+			+ "公報を送ります\r\n--B\r\nContent-Type: application/pdf; name=\"a.pdf\"\r\nContent-Transfer-Encoding: base64\r\n\r\n"
+			+ "JVBERi0x\r\n--B\r\nContent-Type: text/plain; name=\"b.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\nYmI=\r\n--B--\r\n"));
+		cMail c = Open(dn, "<Hosts/>");
+		c.AddShift();
+		c.m_mtype = 0;
+		c.m_dn = dn;
+		c.ShiftMail();
+		string[] tag = ((string)((ListViewItem)Assert.Single(c.m_listView1.Items)).Tag).Split('\t');
+		Assert.Equal("Shift", tag[0]);
+
+		// The window opens the listed mail; the status line names its files, a click saves them
+		// where the picker says; a reply is confirmed, then written in MailSend.
+		MailView mv = new MailView();
+		mv.rmail = c.GetMailInfo(tag[0], tag[1]);
+		Assert.Equal("公報を送ります", mv.rmail.body);
+		mv.textBox1.Text = mv.rmail.body;
+		mv.Show();
+		ToolStripItem files = ((StatusStrip)mv.Controls[0]).Items[0];
+		Assert.Equal("a.pdf b.txt", files.Text);
+		EventHandler ok = (s, e) =>
+		{
+			foreach (string n in new string[] { "SelFiles", "MailSendConfirm" })
+			{
+				Form f = Application.OpenForms[n];
+				if (f != null && f.Visible)
+				{
+					if (f is SelFiles)
+						((SelFiles)f).textBox1.Text = Path.Combine(dn, "out");
+					f.AcceptButton.PerformClick();
+					return;
+				}
+			}
+		};
+		Application.Idle += ok;
+		files.PerformClick();
+		Assert.Equal("%PDF-1", File.ReadAllText(Path.Combine(dn, "out", "a.pdf")));
+		Assert.Equal("bb", File.ReadAllText(Path.Combine(dn, "out", "b.txt")));
+		((ToolStrip)mv.Controls[2]).Items[0].PerformClick();
+		Application.Idle -= ok;
+		Form ms = Application.OpenForms["MailSend"];
+		Assert.NotNull(ms);
+		ms.Close();
+		mv.Close();
+		Directory.Delete(dn, true);
 	}
 }

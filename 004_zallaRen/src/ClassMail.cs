@@ -253,7 +253,7 @@ namespace zallaRen
 							}
 						}
 					}
-					else if( cs[0].ToLower() == "help" )
+					if( cs[0].ToLower() == "help" || cs[0].ToLower() == "cmd" && cmd == "help" )
 					{
 						mcfr.msg += "【コマンド一覧】\r\n";
 						mcfr.msg += "getsdilist\r\n";
