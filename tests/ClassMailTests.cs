@@ -30,8 +30,14 @@ public class MailServiceFixture : WebServiceFixture
 	}
 	public override void Dispose()
 	{
-		base.Dispose();
-		Ms.Dispose();
+		try
+		{
+			base.Dispose();
+		}
+		finally
+		{
+			Ms.Dispose();
+		}
 	}
 }
 
