@@ -33,8 +33,15 @@ public class WebServiceFixture : IDisposable
 		SetText(Path.Combine(xdn, "data/ZMapInfo.xml"), "/top/ZMapInfos/ZMapInfo/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
+		Settings(xdn, cdn);
 		Start(Path.Combine(bin, "XdbStart.exe"), xdn, Convert.ToInt32(xport));
 		Start(Path.Combine(bin, "WebStart.exe"), cdn, m_port);
+	}
+	/// <summary>
+	/// A derived fixture's own settings in the copies, before the programs start.
+	/// </summary>
+	protected virtual void Settings(string xdn, string cdn)
+	{
 	}
 	static void CopyDir(string src, string dst)
 	{
@@ -98,7 +105,7 @@ public class WebServiceFixture : IDisposable
 			return ms.ToArray();
 		}
 	}
-	public void Dispose()
+	public virtual void Dispose()
 	{
 		foreach (Process p in m_procs)
 		{
@@ -109,6 +116,7 @@ public class WebServiceFixture : IDisposable
 	}
 }
 
+[Collection("web service")]
 public class WebTests : IClassFixture<WebServiceFixture>
 {
 	WebServiceFixture m_fx;
