@@ -979,6 +979,14 @@ namespace SyriRel
 			}
 			Graphics g = e.Graphics;
 			g.TranslateTransform(AutoScrollPosition.X,AutoScrollPosition.Y);
+			DrawPage(g,s);
+		}
+
+		/// <summary>
+		/// Draws what is laid out on g, s device units to a layout unit (the screen, a printed page).
+		/// </summary>
+		public void DrawPage(Graphics g,float s)
+		{
 			if (!m_Sample && m_objs.Count > 0)
 			{
 				using (Font f = new Font(m_fnt,300 * m_cval * s))

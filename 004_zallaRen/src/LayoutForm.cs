@@ -166,7 +166,7 @@ namespace zallaRen
 		///////////////////////////
 		public Profile m_pfile;
 		public PatReki m_pr;
-		public myuAppInfo m_ai;
+		public zenvatroAppInfo m_ai;
 		public string m_cdn = "";
 		public string m_login = "";
 		public ArrayList m_mis = new ArrayList();
@@ -229,7 +229,7 @@ namespace zallaRen
 			// Calls a non-public TreeView method by reflection, so this depends on the internals
 			// of the framework's TreeView. It runs once, on load, with the argument true.
 			System.Reflection.MethodInfo mi = treeView1.GetType().GetMethod("ForceScrollbarUpdate",System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-			mi.Invoke(treeView1,new object[]{true});
+			mi?.Invoke(treeView1,new object[]{true});
 			myLayout1.m_Sample = m_ai.IsAppInfo();
 		}
 		public void SetTreeData()

@@ -15,7 +15,7 @@ namespace zallaRen
 		public PCdrom[] m_cdroms;
 		public XdbServer m_xserver;
 		public Profile m_pfile;
-		public myuAppInfo m_ai;
+		public zenvatroAppInfo m_ai;
 		public String[] m_idx;
 		public RtObject m_remote;
 
@@ -587,16 +587,15 @@ namespace zallaRen
 					else
 					{
 						// All documents share one combined MakePdf. It is written under a dated
-						// name after the loop ends. On later passes mpdf is no longer null, so
-						// SLayoutPdf is not called again here.
+						// name after the loop ends. Each pass lays out the next sheet of documents.
 						if (mpdf == null)
 						{
 							String fontname = m_pfile.GetProfileString("SLayoutPrint","FontName","ＭＳ 明朝");
 							mpdf = new MakePdf();
 
 							mpdf.Open(fontname);
-							SLayoutPdf(mpdf);
 						}
+						SLayoutPdf(mpdf);
 					}
 				}
 
