@@ -1041,7 +1041,7 @@ namespace zallaRen
 			this.MinimumSize = new System.Drawing.Size(256, 94);
 			this.Name = "OutPdfForm";
 			this.Text = "OutPdfForm";
-			this.Load += new System.EventHandler(this.OutPdfForm_Load);
+			this.Shown += new System.EventHandler(this.OutPdfForm_Load);
 			this.ResumeLayout(false);
 			this.PerformLayout();
 		}
