@@ -10,7 +10,7 @@ namespace FormsExample
 {
 	/// <summary>
 	/// The forms example, run from the repository root:
-	///   FormsExample GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]
+	///   FormsExample LayoutForm | GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]
 	/// It does the host's part only: the settings (a Profile in the user's folder), the sample
 	/// data (data/common, data/disc) and, for GraphForm, the xdb server (started on data/xdb and
 	/// data/common), whose PatDB database it fills from the sample disc on first use.
@@ -27,6 +27,9 @@ namespace FormsExample
 			Form f = null;
 			switch (args.Length > 0 ? args[0] : "")
 			{
+				case "LayoutForm":
+					f = LayoutHost(pf, pr, cdn);
+					break;
 				case "GraphForm":
 					XdbServer xs = new XdbServer();
 					if (!xs.Open(arg.Split(':')[0], arg.Split(':')[arg.Split(':').Length - 1]))
@@ -69,7 +72,7 @@ namespace FormsExample
 					f = mv;
 					break;
 				default:
-					Console.WriteLine("FormsExample GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]");
+					Console.WriteLine("FormsExample LayoutForm | GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]");
 					return;
 			}
 			Application.Run(f);
@@ -81,6 +84,48 @@ namespace FormsExample
 			PCdrom cd = new PCdrom(cdn + "\\PatDocReki.xml");
 			cd.Open(Path.GetFullPath("data/disc"));
 			return cd;
+		}
+
+		/// <summary>
+		/// The gazette viewer on the sample disc, an MDI child of the host's window (references
+		/// open beside it); each document's Id is its disc's index in m_cdroms.
+		/// </summary>
+		static Form LayoutHost(Profile pf, PatReki pr, string cdn)
+		{
+			PCdrom pc = Disc(cdn);
+			pc.ReadContents();
+			pc.ReadKeyList();
+			pc.ReadKeyData();
+			System.Collections.ArrayList mis = pc.GetCdList("", null, null, 1000);
+			foreach (MainInfo mi in mis)
+			{
+				mi.Id = 0;
+			}
+			if (pf.GetProfileString("SLayoutPrint", "LayoutFileDvd", "") == "")
+			{
+				pf.WriteProfileString("SLayoutPrint", "LayoutFileDvd", "PatAdm/３件抄録");
+			}
+			Form host = new Form();
+			host.Text = "FormsExample";
+			host.IsMdiContainer = true;
+			host.WindowState = FormWindowState.Maximized;
+			LayoutForm lf = new LayoutForm();
+			lf.m_pfile = pf;
+			lf.m_pr = pr;
+			lf.m_ai = new zenvatroAppInfo("PD001", cdn);
+			lf.m_cdn = cdn;
+			lf.m_cdroms = new PCdrom[] { pc };
+			byte[][] ga = pc.GetGaiji();
+			lf.m_gaiji = ga[0];
+			lf.m_gindex = ga[1];
+			lf.m_mis = mis;
+			host.Shown += delegate
+			{
+				lf.MdiParent = host;
+				lf.Show();
+				lf.SetLayout();
+			};
+			return host;
 		}
 
 		/// <summary>
