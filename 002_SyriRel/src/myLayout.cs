@@ -77,14 +77,26 @@ namespace SyriRel
 		public class myLayoutObject
 		{
 			public List<myLayoutRec> Recs = new List<myLayoutRec>();
-			public int m_type = -1;
-			public int m_x = 0;
-			public int m_y = 0;
-			public int m_w = 0;
-			public int m_h = 0;
+			public int m_type;
+			public int m_x;
+			public int m_y;
+			public int m_w;
+			public int m_h;
 			public int m_fs = 0;
 			public int m_fh = 0;
 			public string m_fnt = "";
+
+			/// <summary>
+			/// An object of kind type (0 text, 1 image, 5 box, 6 text on a page) in the box x, y, w, h.
+			/// </summary>
+			public myLayoutObject(int type,int x,int y,int w,int h)
+			{
+				m_type = type;
+				m_x = x;
+				m_y = y;
+				m_w = w;
+				m_h = h;
+			}
 		}
 		public class myLayoutPage
 		{
@@ -193,12 +205,7 @@ namespace SyriRel
 		}
 		private myLayoutObject NewText(int x,int y,int w,int h,int fs,int fh,string fnt)
 		{
-			myLayoutObject o = new myLayoutObject();
-			o.m_type = 0;
-			o.m_x = x;
-			o.m_y = y;
-			o.m_w = w;
-			o.m_h = h;
+			myLayoutObject o = new myLayoutObject(0,x,y,w,h);
 			o.m_fs = fs;
 			o.m_fh = fh;
 			o.m_fnt = fnt;
@@ -225,12 +232,7 @@ namespace SyriRel
 
 		public void DrawBox(int x,int y,int w,int h)
 		{
-			myLayoutObject o = new myLayoutObject();
-			o.m_type = 5;
-			o.m_x = x;
-			o.m_y = y;
-			o.m_w = w;
-			o.m_h = h;
+			myLayoutObject o = new myLayoutObject(5,x,y,w,h);
 			AddObject(o);
 		}
 
@@ -239,12 +241,7 @@ namespace SyriRel
 		/// </summary>
 		public void DrawImage(MemoryStream ms,int pw,int ph,int x,int y,int w,int h,int fpos)
 		{
-			myLayoutObject o = new myLayoutObject();
-			o.m_type = 1;
-			o.m_x = x;
-			o.m_y = y;
-			o.m_w = w;
-			o.m_h = h;
+			myLayoutObject o = new myLayoutObject(1,x,y,w,h);
 			myLayoutRec rec = new myLayoutRec();
 			rec.m_ss = Image.FromStream(ms);
 			rec.m_x = x;
@@ -327,12 +324,7 @@ namespace SyriRel
 		public void SLayImage(SubDocInfo ssi,int x,int y,int w,int h,int pw,int ph,int fs,int fh,int gkan,
 			int ino,string fnt,int id)
 		{
-			myLayoutObject o = new myLayoutObject();
-			o.m_type = 1;
-			o.m_x = x;
-			o.m_y = y;
-			o.m_w = w;
-			o.m_h = h;
+			myLayoutObject o = new myLayoutObject(1,x,y,w,h);
 			o.Recs.Add(NewImageRec(ssi,ino,pw,ph,x,y,w,h));
 			AddObject(o);
 		}
@@ -358,12 +350,7 @@ namespace SyriRel
 			int cw = w / cols;
 			int ch = h / rows;
 			int top = (m_laytop >= 0 && m_laytop < y) ? m_laytop : y;
-			myLayoutObject o = new myLayoutObject();
-			o.m_type = 1;
-			o.m_x = x;
-			o.m_y = y;
-			o.m_w = w;
-			o.m_h = h;
+			myLayoutObject o = new myLayoutObject(1,x,y,w,h);
 			int cy = y;
 			int end = y;
 			XmlNodeList nl = node.SelectNodes("ImageInfo");
@@ -638,12 +625,7 @@ namespace SyriRel
 		}
 		private myLayoutObject PageObject(myLayoutObject o,int p)
 		{
-			myLayoutObject po = new myLayoutObject();
-			po.m_type = o.m_type == 0 ? 6 : o.m_type;
-			po.m_x = o.m_x + (int)LeftMargin;
-			po.m_y = o.m_y - p * m_layh + (int)TopMargin;
-			po.m_w = o.m_w;
-			po.m_h = o.m_h;
+			myLayoutObject po = new myLayoutObject(o.m_type == 0 ? 6 : o.m_type,o.m_x + (int)LeftMargin,o.m_y - p * m_layh + (int)TopMargin,o.m_w,o.m_h);
 			po.m_fs = o.m_type == 0 ? (int)(o.m_fs * m_cval) : o.m_fs;
 			po.m_fh = o.m_fh;
 			po.m_fnt = o.m_fnt;
