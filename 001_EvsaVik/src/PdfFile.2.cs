@@ -87,16 +87,8 @@ namespace EvsaVik
 		public void ShowPdfLineGraph(int x,int y,int w,int h,int[][] gdats,string[] gtitle,string[] stitle,int lw,int vh,
 			int font,int tfs,int dfs,PdfRGB[] colortable)
 		{
-			int m = 0;
-			int max = 0;
-			foreach (int[] row in gdats)
-			{
-				m = Math.Max(m,row.Length);
-				foreach (int v in row)
-				{
-					max = Math.Max(max,v);
-				}
-			}
+			int m;
+			int max = Extent(gdats,out m);
 			double top = Axis(x,y,w,h,vh,max,lw,null,font,dfs,null);
 			CatTitles(x,y,w,h,vh,gtitle,font,tfs,null);
 			for (int j = 0; j < m; j++)
@@ -123,16 +115,9 @@ namespace EvsaVik
 		public void ShowPdf3DBarGraph(int x,int y,int w,int t,int h,int[][] gdats,string[] gtitle,string[] stitle,int lw,
 			int font,int tfs,int dfs,PdfRGB[] colortable)
 		{
-			int m = 1;
-			int max = 0;
-			foreach (int[] row in gdats)
-			{
-				m = Math.Max(m,row.Length);
-				foreach (int v in row)
-				{
-					max = Math.Max(max,v);
-				}
-			}
+			int m;
+			int max = Extent(gdats,out m);
+			m = Math.Max(1,m);
 			double top = Axis(x,y,w,t,0,max,lw,null,font,dfs,null);
 			double dd = h * 0.5 / m;
 			double sw = (double)w / Math.Max(1,gdats.Length);
@@ -191,6 +176,24 @@ namespace EvsaVik
 				}
 			}
 			Legend(x + w + 40,vh == 0 ? y - h : y,stitle,colortable,font,32);
+		}
+
+		/// <summary>
+		/// The largest value of the rows; m, the length of the longest row.
+		/// </summary>
+		private static int Extent(int[][] gdats,out int m)
+		{
+			m = 0;
+			int max = 0;
+			foreach (int[] row in gdats)
+			{
+				m = Math.Max(m,row.Length);
+				foreach (int v in row)
+				{
+					max = Math.Max(max,v);
+				}
+			}
+			return max;
 		}
 
 		/// <summary>
