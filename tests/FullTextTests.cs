@@ -90,6 +90,14 @@ public class FullTextTests : IClassFixture<XdbServerFixture>
 	}
 
 	[Fact]
+	public void TheShippedDatabaseIsSearchedThroughItsNetObject()
+	{
+		// the full-text key reaches the servers of data/ZMapInfo.xml
+		string[][] rows = m_xs.GetNetObject("PatDB", "main").GetDatas("zindex", "画像");
+		Assert.Equal("2005012345", string.Join(",", Array.ConvertAll(rows, r => r[4])));
+	}
+
+	[Fact]
 	public void MergedIndexesMergeAgain()
 	{
 		Assert.Equal(0, m_xs.CreatePatDB("ftm", "全文", 0));

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Web;
-using xdbrtlib;
 using Xunit;
 
 /// <summary>
@@ -55,12 +54,6 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 		Directory.Delete(dn, true);
 		return txt;
 	}
-	RtObject Xdb(string co, string table)
-	{
-		XdbServer xs = new XdbServer();
-		Assert.True(xs.Open("127.0.0.1", m_fx.m_xport));
-		return xs.GetMyObject(co, table);
-	}
 
 	[Fact]
 	public void ADocumentIsShown()
@@ -92,16 +85,11 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 		string two = PdfText("/Patent/Output.myu", "cmd=MakeLayouts&docs=" + Enc("A;2005012345;" + m_disc + "~U;2005000101;" + m_disc));
 		Assert.Matches("Pages: +2\n", two);
 		Assert.Contains("ペン立て", two);
-		// the main records 0 and 3 from the folder their disc has in cdinfo
-		RtObject rt = Xdb("PatDB", "cdinfo");
-		string[][] paths = rt.GetPathInfo("PatDB", "cdinfo", null, 0);
-		string[] cd = rt.GetDataByNo("PatDB", "cdinfo", paths, 0);
-		cd[9] = m_disc;
-		rt.SaveData("PatDB", "cdinfo", paths, cd, null);
-		rt.Commit("PatDB", "cdinfo");
+		// the main records 0 and 3, and an abstract of PatDB's disc 0, from the folder their disc has in the shipped cdinfo (..\disc)
 		two = PdfText("/Patent/Output.myu", "cmd=PdfLayouts&docs=" + Enc("PatDB/0,PatDB/3"));
 		Assert.Contains("【発明の名称】画像検索装置", two);
 		Assert.Contains("【考案の名称】ペン立て", two);
+		Assert.Contains("画像検索装置\n東京精機株式会社\n【要約】", PdfText("/Patent/Output.myu", "cmd=PdfSLayout&dvd=" + Enc("/PatDB/0") + "&ks=A&file=2005012345"));
 		// the TIFF page as GIF
 		object[] r = Get("/Patent/Output.myu", "cmd=Image&dvd=0&ks=A&file=2005012345&no=1");
 		Assert.Equal("image/gif", r[0]);
@@ -158,23 +146,10 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 		string fn = Path.Combine(PdfFileTests.TempDir(), "rank.pdf");
 		File.WriteAllBytes(fn, (byte[])r[1]);
 		Assert.Matches("1 +東京精機株式会社 +1\\s+2 +大阪電工株式会社 +1\\s*$", PdfFileTests.Run("pdftotext", "-layout -enc UTF-8 \"" + fn + "\" -"));
-		// records by the growth of their count from one month to another of the same year
-		RtObject rt = Xdb("sample", "doc");
-		rt.WriteTableXml("sample", "rank", "<table><fname>rank</fname><tag>rank</tag><mkey></mkey></table>",
-			"<top><rank id=\"\"><name>a:String:n:Single</name><y3>b:String:y:Single</y3><y3cnt>c:String:c:Single</y3cnt>"
-			+ "<y3total>d:String:t:Single</y3total><y4>e:String:y:Single</y4><y4cnt>f:String:c:Single</y4cnt><y4total>g:String:t:Single</y4total></rank></top>");
-		rt = Xdb("sample", "rank");
-		string[][] paths = rt.GetPathInfo("sample", "rank", null, 0);
-		foreach (string row in new string[] { "B,2005,10,100,2005,5,100", "A,2005,10,100,2005,30,100", "C,2005,10,100,2006,90,100" })
-		{
-			string[] dat = ("," + "," + "," + row).Split(',');
-			rt.SaveData("sample", "rank", paths, dat, null);
-		}
-		rt.Commit("sample", "rank");
-		p = Page("/Patent/Ranking.myu", "n=5&from=20050301&to=20050401");
-		Assert.Matches("name\">A</td>\\s*<td class=\"rank\">3</td>[\\s\\S]*name\">B</td>\\s*<td class=\"rank\">0.5</td>", p);
-		Assert.DoesNotContain("name\">C<", p);
-		Assert.DoesNotContain("name\">B<", Page("/Patent/Ranking.myu", "n=1&from=20050301&to=20050401"));
+		// the shipped sample^rank: classes by the growth of their count from one month to another of the same year
+		p = Page("/Patent/Ranking.myu", "n=10&from=20050301&to=20050401");
+		Assert.Matches("B65H</td>\\s*<td class=\"rank\">3<[\\s\\S]*G06F</td>\\s*<td class=\"rank\">2<[\\s\\S]*B43K</td>\\s*<td class=\"rank\">1<", p);
+		Assert.DoesNotContain("G06F", Page("/Patent/Ranking.myu", "n=1&from=20050301&to=20050401"));
 	}
 
 	[Fact]

@@ -34,8 +34,9 @@ public class WebServiceFixture : IDisposable
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
 		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
 		Settings(xdn, cdn);
-		Start(Path.Combine(bin, "XdbStart.exe"), xdn, Convert.ToInt32(xport));
-		Start(Path.Combine(bin, "WebStart.exe"), cdn, m_port);
+		// as the README starts them: the xdb server on its folder and the common folder
+		Start(Path.Combine(bin, "XdbStart.exe"), "\"" + xdn + "\" \"" + cdn + "\"", Convert.ToInt32(xport));
+		Start(Path.Combine(bin, "WebStart.exe"), "\"" + cdn + "\"", m_port);
 	}
 	/// <summary>
 	/// A derived fixture's own settings in the copies, before the programs start.
@@ -58,9 +59,9 @@ public class WebServiceFixture : IDisposable
 		doc.SelectSingleNode(path).InnerText = val;
 		doc.Save(fname);
 	}
-	void Start(string exe, string dn, int port)
+	void Start(string exe, string args, int port)
 	{
-		ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + dn + "\"");
+		ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
 		psi.UseShellExecute = false;
 		psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 		m_procs.Add(Process.Start(psi));

@@ -222,15 +222,15 @@ public class XdbTests : IClassFixture<XdbServerFixture>
 	[Fact]
 	public void RankingOrdersByTheRatio()
 	{
-		m_xs.AddTable("sample", "rank", "r", new string[] { "y1\ta\tInteger\t年1\tSingle", "v1\tb\tInteger\t値1\tSingle",
+		m_xs.AddTable("sample", "ratio", "r", new string[] { "y1\ta\tInteger\t年1\tSingle", "v1\tb\tInteger\t値1\tSingle",
 			"d1\tc\tInteger\t除1\tSingle", "y2\td\tInteger\t年2\tSingle", "v2\te\tInteger\t値2\tSingle", "d2\tf\tInteger\t除2\tSingle" }, "a", 0);
-		string[][] paths = m_rt.GetPathInfo("sample", "rank", null, 0);
-		m_rt.SaveDatas("sample", "rank", paths, new string[][] {
+		string[][] paths = m_rt.GetPathInfo("sample", "ratio", null, 0);
+		m_rt.SaveDatas("sample", "ratio", paths, new string[][] {
 			new string[] { "", "", "", "2005", "10", "2", "2005", "30", "1" },
 			new string[] { "", "", "", "2005", "10", "2", "2005", "50", "1" },
 			new string[] { "", "", "", "2005", "10", "2", "2007", "90", "1" } });
-		m_rt.Commit("sample", "rank");
-		string r = m_rt.GetRanking("sample", "rank", 11, 5, "y1,v1,d1", "y2,v2,d2");
+		m_rt.Commit("sample", "ratio");
+		string r = m_rt.GetRanking("sample", "ratio", 11, 5, "y1,v1,d1", "y2,v2,d2");
 		Assert.StartsWith("<r id=\"1\" mx-rank=\"5\">", r);
 		Assert.Contains("<r id=\"0\" mx-rank=\"3\">", r);
 		Assert.DoesNotContain("id=\"2\"", r);

@@ -5,7 +5,7 @@
 <xsl:variable name="doc" select="concat(ks,';',file,';',dir)"/>
 <xsl:choose>
 <xsl:when test="cmd='PdfLayout'"><xsl:value-of select="concat('#PdfLayout,',dvd,',',ks,',',file,',',no)"/></xsl:when>
-<xsl:when test="cmd='PdfSLayout'"><xsl:value-of select="concat('#PdfSLayout,',dvd,',',ks,',',file)"/></xsl:when>
+<xsl:when test="cmd='PdfSLayout'"><xsl:value-of select="concat('#PdfSLayout,',dvd,',',ks,',',file,',PatAdm\３件抄録')"/></xsl:when>
 <xsl:when test="cmd='PdfLayouts'"><xsl:value-of select="concat('#PdfLayouts,',docs)"/></xsl:when>
 <xsl:when test="cmd='Image'"><xsl:value-of select="concat('#Image,',dvd,',',ks,',',file,',',no)"/></xsl:when>
 <xsl:when test="cmd='Layout'"><xsl:value-of select="concat('#Layout,',$doc,',,',zid,',',no)"/></xsl:when>
