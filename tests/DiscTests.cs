@@ -96,7 +96,7 @@ public class DiscTests
 		Assert.Equal(1, pr.Danraku);
 		myuPatDoc.DocPageItem img = (myuPatDoc.DocPageItem)pr.Items[2];
 		Assert.Equal("EMI", img.Type);
-		Assert.Equal(new int[] {1,120,80,100,250}, new int[] {img.ID,img.PW,img.PH,img.X,img.Y});
+		Assert.Equal(new int[] {1,120,80,100,400}, new int[] {img.ID,img.PW,img.PH,img.X,img.Y});
 		myuPatDoc.DocPageItem txt = (myuPatDoc.DocPageItem)pr.Items[1];
 		Assert.Equal("【図１】", txt.Text.TrimEnd());
 		Assert.Equal(32, txt.FS);

@@ -189,6 +189,32 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 	}
 
 	[Fact]
+	public void CsvDialogStaysOpenUntilItsFolderIsThere()
+	{
+		string cdn = Path.Combine(m_dn, "common");
+		Directory.CreateDirectory(cdn);
+		File.Copy(DiscTests.Data("common/KeyCsv.xml"), Path.Combine(cdn, "KeyCsv.xml"));
+		OutCsv oc = new OutCsv();
+		oc.m_pfile = m_pfile;
+		oc.m_cdn = cdn;
+		oc.m_cdroms = new PCdrom[] { Disc() };
+		Button out1 = (Button)oc.Controls.Find("button1", true)[0];
+		LayoutFormTests.OnDialog("OutCsv", f => {
+			oc.listView3.Items[0].Selected = true;
+			oc.textBox1.Text = Path.Combine(m_dn, "none");
+			LayoutFormTests.OnDialog("MessageBoxForm", m => m.DialogResult = DialogResult.OK);
+			out1.PerformClick();
+			// 出力フォルダーがありません。: the folder corrected, 出力 again
+			LayoutFormTests.OnDialog("OutCsv", g => {
+				oc.textBox1.Text = m_dn;
+				out1.PerformClick();
+			});
+		});
+		Assert.Equal(DialogResult.OK, oc.ShowDialog());
+		Assert.Equal(1, oc.m_outcsv);
+	}
+
+	[Fact]
 	public void ConnectionTestReachesTheServerAndKeepsItsHost()
 	{
 		UpdPatDbSubItem f = new UpdPatDbSubItem();
@@ -229,5 +255,36 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		byte[] pa = m_xs.GetMyObject("ImpDB", "keys").GetMap("ImpDB", "keys", "PA", "東京精機*", null);
 		Assert.Equal("特開2005-012345 20050304,特開2005-012347 20050304", Rows(rt.GetDatasByMap("ImpDB", "main", paths, pa)));
 		Assert.Equal("特開2005-012345 20050304", Rows(rt.GetDatasByMap("ImpDB", "main", paths, rt.GetMap("ImpDB", "main", "zindex", "画像", null))));
+		// the disc's row and the keys of 実開2005-000101 as the shipped PatDB holds them, but for the disc's folder
+		string[] cd = Row("ImpDB", "cdinfo", 0), shipped = Row("PatDB", "cdinfo", 0);
+		cd[9] = shipped[9];
+		Assert.Equal(shipped, cd);
+		Assert.Equal(Row("PatDB", "keys", 3), Row("ImpDB", "keys", 3));
+		// a chart over IPC on the disc counts the same on both
+		Assert.Equal("2 1 1", IpcChart("PatDB"));
+		Assert.Equal(IpcChart("PatDB"), IpcChart("ImpDB"));
+	}
+	string[] Row(string co, string table, int no)
+	{
+		RtObject rt = m_xs.GetMyObject(co, table);
+		return rt.GetDataByNo(co, table, rt.GetPathInfo(co, table, null, 0), no);
+	}
+	string IpcChart(string idx)
+	{
+		GraphForm f = new GraphForm();
+		f.m_xserver = m_xs;
+		f.m_idx = new string[] { idx };
+		f.m_seldvd = new string[] { "0,0,20050304" };
+		GraphUtil.GraphTagData gtd = new GraphUtil.GraphTagData();
+		gtd.Type = "BarGraph";
+		foreach (string v in new string[] { "IC=G06F*", "IC=B65H*", "IC=B43K*" })
+		{
+			GraphUtil.GraphItemData gid = new GraphUtil.GraphItemData();
+			gid.Value = v;
+			gtd.Datas.Add(gid);
+		}
+		WsString ws = new WsString();
+		f.CreateGraphSub(ws, gtd, -1);
+		return String.Join(" ", System.Text.RegularExpressions.Regex.Matches(ws.GetString(), "<Value>(\\d+)<").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
 	}
 }

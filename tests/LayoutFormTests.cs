@@ -109,6 +109,9 @@ public class LayoutFormTests : IDisposable
 	{
 		return o.GetType().GetMethod(name,BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o,args);
 	}
+	/// <summary>
+	/// The characters drawn on the page: none above its top.
+	/// </summary>
 	static string Chars(myLayout l)
 	{
 		string s = "";
@@ -116,7 +119,7 @@ public class LayoutFormTests : IDisposable
 		{
 			foreach (myLayout.myLayoutRec r in o.Recs)
 			{
-				s += r.m_ss is char ? "" + (char)r.m_ss : "";
+				s += r.m_ss is char && r.m_y >= 0 ? "" + (char)r.m_ss : "";
 			}
 		}
 		return s;
@@ -179,6 +182,7 @@ public class LayoutFormTests : IDisposable
 		myLayout.myLayoutRec r = lf.myLayout1.m_objs[0].Recs[0];
 		Assert.Equal(it.Text[0], (char)r.m_ss);
 		Assert.Equal(new float[] {it.X,it.Y - 250}, new float[] {r.m_x,r.m_y});
+		Assert.StartsWith("【発行国】", Chars(lf.myLayout1));
 		Assert.Contains("【発明の名称】画像検索装置", Chars(lf.myLayout1));
 		Assert.True(lf.IsNextPage());
 		Assert.False(lf.IsBackPage());

@@ -126,6 +126,10 @@ public class MailTests
 			Assert.Empty(g.ReceiveMail("127.0.0.1", ms.Pop, "cmd@localhost", "secret", false, new ArrayList { mi.m_messageid }, ref msg));
 			Assert.Null(g.ReceiveMail("127.0.0.1", ms.Pop, "cmd@localhost", "wrong", false, null, ref msg));
 			Assert.NotEqual("", msg);
+			// a refused login leaves no connection open
+			MailFile bad = new MailFile();
+			Assert.Equal(-2, bad.Open("127.0.0.1", ms.Pop, "cmd@localhost", "wrong", MailFile.POP, 0));
+			Assert.Null(typeof(MailFile).GetField("m_tc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(bad));
 			Assert.Equal(-1, new MailFile().Open("127.0.0.1", MailServers.FreePort(), "a", "b", MailFile.POP, 0));
 		}
 	}

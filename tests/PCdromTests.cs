@@ -35,7 +35,7 @@ public class PCdromTests
 		Assert.Equal(4, pc.Count);
 		MainInfo mi = (MainInfo)pc.m_cdlst[3];
 		Assert.Equal(new string[] {"U","2005000101","実開2005-000101","ペン立て","山田花子"}, new string[] {mi.ks,mi.file,mi.wpn,mi.title,((CdPaInfo)mi.pa[0]).name});
-		Assert.Equal("PN,IC,PA", String.Join(",",Array.ConvertAll(pc.keyar.ToArray(),o => ((CdKeyListInfo)o).key)));
+		Assert.Equal("PN,IC,PA,AN,AD,PD", String.Join(",",Array.ConvertAll(pc.keyar.ToArray(),o => ((CdKeyListInfo)o).key)));
 		// a record by its byte position in CONTENTS1.CSV, as the key index keeps it
 		Assert.Equal("紙送り機構", pc.GetMainInfo("A",230).title);
 		Assert.Null(pc.GetMainInfo("A",5));

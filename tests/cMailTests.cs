@@ -7,8 +7,8 @@ using EvsaVik;
 using Xunit;
 
 /// <summary>
-/// cMail as its window runs it: the polling thread reports through m_form.Invoke while the window's
-/// thread pumps messages. Uses MailServers of MailTests.cs.
+/// cMail as its window runs it (the forms example's host): the polling thread reports through
+/// m_form.Invoke while the window's thread pumps messages. Uses MailServers of MailTests.cs.
 /// </summary>
 public class cMailTests
 {
@@ -18,9 +18,13 @@ public class cMailTests
 			+ new StringUtil().Scramble(passwd) + "</passwd><smtp>127.0.0.1</smtp><sport>" + ms.Smtp
 			+ "</sport><to>boss@localhost</to><delis><deli><addr>taro@</addr></deli></delis><recs/><lists/></Host>";
 	}
-	static cMail Open(string dn, string xml)
+	static void Settings(string dn, string xml)
 	{
 		File.WriteAllText(Path.Combine(dn, "mail.xml"), "<top><NextFID>0</NextFID>" + xml + "</top>");
+	}
+	static cMail Open(string dn, string xml)
+	{
+		Settings(dn, xml);
 		cMail c = new cMail();
 		Assert.Equal(0, c.Open(dn, "mail.xml"));
 		c.m_form = new Form();
@@ -42,9 +46,10 @@ public class cMailTests
 			g.SendMail("127.0.0.1", ms.Smtp, "", "", "cmd@localhost", "jiro@example.jp",
 				g.MakeSendMailData("cmd@localhost", "jiro@example.jp", "その他", "", "", "本文", null, "", "SN", 0, "test"));
 			// h2 has a wrong password: its failure shows in the modeless MsgBox. One round a minute.
-			cMail c = Open(ms.Dir, "<Connect><Check>1</Check></Connect><Hosts>" + Host(ms, "h1", "secret") + Host(ms, "h2", "wrong") + "</Hosts>");
-			Thread t = new Thread(c.RecMailFunc);
-			t.Start();
+			Settings(ms.Dir, "<Connect><Check>1</Check></Connect><Hosts>" + Host(ms, "h1", "secret") + Host(ms, "h2", "wrong") + "</Hosts>");
+			cMail c = new cMail();
+			Form f = FormsExample.Program.MailHost(c, ms.Dir, "mail.xml");
+			f.Show();
 			int n = 0;
 			for (int i = 0; i < 400 && n < 2; i++)
 			{
@@ -55,7 +60,7 @@ public class cMailTests
 					n = c.m_doc.SelectNodes("/top/Hosts/Host/lists/list").Count;
 				}
 			}
-			t.Abort();
+			f.Close();
 
 			Assert.Equal(2, c.m_listView1.Items.Count);
 			Assert.Equal("転送テスト", c.m_listView1.Items[0].SubItems[4].Text);
@@ -74,6 +79,19 @@ public class cMailTests
 			c2.Open(ms.Dir, "mail.xml");
 			Assert.Equal(2, c2.m_doc.SelectNodes("/top/Hosts/Host[id='h1']/recs/rec").Count);
 		}
+	}
+
+	[Fact]
+	public void AMailFileIsShownDecoded()
+	{
+		// as the forms example opens it in MailView: a 7-bit ISO-2022-JP mail
+		string fn = Path.GetTempFileName();
+		File.WriteAllBytes(fn, Encoding.GetEncoding("iso-2022-jp").GetBytes("From: taro@example.jp\r\nTo: cmd@localhost\r\nSubject: 公報\r\n"
+			+ "Content-Type: text/plain; charset=ISO-2022-JP\r\n\r\n公報を送ります\r\n"));
+		MailView mv = FormsExample.Program.MailViewHost(fn);
+		File.Delete(fn);
+		Assert.Equal("公報", mv.Text);
+		Assert.Equal("公報を送ります", mv.textBox1.Text.TrimEnd());
 	}
 
 	[Fact]

@@ -6,7 +6,8 @@ namespace EvsaVik
 {
 	/// <summary>
 	/// Copies the documents of a disc into the patent database m_co of an xdb server: Begin
-	/// records the disc in its "cdinfo" table (key name: cdtype + hdate; column 9: the disc folder) and
+	/// records the disc in its "cdinfo" table (3 name: cdtype + hdate, 4 kind, 5 ver, 6 hdate, 7 ban,
+	/// 8 nban, 9 the disc folder, 10 pver) and
 	/// starts its full-text index, each Toh saves one document of m_cdlst into "main" (the columns
 	/// MainInfo reads: 1 the copy date, 3 bk, 4 wpn, 5 an, 6 title, 7 file, 8 ks, 9 to 11 si, ipc
 	/// and pa as XML, 12 the disc number, 13 its date, 15 dockey, 16 first image) with its sections'
@@ -42,7 +43,14 @@ namespace EvsaVik
 					dat[i] = cdrom.cdtype + cdrom.hdate;
 				}
 			}
+			// the kind as the web's disc tree groups it: 未 (公開), 登 and 実 (登録)
+			dat[4] = cdrom.cdtype == "B" ? "登" : cdrom.cdtype == "Y" ? "実" : "未";
+			dat[5] = cdrom.ver;
+			dat[6] = cdrom.hdate;
+			dat[7] = cdrom.ban;
+			dat[8] = cdrom.nban;
 			dat[9] = cdrom.m_dn;
+			dat[10] = cdrom.m_pver.ToString();
 			m_dvdno = rt.SaveData(m_co,"cdinfo",paths,dat,null);
 			m_xserver.GetMyObject(m_co,"main").BeginTohCd(m_co,"main",m_dvdno,cnt,m_cdn);
 		}

@@ -111,27 +111,33 @@ namespace EvsaVik
 
 		/// <summary>
 		/// mode is MailFile.POP; ssl 1 speaks TLS from the start. 0 when logged in, -1 when the
-		/// server is not reached, -2 when it refuses the login.
+		/// server is not reached, -2 when it refuses the login; on a failure the connection is
+		/// closed here, as callers close only after a good login.
 		/// </summary>
 		public int Open(string host,int port,string login,string pass,int mode,int ssl)
 		{
+			int ret = 0;
 			try
 			{
 				Connect(host,port,ssl);
 				if (!ReadLine().StartsWith("+OK"))
 				{
-					return -1;
+					ret = -1;
 				}
-				if (!Cmd("USER " + login).StartsWith("+OK") || !Cmd("PASS " + pass).StartsWith("+OK"))
+				else if (!Cmd("USER " + login).StartsWith("+OK") || !Cmd("PASS " + pass).StartsWith("+OK"))
 				{
-					return -2;
+					ret = -2;
 				}
 			}
 			catch
 			{
-				return -1;
+				ret = -1;
 			}
-			return 0;
+			if (ret != 0)
+			{
+				Close();
+			}
+			return ret;
 		}
 		/// <summary>
 		/// One MailInfo for each mail in the box, with its Message-ID and Date from the header.

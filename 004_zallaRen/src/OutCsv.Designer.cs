@@ -55,7 +55,6 @@ namespace zallaRen
 			// button1
 			//
 			this.button1.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
-			this.button1.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.button1.Enabled = false;
 			this.button1.Location = new System.Drawing.Point(56, 165);
 			this.button1.Name = "button1";

@@ -391,7 +391,9 @@ namespace zallaRen
 
 		/// <summary>
 		/// DialogResult None keeps the dialog open when nothing is selected or the folder is
-		/// missing. On success, settings are saved and m_outcsv 1 tells the caller to export.
+		/// missing. On success, settings are saved, m_outcsv 1 tells the caller to export and
+		/// the dialog closes with OK (set here: Mono closes a dialog as soon as a button's
+		/// DialogResult is set, before this handler could keep it open).
 		/// </summary>
 		private void button1_Click(object sender, EventArgs e)
 		{
@@ -405,6 +407,7 @@ namespace zallaRen
 					if (m_mtype == 1)
 						lk = "OutSysCsvTitle";
 					m_pfile.WriteProfileString("LastSelect", lk, listView3.SelectedItems[0].SubItems[0].Text);
+					this.DialogResult = DialogResult.OK;
 				}
 				else
 				{

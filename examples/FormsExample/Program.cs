@@ -11,9 +11,11 @@ namespace FormsExample
 	/// <summary>
 	/// The forms example, run from the repository root:
 	///   FormsExample LayoutForm | GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]
+	///     | cMail settings-folder [settings file]
 	/// It does the host's part only: the settings (a Profile in the user's folder), the sample
 	/// data (data/common, data/disc) and, for GraphForm, the xdb server (started on data/xdb and
-	/// data/common), whose PatDB database it fills from the sample disc on first use.
+	/// data/common), whose PatDB database it fills from the sample disc on first use. A dialog
+	/// form (UpdPatDbSubItem) is shown as a dialog.
 	/// </summary>
 	public class Program
 	{
@@ -25,6 +27,7 @@ namespace FormsExample
 			Profile pf = new Profile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FormsExample"), "FormsExample");
 			PatReki pr = new PatReki(cdn + "\\PatDocReki.xml");
 			Form f = null;
+			bool dialog = false;
 			switch (args.Length > 0 ? args[0] : "")
 			{
 				case "LayoutForm":
@@ -61,21 +64,22 @@ namespace FormsExample
 					UpdPatDbSubItem us = new UpdPatDbSubItem();
 					us.m_pfile = pf;
 					f = us;
+					dialog = true;
 					break;
 				case "MailView":
-					MailView mv = new MailView();
-					mv.rmail = new gMail.RecMail(File.ReadAllText(arg != "" ? arg : "examples/FormsExample/Sample.eml"));
-					mv.Text = mv.rmail.subject;
-					mv.textBox1.Text = mv.rmail.body;
-					mv.toolStripLabel5.Text = mv.rmail.from;
-					mv.toolStripLabel7.Text = mv.rmail.to;
-					f = mv;
+					f = MailViewHost(arg != "" ? arg : "examples/FormsExample/Sample.eml");
+					break;
+				case "cMail":
+					f = MailHost(new cMail(), arg, args.Length > 2 ? args[2] : "cMail.xml");
 					break;
 				default:
-					Console.WriteLine("FormsExample LayoutForm | GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file]");
+					Console.WriteLine("FormsExample LayoutForm | GraphForm host:port | OutCsv | HelpForm [url] | UpdPatDbSubItem | MailView [mail file] | cMail settings-folder [settings file]");
 					return;
 			}
-			Application.Run(f);
+			if (dialog)
+				f.ShowDialog();
+			else
+				Application.Run(f);
 			pf.SaveProfile();
 		}
 
@@ -130,7 +134,7 @@ namespace FormsExample
 
 		/// <summary>
 		/// Imports the sample disc into the server's PatDB database once (WaitForm WaitType 3) and
-		/// returns its discs as GraphForm takes them: "index number,disc number,disc name".
+		/// returns its discs as GraphForm takes them: "index number,disc number,issue date".
 		/// </summary>
 		static string[] ImportDisc(Profile pf, PatReki pr, string cdn, XdbServer xs)
 		{
@@ -153,9 +157,56 @@ namespace FormsExample
 			for (int i = 0; i < seldvd.Length; i++)
 			{
 				string[] d = rt.GetDataByNo("PatDB", "cdinfo", paths, i);
-				seldvd[i] = "0," + d[2] + "," + d[3];
+				seldvd[i] = "0," + d[2] + "," + d[6];
 			}
 			return seldvd;
+		}
+
+		/// <summary>
+		/// A mail file in MailView, read as the project reads another mailer's mail (cMail.ShiftMail):
+		/// Shift_JIS text whose ISO-2022-JP parts RecMail type 1 decodes.
+		/// </summary>
+		public static MailView MailViewHost(string fname)
+		{
+			MailView mv = new MailView();
+			mv.rmail = new gMail.RecMail(new StringUtil().ReadFileString(fname), 1);
+			mv.Text = mv.rmail.subject;
+			mv.textBox1.Text = mv.rmail.body;
+			mv.toolStripLabel5.Text = mv.rmail.from;
+			mv.toolStripLabel7.Text = mv.rmail.to;
+			return mv;
+		}
+
+		/// <summary>
+		/// cMail's window: the mails in a list (the columns AddLog fills), the status line and the
+		/// MsgBox for failures. cMail opens its settings (dn\fname: Connect/Check, Hosts) and, once
+		/// the window is shown, polls the hosts on its own thread until the window closes.
+		/// </summary>
+		public static Form MailHost(cMail c, string dn, string fname)
+		{
+			Form f = new Form();
+			f.Text = "cMail";
+			ListView lv = new ListView();
+			lv.Dock = DockStyle.Fill;
+			lv.View = View.Details;
+			lv.FullRowSelect = true;
+			foreach (string h in new string[] { "添付", "日付", "受信日", "差出人", "件名" })
+				lv.Columns.Add(h, 120);
+			StatusStrip ss = new StatusStrip();
+			ToolStripStatusLabel sl = new ToolStripStatusLabel();
+			ss.Items.Add(sl);
+			f.Controls.Add(lv);
+			f.Controls.Add(ss);
+			c.Open(Path.GetFullPath(dn), fname);
+			c.m_form = f;
+			c.m_listView1 = lv;
+			c.m_mbox = new MsgBox();
+			c.m_toolStripStatusLabel1 = sl;
+			System.Threading.Thread t = new System.Threading.Thread(c.RecMailFunc);
+			t.IsBackground = true;
+			f.Shown += delegate { t.Start(); };
+			f.FormClosed += delegate { t.Abort(); };
+			return f;
 		}
 
 		/// <summary>
