@@ -41,7 +41,8 @@ public class WebDataTests : IClassFixture<WebServiceFixture>
 	[Fact]
 	public void TheChosenDocumentsAreDownloadedAsCsvAndSavedOnTheServer()
 	{
-		string p = Page("Search.myu", "key=IC&val=G06F*&keytable=keys&search=1");
+		// an IPC as typed, found in the keys' disc form
+		string p = Page("Search.myu", "key=IC&val=G06F17/30&keytable=keys&search=1");
 		string result = Enc(Regex.Match(p, "List.myu\\?result=([^\"]+)\"").Groups[1].Value);
 		string[] r = m_fx.Post("/Patent/Csv.myu", "result=" + result, "sample:sample", "x");
 		Assert.Contains("filename=\"docs.csv\"", r[3]);
@@ -153,7 +154,8 @@ public class WebDataTests : IClassFixture<WebServiceFixture>
 		p = Page("Code.myu", "key=IC&val=G06F*");
 		Assert.Equal("", Cls(p, "ipc"));
 		Assert.Equal("", Cls(p, "data"));
-		Assert.Equal("G06F12/00 G06F17/30", Cls(p, "code"));
+		// the key codes as a disc and its import keep them
+		Assert.Equal("G06F  12/00    20060101A G06F  17/30    20060101A", Cls(p, "code"));
 		Assert.Equal("A B G", Cls(Page("Code.myu", "func=ipc"), "ipc"));
 	}
 
