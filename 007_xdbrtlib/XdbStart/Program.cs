@@ -20,9 +20,10 @@ namespace xdbrtlib
 		public static void Main(string[] args)
 		{
 			// full paths: under MONO_IOMAP a relative "dir\file" is not found
-			Start(Path.GetFullPath(args[0]), Path.GetFullPath(args.Length > 1 ? args[1] : args[0]));
+			string dn = Path.GetFullPath(args[0]);
+			Start(dn, Path.GetFullPath(args.Length > 1 ? args[1] : args[0]));
 			// a folder that the data holds relative (cdinfo's disc folder "..\disc") is taken from the server's folder
-			Directory.SetCurrentDirectory(args[0]);
+			Directory.SetCurrentDirectory(dn);
 			Console.WriteLine("xdb server started");
 			Thread.Sleep(Timeout.Infinite);
 		}
