@@ -125,11 +125,12 @@ public class PdfFileTests
 		Assert.Contains("Sam",txt);
 		Assert.Contains("ple",txt);
 		Assert.Contains("jpeg",Run("pdfimages","-list \"" + fn + "\""));
-		// The gaiji stands after 8 full-width characters of 40 on the line at y 400; the images
-		// are upright in their boxes.
+		// The gaiji stands after 8 full-width characters of 40 on the line at y 400, the cell after
+		// it is not solid (文 is drawn there only where a Japanese font is found); the images are
+		// upright in their boxes.
 		byte[] px = Render(fn);
 		Near(Color.Black,At(px,200 + 8 * 40 + 20,420));
-		Near(Color.White,At(px,200 + 9 * 40 + 20,420));
+		Assert.InRange(At(px,200 + 9 * 40 + 20,420).R,40,255);
 		Near(Color.Red,At(px,600,1600));
 		Near(Color.Blue,At(px,600,1800));
 		Near(Color.Black,At(px,1300,1550));
