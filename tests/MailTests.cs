@@ -56,7 +56,7 @@ public class MailServers : IDisposable
 		l.Stop();
 		return p;
 	}
-	static void Wait(int port)
+	public static void Wait(int port)
 	{
 		for (int i = 0; i < 100; i++)
 		{

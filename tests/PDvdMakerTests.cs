@@ -16,18 +16,6 @@ using Xunit;
 /// </summary>
 public class PDvdMakerTests
 {
-	static void Copy(string sdn, string odn)
-	{
-		Directory.CreateDirectory(odn);
-		foreach (string f in Directory.GetFiles(sdn))
-		{
-			File.Copy(f, Path.Combine(odn, Path.GetFileName(f)));
-		}
-		foreach (string d in Directory.GetDirectories(sdn))
-		{
-			Copy(d, Path.Combine(odn, Path.GetFileName(d)));
-		}
-	}
 	// WaitForm's BackgroundWorker hands its end to the thread's SynchronizationContext; Mono's
 	// WindowsFormsSynchronizationContext sends it to the first thread that made one (and puts
 	// itself in with each control unless AutoInstall is off), so each test thread gets this
@@ -70,7 +58,7 @@ public class PDvdMakerTests
 		MainForm mf = new MainForm();
 		mf.FormClosed += (s, e) => tc.t.Stop();
 		mf.m_cdn = Path.Combine(Path.GetTempPath(), "pdvd" + Guid.NewGuid().ToString("N"));
-		Copy(DiscTests.Data("common"), mf.m_cdn);
+		XdbServerFixture.CopyDir(DiscTests.Data("common"), mf.m_cdn);
 		mf.Show();
 		return mf;
 	}

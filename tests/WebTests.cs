@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Web;
 using System.Xml;
 using Xunit;
@@ -25,9 +24,9 @@ public class WebServiceFixture : IDisposable
 	{
 		string bin = AppDomain.CurrentDomain.BaseDirectory;
 		string xdn = Path.Combine(m_dn, "xdb"), cdn = Path.Combine(m_dn, "common");
-		CopyDir(Path.Combine(bin, "../../../data/xdb"), xdn);
-		CopyDir(Path.Combine(bin, "../../../data/common"), cdn);
-		CopyDir(Path.Combine(bin, "../../../data/disc"), Path.Combine(m_dn, "disc"));
+		XdbServerFixture.CopyDir(Path.Combine(bin, "../../../data/xdb"), xdn);
+		XdbServerFixture.CopyDir(Path.Combine(bin, "../../../data/common"), cdn);
+		XdbServerFixture.CopyDir(Path.Combine(bin, "../../../data/disc"), Path.Combine(m_dn, "disc"));
 		string xport = m_xport;
 		SetText(Path.Combine(xdn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", xport);
 		SetText(Path.Combine(xdn, "data/ZMapInfo.xml"), "/top/ZMapInfos/ZMapInfo/Port", xport);
@@ -44,14 +43,6 @@ public class WebServiceFixture : IDisposable
 	protected virtual void Settings(string xdn, string cdn)
 	{
 	}
-	static void CopyDir(string src, string dst)
-	{
-		Directory.CreateDirectory(dst);
-		foreach (string f in Directory.GetFiles(src))
-			File.Copy(f, Path.Combine(dst, Path.GetFileName(f)));
-		foreach (string d in Directory.GetDirectories(src))
-			CopyDir(d, Path.Combine(dst, Path.GetFileName(d)));
-	}
 	static void SetText(string fname, string path, string val)
 	{
 		XmlDocument doc = new XmlDocument();
@@ -65,18 +56,7 @@ public class WebServiceFixture : IDisposable
 		psi.UseShellExecute = false;
 		psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 		m_procs.Add(Process.Start(psi));
-		for (int i = 0; i < 100; i++)
-		{
-			try
-			{
-				new TcpClient("127.0.0.1", port).Close();
-				return;
-			}
-			catch (SocketException)
-			{
-				Thread.Sleep(100);
-			}
-		}
+		MailServers.Wait(port);
 	}
 	/// <summary>
 	/// Status, session cookie, page and head of a POST of body to path, logged in as login

@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Xml;
 using EvsaVik;
 using xdbrtlib;
@@ -23,10 +20,7 @@ public class XdbServerFixture : IDisposable
 		string bin = AppDomain.CurrentDomain.BaseDirectory;
 		m_dn = Path.Combine(Path.GetTempPath(), "xdbtest" + Guid.NewGuid().ToString("N"));
 		CopyDir(Path.Combine(bin, "../../../data/xdb"), m_dn);
-		TcpListener tl = new TcpListener(IPAddress.Loopback, 0);
-		tl.Start();
-		m_port = ((IPEndPoint)tl.LocalEndpoint).Port.ToString();
-		tl.Stop();
+		m_port = MailServers.FreePort().ToString();
 		XmlDocument doc = new XmlDocument();
 		doc.Load(Path.Combine(m_dn, "serviceenv.xml"));
 		doc.SelectSingleNode("/serviceenv/channels/channel/dat").InnerText = m_port;
@@ -35,18 +29,7 @@ public class XdbServerFixture : IDisposable
 		psi.UseShellExecute = false;
 		psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 		m_proc = Process.Start(psi);
-		for (int i = 0; i < 100; i++)
-		{
-			try
-			{
-				new TcpClient("127.0.0.1", Convert.ToInt32(m_port)).Close();
-				break;
-			}
-			catch (SocketException)
-			{
-				Thread.Sleep(100);
-			}
-		}
+		MailServers.Wait(Convert.ToInt32(m_port));
 	}
 
 	public static void CopyDir(string src, string dst)
