@@ -82,7 +82,7 @@ namespace EvsaVik
 				path = dname+"\\cd-"+cdid+"-"+lvl+".idx";
 				if (File.Exists(path))
 				{
-					fs = new FileStream(path,FileMode.Open);
+					fs = new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
 					// Plain .idx files have no header and one row of (count-1)/8+1 bytes per
 					// pcode. For example, count 20 gives 3-byte rows, so pcode 5 starts at offset
 					// 15.
@@ -100,7 +100,7 @@ namespace EvsaVik
 				if (File.Exists(path))
 				{
 					string path2 = dname+"\\cd-"+cdid+"-"+lvl+".ppc";
-					FileStream fs2 = new FileStream(path2,FileMode.Open);
+					FileStream fs2 = new FileStream(path2,FileMode.Open,FileAccess.Read,FileShare.Read);
 					long seekpos;
 					int cflg;
 					int gsize;
@@ -114,7 +114,7 @@ namespace EvsaVik
 					cflg = ByteFunc.SubByte(cbuf,0);
 					seekpos =ByteFunc.SubLong(cbuf,1);
 					gsize = ByteFunc.SubInt(cbuf,9);
-					fs2 = new FileStream(path,FileMode.Open);
+					fs2 = new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
 					fs2.Seek(seekpos,SeekOrigin.Begin);
 					reb = new byte[gsize];
 					fs2.Read(reb,0,gsize);
