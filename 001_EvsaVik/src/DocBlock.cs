@@ -196,7 +196,7 @@ public class DocBlock {
 			pos += 2;
 			bf.key = ByteFunc.SubByte (readbuf, pos, len);
 			pos += len;
-			int com = Compare (datdat, bf.key, len);
+			int com = Compare (datdat, ByteFunc.SubByte (readbuf, nstart, 3 + len), len);
 			if (bf.type == 0) {
 				bf.cnt = ByteFunc.SubInt (readbuf, pos);
 				pos += 4;
@@ -211,6 +211,23 @@ public class DocBlock {
 				pos += bf.cnt * 4;
 				if (com != 0) {
 					wfs.Write (readbuf, nstart, 7 + len + bf.cnt * 4);
+				} else {
+					int ncnt = 0;
+					byte[] nmbuf = new byte[bf.cnt * 4];
+					for (int i = 0; i < bf.cnt; i ++) {
+						int p = ByteFunc.SubInt (bf.mbuf, i * 4);
+						if (p != mpos) {
+							ByteFunc.SetInt (p, nmbuf, ncnt * 4);
+							ncnt ++;
+						}
+					}
+					byte[] nbuf = new byte[7 + len + ncnt * 4];
+					ByteFunc.SetByte ((byte)bf.type, nbuf, 0);
+					ByteFunc.SetShort (len, nbuf, 1);
+					ByteFunc.SetByte (bf.key, nbuf, 3, len);
+					ByteFunc.SetInt (ncnt, nbuf, 3 + len);
+					ByteFunc.SetByte (nmbuf, nbuf, 7 + len, ncnt * 4);
+					wfs.Write (nbuf, 0, nbuf.Length);
 				}
 			} else if (bf.type == 2) {
 				bf.minpos = ByteFunc.SubInt (readbuf, pos);
@@ -243,6 +260,17 @@ public class DocBlock {
 				pos += bf.cnt;
 				if (com != 0) {
 					wfs.Write (readbuf, nstart, 7 + len + bf.cnt);
+				} else {
+					ArrayList al = ByteFunc.GetIntArrayEx (bf.mbuf, 0, mpos);
+					bf.mbuf = ByteFunc.GetIntByte (al);
+					bf.cnt = bf.mbuf.Length;
+					byte[] nbuf = new byte[7 + len + bf.cnt];
+					ByteFunc.SetByte ((byte)bf.type, nbuf, 0);
+					ByteFunc.SetShort (len, nbuf, 1);
+					ByteFunc.SetByte (bf.key, nbuf, 3, len);
+					ByteFunc.SetInt (bf.cnt, nbuf, 3 + len);
+					ByteFunc.SetByte (bf.mbuf, nbuf, 7 + len, bf.cnt);
+					wfs.Write (nbuf, 0, nbuf.Length);
 				}
 			}
 			nstart = pos;
