@@ -155,20 +155,26 @@ namespace EvsaVik
 			return dn;
 		}
 
+		private string EscXml(string s)
+		{
+			if(s == null) return s;
+			return s.Replace("&","&amp;").Replace("<","&lt;").Replace(">","&gt;");
+		}
+
 		public override string ToString()
 		{
 			WsString wss = new WsString();
 			wss.Write("<Dvd>");
 			wss.Write("<No>"+this.No.ToString()+"</No>");
-			wss.Write("<Type>"+this.Type+"</Type>");
-			wss.Write("<Ver>"+this.Ver+"</Ver>");
-			wss.Write("<HDate>"+this.HDate+"</HDate>");
-			wss.Write("<Ban>"+this.Ban+"</Ban>");
-			wss.Write("<Nen>"+this.Nen+"</Nen>");
-			wss.Write("<NBan>"+this.NBan+"</NBan>");
-			wss.Write("<Dn>"+this.Dn+"</Dn>");
-			wss.Write("<Date>"+this.Date+"</Date>");
-			wss.Write("<Dirctory>"+this.Dirctory+"</Dirctory>");
+			wss.Write("<Type>"+EscXml(this.Type)+"</Type>");
+			wss.Write("<Ver>"+EscXml(this.Ver)+"</Ver>");
+			wss.Write("<HDate>"+EscXml(this.HDate)+"</HDate>");
+			wss.Write("<Ban>"+EscXml(this.Ban)+"</Ban>");
+			wss.Write("<Nen>"+EscXml(this.Nen)+"</Nen>");
+			wss.Write("<NBan>"+EscXml(this.NBan)+"</NBan>");
+			wss.Write("<Dn>"+EscXml(this.Dn)+"</Dn>");
+			wss.Write("<Date>"+EscXml(this.Date)+"</Date>");
+			wss.Write("<Dirctory>"+EscXml(this.Dirctory)+"</Dirctory>");
 			wss.Write("<Pver>"+this.Pver.ToString()+"</Pver>");
 			wss.Write("<Data>"+this.Data.ToString()+"</Data>");
 			wss.Write("</Dvd>");
@@ -566,7 +572,11 @@ namespace EvsaVik
 			else
 			{
 				doctype = 0;
-				if(File.Exists(fname+".xml"))
+				if(File.Exists(fname+".txt"))
+				{
+					this.m_pver = 0;
+				}
+				else if(File.Exists(fname+".xml"))
 				{
 					this.m_pver = 1;
 				}
@@ -585,7 +595,7 @@ namespace EvsaVik
 					switch(type)
 					{
 						case 0:
-							fs = new FileStream(fname+".TXT",FileMode.Open);
+							fs = new FileStream(fname+".TXT",FileMode.Open,FileAccess.Read);
 							bs = new byte[fs.Length];
 							fs.Read(bs,0,bs.Length);
 							fs.Close();
@@ -593,14 +603,14 @@ namespace EvsaVik
 						case 1:
 							if(File.Exists(fname+".IMG"))
 							{
-								fs = new FileStream(fname+".IMG",FileMode.Open);
+								fs = new FileStream(fname+".IMG",FileMode.Open,FileAccess.Read);
 								bs = new byte[fs.Length];
 								fs.Read(bs,0,bs.Length);
 								fs.Close();
 							}
 							break;
 						case 2:
-							fs = new FileStream(fname+".POS",FileMode.Open);
+							fs = new FileStream(fname+".POS",FileMode.Open,FileAccess.Read);
 							bs = new byte[fs.Length];
 							fs.Read(bs,0,bs.Length);
 							fs.Close();
@@ -617,7 +627,7 @@ namespace EvsaVik
 			else
 			{
 				this.m_headlen = 12;
-				fs = new FileStream(fname+".DOC",FileMode.Open);
+				fs = new FileStream(fname+".DOC",FileMode.Open,FileAccess.Read);
 				byte[] bs = null;
 				byte[] bb = new byte[this.m_headlen];
 				fs.Read(bb,0,this.m_headlen);
