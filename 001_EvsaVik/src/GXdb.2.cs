@@ -175,7 +175,7 @@ namespace EvsaVik
 							}
 							// Lines after the last full block become a final block that ends at
 							// the file length and is keyed by the last line read.
-							if (pline != null) {
+							if ((pline != null)&&(cnt%cdiv != 0)) {
 								int ll = pline.IndexOf("</dat>") ;
 								string kdat = pline.Substring(5, ll-5) ;
 								KyRec rec = new KyRec(kpos, (int)lf.Length, null, this) ;
@@ -233,6 +233,7 @@ namespace EvsaVik
 			m_table = table ;
 
 			int retv = 0 ;
+			try {
 			string fdn = m_dn+"\\"+co+"\\"+table ;
 			if (Directory.Exists(fdn)) {
 				string fname = fdn + "\\ctrl.xml" ;
@@ -255,7 +256,9 @@ namespace EvsaVik
 				retv = -1 ;
 			}
 
-			MemUnLock(0) ;
+			} finally {
+				MemUnLock(0) ;
+			}
 
 			return retv ;
 		}
@@ -269,6 +272,7 @@ namespace EvsaVik
 			m_table = table ;
 
 			int retv = 0 ;
+			try {
 			string fdn = m_dn+"\\"+co+"\\"+table ;
 			if (Directory.Exists(fdn)) {
 				string fname = fdn + "\\ctrl.xml" ;
@@ -291,7 +295,9 @@ namespace EvsaVik
 				retv = -1 ;
 			}
 
-			MemUnLock(0) ;
+			} finally {
+				MemUnLock(0) ;
+			}
 
 			return retv ;
 		}
@@ -306,6 +312,7 @@ namespace EvsaVik
 			m_table = table ;
 
 			int retv = 0 ;
+			try {
 			string fdn = m_dn+"\\"+co+"\\"+table ;
 			if (Directory.Exists(fdn)) {
 				string fname = fdn + "\\ctrl.xml" ;
@@ -328,7 +335,9 @@ namespace EvsaVik
 				retv = -1 ;
 			}
 
-			MemUnLock(0) ;
+			} finally {
+				MemUnLock(0) ;
+			}
 
 			return retv ;
 		}
