@@ -299,7 +299,7 @@ namespace EvsaVik {
 				ws.Write(" ");
 				ws.Write(dNode.Attributes[d].Name);
 				ws.Write("=\"");
-				ws.Write(dNode.Attributes[d].Value);
+				ws.Write(System.Security.SecurityElement.Escape(dNode.Attributes[d].Value));
 				ws.Write("\"");
 			}
 		}
@@ -324,7 +324,7 @@ namespace EvsaVik {
 					ws.Write("<"+telm[0]);
 					WriteAttribute(ws,be);
 					ws.Write(">");
-					ws.Write(be.InnerText);
+					ws.Write(System.Security.SecurityElement.Escape(be.InnerText));
 					ws.Write("</"+telm[0]+">");
 				} else {
 					ws.Write("<"+telm[0]+"></"+telm[0]+">");
@@ -369,6 +369,7 @@ namespace EvsaVik {
 			int i;
 			MemInfo mi;
 			MemLock(2);
+			try {
 			OpenTFileBase();
 			string xdat = GetLXmlNodes(dat);
 			XmlDocument doc = new XmlDocument();
@@ -391,7 +392,7 @@ namespace EvsaVik {
 			if(GetUpdCount()>=autocommit) {
 				CommitFunc(sht);
 			}
-			MemUnLock(2);
+			} finally { MemUnLock(2); }
 			return nextid-1;	//最後に登録したID
 		}
 		/// <summary>
@@ -402,6 +403,7 @@ namespace EvsaVik {
 			int i;
 			MemInfo mi;
 			MemLock(2);
+			try {
 			OpenTFileBase();
 			string xdat = GetLXmlNodes(dat);
 			XmlDocument doc = new XmlDocument();
@@ -433,7 +435,7 @@ namespace EvsaVik {
 			if(GetUpdCount()>=autocommit) {
 				CommitFunc(sht);
 			}
-			MemUnLock(2);
+			} finally { MemUnLock(2); }
 			return nextid-1;
 		}
 		/// <summary>
@@ -445,6 +447,7 @@ namespace EvsaVik {
 			MemInfo		mi;
 
 			MemLock(2);
+			try {
 			OpenTFileBase();
 			string xdat = GetLXmlNodes(dat);
 			XmlDocument doc = new XmlDocument();
@@ -460,7 +463,7 @@ namespace EvsaVik {
 					DeleteDataToArray(no);
 				}
 			}
-			MemUnLock(2);
+			} finally { MemUnLock(2); }
 			return 0;
 		}
 		/// <summary>
