@@ -32,7 +32,7 @@ namespace EvsaVik
 
             if (tag == null)
             {
-                Hashtable hts = GetHTables(dat);
+                Hashtable hts = null;
 
                 if (hts == null)
                 {
@@ -755,7 +755,7 @@ namespace EvsaVik
 
             if (tag == null)
             {
-                Hashtable hts = GetHTables(dat);
+                Hashtable hts = null;
                 if (hts == null)
                 {
                     XmlDocument doc = new XmlDocument();
@@ -1015,9 +1015,9 @@ namespace EvsaVik
         {
             int[] i1 = (int[])obj1;
             int[] i2 = (int[])obj2;
-            if (i1[0] == 0 && i2[0] == 0)
+            if (i1[0] == 0)
             {
-                i1[0] = 0;
+                i1[0] = i2[0];
             }
         }
 
@@ -1087,7 +1087,7 @@ namespace EvsaVik
 
             if (path[1] == null)
             {
-                Hashtable hts = GetHTables(dat);
+                Hashtable hts = null;
                 if (hts == null)
                 {
                     XmlDocument doc = new XmlDocument();
