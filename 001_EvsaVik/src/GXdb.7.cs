@@ -717,7 +717,7 @@ namespace EvsaVik {
                     // MemBaseCount(0).
                     int kcnt = MemBaseCount(0);
                     MemoryStream ms = GetKeyMap(bf, kis, keys, dats, ao, kcnt, sht);
-                    for (int i = 0; i < kcnt; i++) {
+                    for (int i = 0; ms != null && i < kcnt; i++) {
                         if (bf.bm_qus(ms, i) == 1) {
                             ar1.Add(i);
                             if (ar1.Count == nn) {
