@@ -153,7 +153,7 @@ namespace EvsaVik
 								if (xml != "") {
 									string[] rdat = GetDataByXml(mo, xml, paths);
 									for (no = 0; no < dat.Length; no++) {
-										if (dat[no][sid] == rdat[sid]) {
+										if (dat[no] != null && dat[no][sid] == rdat[sid]) {
 											for (e = 0; e < dat[no].Length; e++) {
 												if (e != sid) {
 													dat[no][e] = rdat[e];
@@ -268,6 +268,10 @@ namespace EvsaVik
 			for (i = 0; i < dat.Length; i++) {
 				// sflg marks each caller row that has matched a stored row. Matched rows take
 				// every non-key field from it.
+				if (dat[i] == null) {
+					sflg[i] = 1;
+					continue;
+				}
 				j = 1;
 				for (k = 0; k < sid.Length; k++) {
 					if (dat[i][sid[k]] != ddat[sid[k]]) {
