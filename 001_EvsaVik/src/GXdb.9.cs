@@ -476,8 +476,14 @@ namespace EvsaVik
 		{
 			// The whole commit runs under MemLock(2).
 			MemLock(2);
-			CommitFunc(sht);
-			MemUnLock(2);
+			try
+			{
+				CommitFunc(sht);
+			}
+			finally
+			{
+				MemUnLock(2);
+			}
 		}
 
 		public string Report()
