@@ -713,7 +713,10 @@ namespace EvsaVik {
 						m_txts.Read(t1,0,tpos);
 					}
 					byte[] t2 = null;
-					int dpos = GetNextBrPos(tpos);
+					byte[] bl = new byte[2];
+					m_txts.Seek(tpos,SeekOrigin.Begin);
+					m_txts.Read(bl,0,2);
+					int dpos = tpos + 2 + ByteFunc.SubShort(bl,0);
 					if (dpos > -1) {
 						spos = dpos - tpos;
 						t2 = new byte[m_txts.Length - dpos];
@@ -736,8 +739,8 @@ namespace EvsaVik {
 					ByteFunc.SetInt(bi.upd,bx,4);
 					ByteFunc.SetInt(tpos,bx,8);
 					if (spos > -1) {
-						if (spos != t3.Length) {
-							UpdatePosMemBase(tpos,t3.Length-spos);
+						if (spos != t3.Length + 2) {
+							UpdatePosMemBase(tpos,t3.Length + 2 - spos);
 						}
 					}
 				}
@@ -907,7 +910,7 @@ namespace EvsaVik {
 			string stag = " " + tag.Substring(1) + "=\"";
 			int p1 = line.IndexOf(stag);
 			if (p1 > -1) {
-				int p2 = line.IndexOf("\"",p1 + stag.Length + 1);
+				int p2 = line.IndexOf("\"",p1 + stag.Length);
 				if (p2 > -1) {
 					rtn = line.Substring(p1 + stag.Length,p2 - p1 - stag.Length);
 				}
