@@ -175,7 +175,7 @@ namespace EvsaVik
                 {
                     XmlNode node2 = this.topNode.SelectSingleNode("cos");
                     node = this.m_doc.CreateNode(XmlNodeType.Element, "co", "");
-                    node.InnerXml = "<id>" + co + "</id><name>" + name + "</name>";
+                    node.InnerXml = "<id>" + System.Security.SecurityElement.Escape(co) + "</id><name>" + System.Security.SecurityElement.Escape(name) + "</name>";
                     node2.AppendChild(node);
                     this.m_doc.Save(this.m_dn + @"\serviceenv.xml");
                     if (!Directory.Exists(this.m_dn + @"\" + co))
@@ -317,16 +317,16 @@ namespace EvsaVik
             {
                 if (rNode.ChildNodes[i].NodeType == XmlNodeType.Element)
                 {
-                    this.GetPathData(ar, rNode.ChildNodes[i], path);
+                    this.GetPathData(ar, rNode.ChildNodes[i], (path != "" ? path + "/" : "") + rNode.ChildNodes[i].Name);
                 }
                 else if ((rNode.ChildNodes[i].NodeType == XmlNodeType.Text) && (rNode.ChildNodes[i].InnerText != ""))
                 {
-                    string str = "";
+                    string str = rNode.Name;
                     if (path != "")
                     {
-                        str = path + "/";
+                        str = path;
                     }
-                    str = str + rNode.Name + ":";
+                    str = str + ":";
                     ar.Add(str + rNode.ChildNodes[i].InnerText);
                 }
             }
@@ -514,7 +514,7 @@ namespace EvsaVik
                     return null;
                 }
                 buffer = new byte[((cmi.count - 1) / 8) + 1];
-                FileStream stream = new FileStream(path, FileMode.Open);
+                FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
                 stream.Seek((long) (pcode * (((cmi.count - 1) / 8) + 1)), SeekOrigin.Begin);
                 stream.Read(buffer, 0, ((cmi.count - 1) / 8) + 1);
                 stream.Close();
@@ -527,7 +527,7 @@ namespace EvsaVik
                     return null;
                 }
                 string str3 = dname + @"\cd-" + cmi.id.ToString() + @"-" + Convert.ToString(lvl) + ".ppc";
-                FileStream stream2 = new FileStream(str3, FileMode.Open);
+                FileStream stream2 = new FileStream(str3, FileMode.Open, FileAccess.Read, FileShare.Read);
                 stream2.Seek((long) (pcode * 13), SeekOrigin.Begin);
                 byte[] pdx = new byte[13];
                 stream2.Read(pdx, 0, pdx.Length);
@@ -535,7 +535,7 @@ namespace EvsaVik
                 int num = ByteFunc.SubByte(pdx, 0);
                 long num2 = ByteFunc.SubLong(pdx, 1);
                 int num3 = ByteFunc.SubInt(pdx, 9);
-                stream2 = new FileStream(str2, FileMode.Open);
+                stream2 = new FileStream(str2, FileMode.Open, FileAccess.Read, FileShare.Read);
                 stream2.Seek(num2, SeekOrigin.Begin);
                 buffer = new byte[num3];
                 stream2.Read(buffer, 0, num3);
@@ -905,6 +905,10 @@ namespace EvsaVik
                             info2.m_lvl = lvl;
                             info2.m_pcode = pcode;
                             info2.m_buf = this.GetPCodeMapByCd(dname, info, info2.m_lvl, info2.m_pcode);
+                            if (info2.m_buf == null)
+                            {
+                                continue;
+                            }
                             num7 += info2.m_buf.Length;
                             smi.m_loadpcode.Add(info2);
                         }
@@ -1301,7 +1305,7 @@ namespace EvsaVik
                     if (node2 == null)
                     {
                         node2 = this.m_doc.CreateNode(XmlNodeType.Element, "table", "");
-                        node2.InnerXml = "<fname>" + fname + "</fname><tag>" + tag + "</tag>";
+                        node2.InnerXml = "<fname>" + System.Security.SecurityElement.Escape(fname) + "</fname><tag>" + System.Security.SecurityElement.Escape(tag) + "</tag>";
                         node.AppendChild(node2);
                         this.m_doc.Save(this.m_dn + @"\serviceenv.xml");
                     }
