@@ -126,7 +126,7 @@ namespace EvsaVik
 					
 			// データファイルのオープン
 			string ftnme = dn + "\\cd-" + cdno.ToString() + ".jpl" ;
-			FileStream fs = new FileStream(ftnme,FileMode.Open);
+			FileStream fs = new FileStream(ftnme,FileMode.Open,FileAccess.Read,FileShare.Read);
 			// The .jpl file has 8200 entries. At 32800 bytes each entry is a 4-byte length; at
 			// 65600 bytes each also has a 4-byte value which, when not 0, is passed to DeCompress.
 			// Any other size fills no entries.
@@ -163,7 +163,7 @@ namespace EvsaVik
 			fs.Close();
 			
 			ftnme = dn + "\\cd-" + cdno.ToString() + ".jmp" ;
-			m_fs = new FileStream(ftnme,FileMode.Open);
+			m_fs = new FileStream(ftnme,FileMode.Open,FileAccess.Read,FileShare.Read);
 			return true ;
 		}
 
@@ -673,7 +673,7 @@ namespace EvsaVik
 			{
 				// The bitmap is sized from the largest unshifted position, so every shifted bit
 				// fits.
-				byte[] mp = new byte[(max - 1)/8 + 1] ;
+				byte[] mp = new byte[max/8 + 1] ;
 				for (int k = 0 ; k < m_par.Count ; k++)
 				{
 					int v = (int)m_par[k];
