@@ -514,6 +514,7 @@ namespace EvsaVik
 				}
 			}
 
+			t=null;
 			// flg 0 creates and registers an empty block when none matches.
 			if(flg==0){
 				t=new Toh1000();
@@ -565,6 +566,8 @@ namespace EvsaVik
 				Ken1000 k=(Ken1000)m_ar[i];
 				if(k.m_len[pcode] > 0){
 					len+=k.m_len[pcode];
+				}else{
+					len+=1000;
 				}
 			}
 			buf=new byte[len];
@@ -575,6 +578,9 @@ namespace EvsaVik
 					k.m_fs.Seek(k.m_pos[pcode],SeekOrigin.Begin);
 					k.m_fs.Read(buf,bpos,k.m_len[pcode]);
 					bpos+=k.m_len[pcode];
+				}else{
+					// 1000 zero bytes stand for the block's 1000 empty records.
+					bpos+=1000;
 				}
 			}
 
@@ -644,38 +650,44 @@ namespace EvsaVik
 		{
 			int ret=0;
 			int fend=0;
+			int gap=-1;
+			if(cbar.Count==0){
+				return 0;
+			}
 			while(fend==0){
-				int gap=-1;
 				int gapmin=999999999;
 				int pos=-1;
+				int agg=-1;
 
 				for(int i=0;i<cbar.Count;i++){
 					CodeBuf cb=(CodeBuf)cbar[i];
 
-					if(gap != i){
+					if(gap==-1 || gap==i){
 						int ttpos=ReadCodeBuf(cb);
 						if(ttpos==-1){
 							return 0;
 						}
 						cb.pos+=ttpos;
+					}
 
-						if(cb.pos - i < gapmin){
-							gap=i;
-							gapmin=cb.pos-i;
-						}
+					if(cb.pos - i < gapmin){
+						agg=i;
+						gapmin=cb.pos-i;
+					}
 
-						if(pos==-1){
-							pos=cb.pos;
-						}else if(pos != -2 && 
-								 pos != cb.pos - i){
-							pos=-2;
-						}
+					if(pos==-1){
+						pos=cb.pos;
+					}else if(pos != -2 && 
+							 pos != cb.pos - i){
+						pos=-2;
 					}
 				}
 
 				if(pos > -1){
 					return 1;
 				}
+
+				gap=agg;
 			}
 			return ret;
 		}
@@ -710,6 +722,10 @@ namespace EvsaVik
 			}
 
 			int i;
+
+			if(cbar.Count==0){
+				return null;
+			}
 
 			int fend=0;
 			int bmctr=0;
@@ -874,6 +890,10 @@ namespace EvsaVik
 					//no hit
 					return 0;
 				}
+			}
+
+			if(cs.Count==0){
+				return 0;
 			}
 
 			int fend=0;
