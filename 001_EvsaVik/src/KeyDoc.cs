@@ -1044,7 +1044,7 @@ namespace EvsaVik
 								}
 								else
 								{
-									jj = -1;
+									continue;
 								}									
 							}
 							wdi.WriteDb(t_db.maxbuf[jj],0);
@@ -1713,14 +1713,19 @@ namespace EvsaVik
 						MemoryStream t_mp = new MemoryStream(t_kcnt / 8 + 1);
 						// m_lastbd caches the last block read, so repeated requests for the same
 						// block skip the read.
-						if(t_db.no != t_kd.m_lastbno)
+						BlockData t_lbd = null;
+						lock(t_kd)
 						{
-							t_kd.m_lastbno = t_db.no;
-							t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+							if(t_db.no != t_kd.m_lastbno)
+							{
+								t_kd.m_lastbno = t_db.no;
+								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+							}
+							t_lbd = t_kd.m_lastbd;
 						}
-						if(t_kd.m_lastbd != null)
+						if(t_lbd != null)
 						{
-							t_kd.m_lastbd.ReadKeyMPos(t_bf,t_mp,t_flg,t_dat,t_enc,t_reg);
+							t_lbd.ReadKeyMPos(t_bf,t_mp,t_flg,t_dat,t_enc,t_reg);
 						}
 						lock(t_kd)
 						{
@@ -1814,14 +1819,19 @@ namespace EvsaVik
 							byte[] t_bm = new byte[this.t_kcnt / 8 + 1];
 							t_kl.Write(t_bm,0,t_bm.Length);
 							t_kl.Seek(0,SeekOrigin.Begin);
-							if(t_db.no != t_kd.m_lastbno)
+							BlockData t_lbd = null;
+							lock(t_kd)
 							{
-								t_kd.m_lastbno = t_db.no;
-								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+								if(t_db.no != t_kd.m_lastbno)
+								{
+									t_kd.m_lastbno = t_db.no;
+									t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+								}
+								t_lbd = t_kd.m_lastbd;
 							}
-							if(t_kd.m_lastbd != null)
+							if(t_lbd != null)
 							{
-								t_kd.m_lastbd.ReadKeyMPos(t_bf,t_kl,t_flg,t_dat,t_enc,t_reg);
+								t_lbd.ReadKeyMPos(t_bf,t_kl,t_flg,t_dat,t_enc,t_reg);
 							}
 							lock(t_kd)
 							{
@@ -1850,14 +1860,19 @@ namespace EvsaVik
 						{
 							t_db = (DocBlock)t_kd.m_bar[ino];
 						}
-						if(t_db.no != t_kd.m_lastbno)
+						BlockData t_lbd = null;
+						lock(t_kd)
 						{
-							t_kd.m_lastbno = t_db.no;
-							t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+							if(t_db.no != t_kd.m_lastbno)
+							{
+								t_kd.m_lastbno = t_db.no;
+								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+							}
+							t_lbd = t_kd.m_lastbd;
 						}
-						if(t_kd.m_lastbd != null)
+						if(t_lbd != null)
 						{
-							t_kd.m_lastbd.ReadKeyList(t_bf,t_ht,t_flg,t_dat,this.t_withmpos,this.t_kcnt,t_enc,t_reg);
+							t_lbd.ReadKeyList(t_bf,t_ht,t_flg,t_dat,this.t_withmpos,this.t_kcnt,t_enc,t_reg);
 						}
 					}
 				}
@@ -1874,14 +1889,19 @@ namespace EvsaVik
 						{
 							t_db = (DocBlock)t_kd.m_bar[ino];
 						}
-						if(t_db.no != t_kd.m_lastbno)
+						BlockData t_lbd = null;
+						lock(t_kd)
 						{
-							t_kd.m_lastbno = t_db.no;
-							t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+							if(t_db.no != t_kd.m_lastbno)
+							{
+								t_kd.m_lastbno = t_db.no;
+								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+							}
+							t_lbd = t_kd.m_lastbd;
 						}
-						if(t_kd.m_lastbd != null)
+						if(t_lbd != null)
 						{
-							t_kd.m_lastbd.ReadMapByOwnData(t_bf,t_ht,t_flg,t_dats,this.t_len,this.t_kcnt,t_enc,t_reg);
+							t_lbd.ReadMapByOwnData(t_bf,t_ht,t_flg,t_dats,this.t_len,this.t_kcnt,t_enc,t_reg);
 						}
 					}
 				}
@@ -1899,14 +1919,19 @@ namespace EvsaVik
 						if(this.p_gtdbd.bhno[ii][0] == this.m_hno)
 						{
 							t_db = (DocBlock)t_kd.m_bar[this.p_gtdbd.bhno[ii][1]];
-							if(t_db.no != t_kd.m_lastbno)
+							BlockData t_lbd = null;
+							lock(t_kd)
 							{
-								t_kd.m_lastbno = t_db.no;
-								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+								if(t_db.no != t_kd.m_lastbno)
+								{
+									t_kd.m_lastbno = t_db.no;
+									t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
+								}
+								t_lbd = t_kd.m_lastbd;
 							}
-							if(t_kd.m_lastbd != null)
+							if(t_lbd != null)
 							{
-								t_kd.m_lastbd.ReadKeyData(t_gdb,t_bf,t_flg,this.p_gtdbd.dat[ii],t_enc,t_reg,ref ino,p_gtdbd.cid);
+								t_lbd.ReadKeyData(t_gdb,t_bf,t_flg,this.p_gtdbd.dat[ii],t_enc,t_reg,ref ino,p_gtdbd.cid);
 							}
 						}
 					}
@@ -1928,10 +1953,11 @@ namespace EvsaVik
 						byte[] t_bm = new byte[this.t_kcnt / 8 + 1];
 						t_kl.Write(t_bm,0,t_bm.Length);
 						t_kl.Seek(0,SeekOrigin.Begin);
-						if(t_db.no != t_kd.m_lastbno)
+						t_db.DeleteKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_datdat,m_mpos,t_enc);
+						lock(t_kd)
 						{
-							t_kd.m_lastbno = t_db.no;
-							t_db.DeleteKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_datdat,m_mpos,t_enc);
+							t_kd.m_lastbno = -1;
+							t_kd.m_lastbd = null;
 						}
 					}
 				}
