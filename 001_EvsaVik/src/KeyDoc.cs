@@ -1152,7 +1152,7 @@ namespace EvsaVik
 					}
 					if(bef == 0)
 					{
-						return ef;
+						eno = ef;
 					}
 					else if(bef < 0)
 					{
@@ -1609,7 +1609,7 @@ namespace EvsaVik
 				string tdat = dat.Substring(0,wpos);
 				byte[] tdatdat = GetBytes(tdat);
 				cno = GetFBlock(tdatdat,tdatdat.Length);
-				eno = cno + 1;
+				eno = m_bar.Count;
 				for(int ii=cno+1;ii<m_bar.Count;ii++)
 				{
 					t_db = (DocBlock)m_bar[ii];

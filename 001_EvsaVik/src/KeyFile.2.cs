@@ -268,6 +268,8 @@ namespace EvsaVik
 					            m_fs.Write(rec.bdata,0,rec.bdata.Length);
 							}
 						}
+                        // data-i will hold this block's bytes once tmp-i is renamed.
+                        rec.kb.m_bno=i;
                         // Same record layout ReadCtrlData expects.
                         int bufLen=rec.kb.m_buf.Length;
 						tmp=new byte[2+bufLen+4+4+4+2];
@@ -480,7 +482,7 @@ namespace EvsaVik
 					cmp=ByteFunc.Compare(datdat,kb.m_buf);
 				}
 				if(cmp==0){
-					return mp;
+					ep=mp;
 				}else if(cmp<0){
 					ep=mp;
 				}else{
@@ -537,7 +539,7 @@ namespace EvsaVik
                 kdat=m_enc.GetBytes(ns);
                 int len2=kdat.Length;
                 cc=GetFBlock(kdat,len2);
-                cp=cc+1;
+                cp=m_bar.Count;
                 for(int i=cc+1;i<m_bar.Count;i++){
                     kb=(KeyBlock)m_bar[i];
                     byte[] cdat=null;
