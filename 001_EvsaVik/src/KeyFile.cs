@@ -78,7 +78,20 @@ namespace EvsaVik
                 if (notreadmpos==2)
                 {
                     m_dmt.m_ar.Add(kkey);
-                    pos	+=4*kklen;
+                    if (keytype!=1)
+                    {
+                        pos	+=4*kklen;
+                    }
+                    else
+                    {
+                        for (int i=0;i<kklen;i++)
+                        {
+                            pos	 	  +=4;
+                            int dz		= ByteFunc.SubInt(z,pos);
+                            pos		   +=4;
+                            pos	 	  +=dz;
+                        }
+                    }
                 }
                 else
                 {
@@ -292,7 +305,16 @@ namespace EvsaVik
 				{
 					for (j=0;j<mtr.objs.Count;j++)
 					{
-                        int kimpos		= (int)mtr.objs[j];
+                        int kimpos		= 0;
+                        if (keytype != 1)
+                        {
+                            kimpos = (int)mtr.objs[j];
+                        }
+                        else
+                        {
+                            MTable.MTableZKen zk = (MTable.MTableZKen)mtr.objs[j];
+                            kimpos = zk.mpos;
+                        }
 							if (bf.bm_qus(map,kimpos)==0)
 							{
 								bf.bm_set(map,kimpos);
@@ -479,6 +501,15 @@ namespace EvsaVik
 				if (flg==0)
 				{
 					pos		+=keylen;
+					keylen		= ByteFunc.SubInt(bz,pos);
+					pos		   +=4;
+					for (int i=0;i<keylen;i++)
+					{
+						pos		+=4;
+						int imlen= ByteFunc.SubInt(bz,pos);
+						pos		+=4;
+						pos	   +=imlen;
+					}
 				}
 				else 
 					if (flg==1)
@@ -561,6 +592,7 @@ namespace EvsaVik
 									byte[] z		= ByteFunc.SubByte(bz,pos,imlen);
 									pos			   +=imlen;
 									ArrayList mps	= ByteFunc.GetIntArray(z);
+									mht[imno]		= (object)mps;
 									ArrayList ant	= GetMPosAnd(bf,(ArrayList)ht[imno],mps);
 									if (ant.Count>0)
 									{
