@@ -313,14 +313,15 @@ public class KeyIndex
 				for(int i = bd.cno;i < bd.eno;i++){
 					BlockHead kib = (BlockHead)m_bheads[i];
 					if(kib != null){
-						// Inside a range, blocks strictly between the first and the last ones are
-						// taken whole from the position summary in their head, without reading
-						// their file. Only the edge blocks are opened and searched. For "*" every
-						// block is taken whole.
+						// For a plain prefix pattern (literal text ending in one '*'), blocks
+						// strictly between the first and the last ones are taken whole from the
+						// position summary in their head, without reading their file. All other
+						// blocks are opened and searched. For "*" every block is taken whole.
 						bool blockall = false;
 						if(dat == "*"){
 							blockall = true;
-						}else if(bd.cno < i && i < bd.eno - 1){
+						}else if(bd.wpos > 0 && bd.wpos == dat.Length - 1 && dat[bd.wpos] == '*'
+							&& bd.cno < i && i < bd.eno - 1){
 							blockall = true;
 						}
 						ReadKeyIndexBlock(su,bf,enc,kmap,kib,dat,kcnt,blockall);
@@ -1016,7 +1017,7 @@ public class KeyIndex
 			}
 			sr.Close();
 		}else{
-			FileStream fs = null;
+			Stream fs = null;
 			if(remote != null){
 				byte[] outb = null;
 				if(m_subdn != ""){
@@ -1028,6 +1029,7 @@ public class KeyIndex
 						outb = remote.GetFileData(fn);
 					}
 				}
+				fs = new System.IO.MemoryStream(outb);
 			}else{
 				if(File.Exists(fn + "$$$") == true){
 					fn = fn + "$$$";
@@ -1225,7 +1227,8 @@ public class KeyIndex
 			if(m_ffind == 3){
 				KeyIndexRec kir = (KeyIndexRec)kib.m_rec.GetTop();
 				int hitc = Compare(datdat,kir.m_dat);
-				if(hitc > 0){
+				if(hitc < 0){
+					ino = 0;
 					return null;
 				}else if(hitc == 0){
 					ino = kib.m_rec.GetLastAccessNo();
@@ -1261,7 +1264,8 @@ public class KeyIndex
 				}
 				kir = (KeyIndexRec)kib.m_rec.GetTop();
 				hitc = Compare(datdat,kir.m_dat);
-				if(hitc > 0){
+				if(hitc < 0){
+					ino = 0;
 					return null;
 				}else if(hitc == 0){
 					ino = kib.m_rec.GetLastAccessNo();
@@ -1280,7 +1284,8 @@ public class KeyIndex
 				}
 				kir = (KeyIndexRec)kib.m_rec.GetTop();
 				hitc = Compare(datdat,kir.m_dat);
-				if(hitc > 0){
+				if(hitc < 0){
+					ino = 0;
 					return null;
 				}else if(hitc == 0){
 					ino = kib.m_rec.GetLastAccessNo();
@@ -1723,9 +1728,13 @@ public class KeyIndex
 					}
 				}
 			}
-			tokib = (KeyIndexBlock)m_block.GetLast();
-			WriteBlockHead(sw,tokib.m_dat,bno);
-			SaveBlock(tokib,bno);
+			bno = 0;
+			for(tokib = (KeyIndexBlock)m_block.GetFirst();tokib != null;
+				tokib = (KeyIndexBlock)m_block.GetNext()){
+				WriteBlockHead(sw,tokib.m_dat,bno);
+				SaveBlock(tokib,bno);
+				bno++;
+			}
 		}
 		sw.Close();
 	}
@@ -1933,11 +1942,11 @@ public class KeyIndex
 	}
 	public void WriteBlockHead(WsString ws,byte[] dat,int no){
 		string t = GetString(dat);
-		ws.Write(no.ToString() + "\t" + t + "\r\n");
+		ws.Write(t + "\r\n");
 	}
 	public void WriteBlockHead(StreamWriter sw,byte[] dat,int no){
 		string t = GetString(dat);
-		sw.WriteLine(no.ToString() + "\t" + t);
+		sw.WriteLine(t);
 	}
 	/// <summary>
 	/// Renames every current block file to its staging name; SaveSubData or SaveBlock later moves
@@ -2079,6 +2088,17 @@ public class KeyIndex
 		m_co = work[work.Length - 2];
 		m_table = work[work.Length - 1];
 	}
+	private void OpenBlocks(byte[] rb){
+		int s = m_bheads.Count;
+		Open(rb);
+		for(int i=s;i<m_bheads.Count;i++){
+			BlockHead bh = (BlockHead)m_bheads[i];
+			KeyIndexBlock kib = new KeyIndexBlock();
+			kib.m_bno = bh.bno;
+			kib.m_dat = GetBytes(bh.key);
+			m_block.Add(kib);
+		}
+	}
 	/// <summary>
 	/// Returns null when the file does not exist.
 	/// </summary>
@@ -2111,7 +2131,7 @@ public class KeyIndex
 				inb = GetFileData(m_subdn + "\\" + m_co + "\\" + m_table + "\\ki" + skey + "\\ctr.dat");
 			}
 			if(inb != null){
-				Open(inb);
+				OpenBlocks(inb);
 			}
 		}
 		byte[][] rb = null;
@@ -2194,11 +2214,15 @@ public class KeyIndex
 				}
 			}
 			//保存　For同期
-			tokib = (KeyIndexBlock)m_block.GetLast();
-			// The block the walk ends on has not been written yet, so it is flushed here.
-			WriteBlockHead(ws,tokib.m_dat,bno);
-			outb = SaveBlockData(tokib,bno);
-			bar.Add(outb);
+			// The block the walk ends on and every block after it have not been written yet, so
+			// they are flushed here.
+			for(MyArray.MyRec mr = tomr;mr != null;mr = mr.nRec){
+				tokib = (KeyIndexBlock)mr.Val;
+				WriteBlockHead(ws,tokib.m_dat,bno);
+				outb = SaveBlockData(tokib,bno);
+				bar.Add(outb);
+				++bno;
+			}
 			rb = new byte[bar.Count * 2 + 1][];
 
 			rb[0] = ws.GetBuffer();
@@ -2211,7 +2235,16 @@ public class KeyIndex
 
 			// Existing files are renamed to the staging name before SaveSubData, which expects
 			// every old block under .dat$$$.
-			RenameOldBlockData(m_subdn + "\\" + m_co + "\\" + m_table);
+			if(maindb != ""){
+				for(int i=0;i<bar.Count;i++){
+					outb = (byte[][])bar[i];
+					int ono = ByteFunc.SubInt(outb[0],0);
+					if(ono > -1){
+						string ofn = m_subdn + "\\" + m_co + "\\" + m_table + "\\ki" + m_skey + "\\dat-" + ono.ToString() + ".dat";
+						System.IO.File.Move(ofn,ofn + "$$$");
+					}
+				}
+			}
 			SaveSubData(maindb,rb);
 			if(dreturn == 1){
 				rb = null;
@@ -2226,7 +2259,7 @@ public class KeyIndex
 		string maindb,int dreturn){
 		byte[] inb = remote.GetFileData(dn + "\\ki" + skey + "\\ctr.dat");
 		if(inb != null){
-			Open(inb);
+			OpenBlocks(inb);
 		}
 		byte[][] rb = null;
 		MyArray lblock = MakeReciveData(sb);
@@ -2261,10 +2294,13 @@ public class KeyIndex
 					}
 				}
 			}
-			tokib = (KeyIndexBlock)m_block.GetLast();
-			WriteBlockHead(ws,tokib.m_dat,bno);
-			outb = SaveBlockData(tokib,bno);
-			bar.Add(outb);
+			for(MyArray.MyRec mr = tomr;mr != null;mr = mr.nRec){
+				tokib = (KeyIndexBlock)mr.Val;
+				WriteBlockHead(ws,tokib.m_dat,bno);
+				outb = SaveBlockData(tokib,bno);
+				bar.Add(outb);
+				++bno;
+			}
 			rb = new byte[bar.Count * 2 + 1][];
 			rb[0] = ws.GetBuffer();
 			for(int i=0;i<bar.Count;i++){
