@@ -333,7 +333,7 @@ namespace EvsaVik {
 		/// </summary>
 		public byte[] AddDats(byte[] buf, ArrayList obj, int upd) {
 			int cng = 0;
-			MTableRec rec = new MTableRec(buf, keytype,1,0,0);
+			MTableRec rec = new MTableRec(buf, keytype,1,upd,-1);
 			for (int i = 0;i < obj.Count;i++) {
 				if (keytype != 1) {
 					if (rec.objs.IndexOf((int)obj[i]) == -1) {
@@ -349,7 +349,7 @@ namespace EvsaVik {
 				}
 			}
 			if (cng == 1) {
-				byte[] bbuf = rec.GetByte(m_enc, 1);
+				byte[] bbuf = rec.GetByte(m_enc, upd != 0 ? 1 : 0);
 				return bbuf;
 			}
 			return null;
@@ -527,7 +527,7 @@ namespace EvsaVik {
 			int n =  GetHsKeyNo(key, ref no);
 			if (n > -1) {
 				MTableRec rec = new MTableRec((byte[])m_ar[n], keytype);
-				int v = rec.objs.IndexOf(mpos);
+				int v = rec.IndexOf(mpos);
 				if (v > -1) {
 					// Removing the last position drops the whole key, so no entry is left with
 					// zero positions.
