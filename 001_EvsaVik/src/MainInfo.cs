@@ -260,6 +260,9 @@ namespace EvsaVik
 					if (this.an != "") {
 						t = pr.CnvNumber(this.an, "", "", pr.AUTONUMBER, pr.WYYHNNNNNN);
 					}
+					else {
+						t = this.an;
+					}
 				}
 				else {
 					t = this.an;
