@@ -819,7 +819,7 @@ public class MemDraw
 
 				// Only type-2 objects are searched. Every match is coloured, including overlapping
 				// ones.
-				for (int j=0;j<mdobj.m_recs.Count-strcd.Length;j++) {
+				for (int j=0;j<=mdobj.m_recs.Count-strcd.Length;j++) {
 					string s1 =GetMoji(mdobj,j,strcd.Length);
 					if (moji == s1) {
 						SetColorg(mdobj,j,strcd.Length,colorname);
@@ -853,7 +853,7 @@ public class MemDraw
 				MemDrawObj mdobj = (MemDrawObj)m_objs[i];
 				if (mdobj.m_type != 2) continue;
 
-				for (int j=sj;j<mdobj.m_recs.Count-strcd.Length;j++) {
+				for (int j=sj;j<=mdobj.m_recs.Count-strcd.Length;j++) {
 					string s1 =GetMoji(mdobj,j,strcd.Length);
 					if (moji == s1) {
 						// The match is marked as dragged, and mdi is advanced past it so the next
