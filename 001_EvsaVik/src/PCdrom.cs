@@ -1425,7 +1425,7 @@ namespace EvsaVik
 				// Layout: 3-digit length, name 40 bytes at 3, range 19 at 43, count 4 at 62, entry
 				// count 2 at 66, then 13-byte entries from 68 and CRLF. With 2 entries that is 70
 				// + 2 * 13 = 96 bytes.
-				int dlen = 70 + vlen*13;
+				int dlen = (m_pver == 0) ? 70 + vlen*13 : 83;
 				ByteFunc.SetString(dlen.ToString("000"),buf,0,3);
 				tohcd = "";
 				if (m_pver == 2)
@@ -2424,7 +2424,7 @@ namespace EvsaVik
 						{
 							mi.title = tmps[5+cnt+1+cnt1+cnt2];
 						}
-						int cnt3 = System.Convert.ToInt32(tmps[5+cnt+1+cnt1+cnt2+1]);
+						int cnt3 = System.Convert.ToInt32(tmps[5+cnt+1+cnt1+2]);
 						for (int j = 0; j < cnt3; j++)
 						{
 							CdPaInfo pi = new CdPaInfo();
@@ -3467,7 +3467,7 @@ namespace EvsaVik
 										kmi = new KsMapInfo(ks1.ks,ks1.contentsar.Count);
 										ret.Add(kmi);
 									}
-									bf.bm_set(kmi.map,mi.ksno+1);
+									bf.bm_set(kmi.map,mi.ksno);
 								}
 								cnt++;
 							}
