@@ -386,9 +386,12 @@ namespace EvsaVik
 				}
 				else if (incode[pos] == 0x3e)
 				{
-					kknum--;
-					if (kknum == 0)
-						type = -1;
+					if (kknum > 0)
+					{
+						kknum--;
+						if (kknum == 0)
+							type = -1;
+					}
 				}
 				else
 				{
