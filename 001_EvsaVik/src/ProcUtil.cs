@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml.Xsl;
 using System.Diagnostics;
 using System.ServiceProcess;
+using System.Threading;
 
 namespace EvsaVik
 {
@@ -110,22 +111,27 @@ namespace EvsaVik
 				}
 				if((mode & this.CSOUT) == this.CSOUT)
 				{
+					psi.UseShellExecute = false;
 					psi.RedirectStandardOutput=true;
+					psi.RedirectStandardError=true;
 				}
 				Process p= Process.Start(psi);
-				if((mode & this.PWAIT) == this.PWAIT)
-				{
-					p.WaitForExit();
-				}
 				if((mode & this.PSOUT) == this.PSOUT || (mode & this.CSOUT) == this.CSOUT)
 				{
+					string sterr = "";
+					Thread et = new Thread(delegate() { sterr = p.StandardError.ReadToEnd(); });
+					et.Start();
 					m_stdout = p.StandardOutput.ReadToEnd();
-					string sterr = p.StandardError.ReadToEnd();
+					et.Join();
 					if(sterr != "")
 					{
 						// Error output follows standard output after a dashed separator line.
 						m_stdout = m_stdout+"------------\r\n"+sterr;
 					}
+				}
+				if((mode & this.PWAIT) == this.PWAIT)
+				{
+					p.WaitForExit();
 				}
 			}
 			catch
@@ -161,21 +167,26 @@ namespace EvsaVik
 				}
 				if((mode & this.CSOUT) == this.CSOUT)
 				{
+					psi.UseShellExecute = false;
 					psi.RedirectStandardOutput=true;
+					psi.RedirectStandardError=true;
 				}
 				Process p= Process.Start(psi);
-				if((mode & this.PWAIT) == this.PWAIT)
-				{
-					p.WaitForExit();
-				}
 				if((mode & this.PSOUT) == this.PSOUT || (mode & this.CSOUT) == this.CSOUT)
 				{
+					string sterr = "";
+					Thread et = new Thread(delegate() { sterr = p.StandardError.ReadToEnd(); });
+					et.Start();
 					m_stdout = p.StandardOutput.ReadToEnd();
-					string sterr = p.StandardError.ReadToEnd();
+					et.Join();
 					if(sterr != "")
 					{
 						m_stdout = m_stdout+"------------\r\n"+sterr;
 					}
+				}
+				if((mode & this.PWAIT) == this.PWAIT)
+				{
+					p.WaitForExit();
 				}
 			}
 			catch
