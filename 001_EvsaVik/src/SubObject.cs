@@ -42,6 +42,7 @@ namespace EvsaVik
 			public string dn="";
 			public string skey="";
 			public byte [] bc;
+			public xdbrtlib.RtObject rc=null;
 			public KeyIndexHold()
 			{
 				// Single-bit masks: bc[n] equals 1 << n, so bc[3] is 0x08 and tests bit 3 of a
@@ -67,21 +68,21 @@ namespace EvsaVik
 			}
 			public void UpdateKeyData(string dat,int mpos)
 			{
-				ki.UpdateKeyDataReal(remote,dat,mpos);
+				ki.UpdateKeyDataReal(rc,dat,mpos);
 			}
 			public void UpdateKeyDatas(KeyIndexBlock kib)
 			{
-				ki.UpdateKeyDatasReal(remote,kib);
+				ki.UpdateKeyDatasReal(rc,kib);
 			}
 			public byte [][] ReadSaveData(string dn,string skey,byte [] sb)
 			{
-				byte [][]bl=ki.ReadSaveDataSO(remote,dn,skey,sb,m_maindn,m_dreturn);
+				byte [][]bl=ki.ReadSaveDataSO(rc,dn,skey,sb,m_maindn,m_dreturn);
 				return bl;
 			}
 
 			public byte [][] ReadDeleteData(string dn,string skey,byte [] sb)
 			{
-				byte [][]bl=ki.ReadDeleteDataSO(remote,dn,skey,sb,m_maindn,m_dreturn);
+				byte [][]bl=ki.ReadDeleteDataSO(rc,dn,skey,sb,m_maindn,m_dreturn);
 				return bl;
 			}
 		}
@@ -153,8 +154,9 @@ namespace EvsaVik
 			kih=new SubObject.KeyIndexHold();
 			kih.dn=dn;
 			kih.skey=skey;
-			// This replaces the static remote, which every cached hold uses from then on.
+			// This replaces the static remote; the new hold keeps its own reference to it.
 			InitRc(rhost);
+			kih.rc=remote;
 			kih.OpenKeyIndex(ffind,type);
 			m_kiar.Add(kih);
 			return kih;
@@ -441,7 +443,7 @@ namespace EvsaVik
 				string fn=CheckMainPath(m_maindn+@"\"+idx+@"\cd-"+cdid.ToString()+@"-"+lvl.ToString()+@".idx");
 				if(File.Exists(fn))
 				{
-					FileStream f1=new FileStream(fn,FileMode.Open);
+					FileStream f1=new FileStream(fn,FileMode.Open,FileAccess.Read,FileShare.Read);
 					buf = new byte[(count-1)/8+1];	
 					// The .idx file holds one fixed-size bitmap per pcode, so with count 20 each
 					// is 3 bytes and pcode 5 starts at byte 15.
@@ -456,7 +458,7 @@ namespace EvsaVik
 				if(File.Exists(fn))
 				{
 					string pgn=CheckMainPath(m_maindn+@"\"+idx+@"\cd-"+cdid.ToString()+@"-"+lvl.ToString()+@".ppc");
-					FileStream pgf=new FileStream(pgn,FileMode.Open);
+					FileStream pgf=new FileStream(pgn,FileMode.Open,FileAccess.Read,FileShare.Read);
 					// The .ppc file holds 13-byte entries per pcode: a 1-byte compression flag, an
 					// 8-byte offset and a 4-byte length into the .pdx file.
 					pgf.Seek(pcode*13,SeekOrigin.Begin);
@@ -466,7 +468,7 @@ namespace EvsaVik
 					int cmpr=ByteFunc.SubByte(pbuf,0);
 					long offset=ByteFunc.SubLong(pbuf,1);
 					int leng=ByteFunc.SubInt(pbuf,9);
-					pgf=new FileStream(fn,FileMode.Open);
+					pgf=new FileStream(fn,FileMode.Open,FileAccess.Read,FileShare.Read);
 					pgf.Seek(offset,SeekOrigin.Begin);
 					buf = new byte[leng];	
 					pgf.Read(buf,0,leng);
