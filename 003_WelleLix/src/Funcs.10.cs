@@ -233,7 +233,8 @@ namespace WelleLix {
                         }
                         XmlNode upNode = pNode; 
                         for (int i = 0; i < path.Length; i++) {
-                            upNode = upNode.SelectSingleNode("Graph[Name='" + path[i] + "']/Graphs");
+                            if (upNode == null) break;
+                            upNode = upNode.SelectSingleNode("Graph[Name=" + XPathLiteral(path[i]) + "]/Graphs");
                         }
                         if (upNode != null) {
                             XmlNode uspNode = null;
@@ -245,7 +246,7 @@ namespace WelleLix {
                                 uspNode.AppendChild(graphs);
                                 upNode.AppendChild(uspNode);
                             } else {
-                                uspNode = upNode.SelectSingleNode("Graph[Name='" + s_org + "']");
+                                uspNode = upNode.SelectSingleNode("Graph[Name=" + XPathLiteral(s_org) + "]");
                                 if (uspNode != null) {
                                     XmlUtil.SetInnerText(uspNode, "Name", s_dat);
                                 }
@@ -293,11 +294,11 @@ namespace WelleLix {
                     XmlNode tmpNode = pNode.OwnerDocument.SelectSingleNode(tmp[0]);
                     for (int i = 0; i < path.Length; i++) {
                         if (tmpNode != null) {
-                            tmpNode = tmpNode.SelectSingleNode("Graph[Name='" + path[i] + "']/Graphs");
+                            tmpNode = tmpNode.SelectSingleNode("Graph[Name=" + XPathLiteral(path[i]) + "]/Graphs");
                         }
                     }
                     if (tmpNode != null) {
-                        tmpNode = tmpNode.SelectSingleNode("Graph[Name='" + tmp[2] + "']");
+                        tmpNode = tmpNode.SelectSingleNode("Graph[Name=" + XPathLiteral(tmp[2]) + "]");
                         if (tmpNode != null) {
                             pNode.InnerXml = tmpNode.InnerXml;
                         }
@@ -318,7 +319,7 @@ namespace WelleLix {
                 string attval = attr.Value;
                 //[パス],[object名],[比較前値],[比較後値],[Session保管キー名]
                 string []tmp = attval.Split(',');
-                if (tmp.Length < 5) {
+                if (tmp.Length < 6) {
                     GetNodeDataFunc(pNode, tmp);
                     return;
                 }
@@ -525,11 +526,11 @@ namespace WelleLix {
                         XmlNode changeNode = mod;
                         for (int i2 = 0; i2 < p.Length; i2++) {
                             if (changeNode != null) {
-                                changeNode = changeNode.SelectSingleNode("Graph[Name='" + p[i2] + "']/Graphs");
+                                changeNode = changeNode.SelectSingleNode("Graph[Name=" + XPathLiteral(p[i2]) + "]/Graphs");
                             }
                         }
                         if (changeNode != null) {
-                            changeNode = changeNode.SelectSingleNode("Graph[Name='" + orgname + "']");
+                            changeNode = changeNode.SelectSingleNode("Graph[Name=" + XPathLiteral(orgname ?? "") + "]");
                             if (changeNode != null) {
                                 changeNode.InnerXml = pNode.InnerXml;
                                 SetSessionValue(param[2], mod);
@@ -578,7 +579,7 @@ namespace WelleLix {
                 } else {
                     XmlNode tmpNode = pNode.SelectSingleNode("Data[Key='" + path[i][0] + "']/Dat");
                     if (tmpNode != null) {
-                        dat[i] = tmpNode.InnerText;
+                        dat[i] = tmpNode.InnerXml;
                     }
                 }
             }
@@ -600,7 +601,7 @@ namespace WelleLix {
                 XmlNode mod = null;
                 if (param.Length > 6) {
                     string sesskey = param[6];
-                    if (Request.Params[param[7]] != null) {
+                    if (param.Length > 7 && Request.Params[param[7]] != null) {
                         SetSessionValue(param[6], null);
                     }
                     mod = (XmlNode)GetSessionValue(param[6]);

@@ -410,7 +410,7 @@ namespace WelleLix
 			}
 		}
 
-		private static string XPathLiteral(string s)
+		internal static string XPathLiteral(string s)
 		{
 			if(s.IndexOf('\'') < 0)
 			{
