@@ -279,15 +279,15 @@ namespace WelleLix
                                 for (int fno=0;fno<fNode.ChildNodes.Count;fno++)
                                 {
                                     // Each base entry must be "sname:type:title:sm"; fewer than
-                                    // four parts throws. Parts are added as raw markup, so
-                                    // characters such as '<' in them change the XML.
+                                    // four parts throws. Parts are escaped as text before they
+                                    // are added as markup.
                                     string[] divx = fNode.ChildNodes[fno].InnerText.Split(':');
                                     string ndat = "<base>";
-                                    ndat += "<name>"+fNode.ChildNodes[fno].Name+"</name>";
-                                    ndat += "<sname>"+divx[0]+"</sname>";
-                                    ndat += "<type>"+divx[1]+"</type>";
-                                    ndat += "<title>"+divx[2]+"</title>";
-                                    ndat += "<sm>"+divx[3]+"</sm></base>";
+                                    ndat += "<name>"+System.Security.SecurityElement.Escape(fNode.ChildNodes[fno].Name)+"</name>";
+                                    ndat += "<sname>"+System.Security.SecurityElement.Escape(divx[0])+"</sname>";
+                                    ndat += "<type>"+System.Security.SecurityElement.Escape(divx[1])+"</type>";
+                                    ndat += "<title>"+System.Security.SecurityElement.Escape(divx[2])+"</title>";
+                                    ndat += "<sm>"+System.Security.SecurityElement.Escape(divx[3])+"</sm></base>";
                                     // Each assignment to InnerXml reparses the whole content of
                                     // bNode.
                                     bNode.InnerXml += ndat;
