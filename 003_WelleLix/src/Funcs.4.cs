@@ -473,7 +473,7 @@ namespace WelleLix
 				idx = rmsg.IndexOfAny(charlist,idx);
 			}
 
-			if (spos >= 0)
+			if (spos >= 0 && spos < rmsg.Length)
 			{
 				String nroon = rmsg.Substring(spos);
 				if (Convert.ToInt32(nroon) > Convert.ToInt32(dno))
