@@ -625,7 +625,7 @@ public partial class Funcs {
 							if ( xcon != null && topNode.ChildNodes[ic].InnerText == "") {
 								string szTab = ConvertDataDiv ( xcon.Value , '^' , topNode.ChildNodes[ic] );
 								xdbrtlib.RtObject rtb = xfile.GetMyRtObject ( szTab );
-								byte[] bpAll = rtb.GetAllMap ( szTab );
+								byte[] bpAll = ( rtb != null ) ? rtb.GetAllMap ( szTab ) : null;
 								if ( bpAll != null ) {
 									bpAll = AddKansi ( blib , bpAll , topNode.ChildNodes[ic] );
 									int iCn = blib.bm_count ( bpAll , 0 );

@@ -877,6 +877,7 @@ namespace WelleLix
 				// 2と1では、パラメータが評価のされ方が違うから連動しない
 				string sd = MakeRankingParam(flg, sa4[2]);
 				string cnt = MakeRankingParam(flg, sa4[3]);
+				if (local == null) return;
 
 				string s = local.GetRanking(xml, flg, 
 					Convert.ToInt32(sa4[1]), sd, cnt);
@@ -1022,7 +1023,7 @@ namespace WelleLix
 							+ ToXPathLiteral(sf[1]) + "]" + "/items");
 						XmlNode cNode = null;
 						int pos;
-						if (int.TryParse(sf[2], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out pos)) {
+						if (lvNode != null && int.TryParse(sf[2], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out pos)) {
 							cNode = lvNode.SelectSingleNode("item[position()=" + pos.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]");
 						}
 						if (cNode != null) {
