@@ -412,7 +412,7 @@ namespace WelleLix
 						// count sets the number of levels read.
 						TreeSetData tsd = (TreeSetData)arr[i];
 						if(tsd != null){
-							ws.Write("<treelist><pid>" + tsd.pid + "</pid><id>" + tsd.id + "</id><title>" + tsd.title + "</title><cnt>" + tsd.cnt.ToString() + "</cnt></treelist>");
+							ws.Write("<treelist><pid>" + tsd.pid + "</pid><id>" + tsd.id + "</id><title>" + System.Security.SecurityElement.Escape(tsd.title) + "</title><cnt>" + tsd.cnt.ToString() + "</cnt></treelist>");
 						}
 					}
 					ws.Write("</lvl>");
@@ -463,7 +463,7 @@ namespace WelleLix
 				}
 
 				ws.Write("<treelist>");
-				ws.Write("<title>" + tinfo.key[i] + "</title>");
+				ws.Write("<title>" + System.Security.SecurityElement.Escape(tinfo.key[i]) + "</title>");
 				ws.Write("<pid>" + id + "</pid>");
 				ws.Write("<id>" + (i+1).ToString() + "</id>");
 				ws.Write("<cnt>" + cnt.ToString() + "</cnt>");
