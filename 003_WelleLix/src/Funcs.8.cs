@@ -415,7 +415,7 @@ namespace WelleLix
 							ByteFunc bf = new ByteFunc();
 							String sno = "";
 							String nao = ConvertData(datas[1], pNode, null);
-							if (nao != "0" && pNode.ChildNodes.Count == 0) {
+							if (nao != "0" && sNode.ChildNodes.Count == 0) {
 								nao = "0";
 							}
 							if (nao == "0") {
@@ -508,7 +508,7 @@ namespace WelleLix
 						if (nao == "0") {
 							cmap = Kensaku(idx, skey, XmlUtil.GetInnerInt(lNode, "Type", 0), sdat);
 						} else {
-							cmap = GetLastSikiBmp(bf, pNode);
+							cmap = (j > 0) ? GetBmps(rNode.ChildNodes[j - 1].SelectSingleNode("Bmps")) : null;
 							if (cmap != null) {
 								byte[][] tmap = Kensaku(idx, skey, XmlUtil.GetInnerInt(lNode, "Type", 0), sdat);
 								if (nao == "1") {
