@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Collections;
 using System.IO;
+using System.Security;
 using EvsaVik;
 using xdbrtlib;
 
@@ -222,7 +223,7 @@ namespace WelleLix
 								{
 									for (int j = 0; j < datas.Length; j++)
 									{
-										string stx = GetXmlNodeByDat(pr, "List", path, datas[j], "Idx", aidx[0]);
+										string stx = GetXmlNodeByDat(pr, "List", path, datas[j], "Idx", aidx[i]);
 										lws.Write(stx);
 									}
 								}
@@ -507,7 +508,7 @@ namespace WelleLix
                                 // hmap
                                 for (int j = 0; j < hdatas.ChildNodes.Count; j++)
                                 {
-                                    st.Write("<Col><Item>" + XmlUtil.GetInnerText(hdatas.ChildNodes[j], "Title", "") +
+                                    st.Write("<Col><Item>" + SecurityElement.Escape(XmlUtil.GetInnerText(hdatas.ChildNodes[j], "Title", "")) +
                                         "</Item></Col>");
                                 }
                                 st.Write("</Cols></Row>");
@@ -515,7 +516,7 @@ namespace WelleLix
                                 // vmap
                                 for (int j = 0; j < vdatas.ChildNodes.Count; j++)
                                 {
-                                    st.Write("<Row><Cols><Col><Item>" + XmlUtil.GetInnerText(vdatas.ChildNodes[j], "Title", "") +
+                                    st.Write("<Row><Cols><Col><Item>" + SecurityElement.Escape(XmlUtil.GetInnerText(vdatas.ChildNodes[j], "Title", "")) +
                                         "</Item></Col>");
                                     for (int k = 0; k < hdatas.ChildNodes.Count; k++)
                                     {
@@ -622,13 +623,14 @@ namespace WelleLix
                         {
                             string id = Request.Params[v + "Item"]; // V/HItem
 
-                            if (id != null)
+                            int idn;
+                            if (id != null && int.TryParse(id, out idn))
                             {
                                 string ItemTitle = Request.Params[v + "ItemTitle"]; // V/HItemTitle
                                 string ItemValue = Request.Params[v + "ItemValue"]; // V/HItemValue
 
                                 XmlNode pUNode = pNode.SelectSingleNode("Map[position()=" + mtab.ToString() + "]/" +
-                                    v + "MapItem/Dats/Dat[position()=" + id + "]");
+                                    v + "MapItem/Dats/Dat[position()=" + idn.ToString() + "]");
                                 if (pUNode != null)
                                 {
                                     XmlUtil.SetInnerText(pUNode, "Title", ItemTitle);
@@ -640,13 +642,14 @@ namespace WelleLix
                         {
                             string id = Request.Params[v + "Item"]; // V/HItem
 
-                            if (id != null)
+                            int idn;
+                            if (id != null && int.TryParse(id, out idn))
                             {
                                 XmlNode pUNode = pNode.SelectSingleNode("Map[position()=" + mtab.ToString() + "]/" +
                                     v + "MapItem/Dats");
                                 if (pUNode != null)
                                 {
-                                    XmlNode pCNode = pUNode.SelectSingleNode("Dat[position()=" + id + "]");
+                                    XmlNode pCNode = pUNode.SelectSingleNode("Dat[position()=" + idn.ToString() + "]");
                                     if (pCNode != null)
                                     {
                                         pUNode.RemoveChild(pCNode);
@@ -671,9 +674,10 @@ namespace WelleLix
 				string[] arr = attr.Value.Split(',');
 
 				string s = ConvertData(arr[1], pNode, null);
-				if (s != null)
+				int sn;
+				if (s != null && int.TryParse(s, out sn))
 				{
-					XmlNode pDNode = pNode.SelectSingleNode(arr[0] + "[position()=" + s + "]");
+					XmlNode pDNode = pNode.SelectSingleNode(arr[0] + "[position()=" + sn.ToString() + "]");
 					if (pDNode != null)
 					{
 						for (int i = 2; i < arr.Length; i++)
