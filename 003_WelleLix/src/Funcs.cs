@@ -1029,11 +1029,32 @@ namespace WelleLix
             string retstr = ConvertData(dat, fNode, null);
             if (retstr != null)
             {
-                // The resolved text is set as InnerXml, so markup in it becomes nodes and bare '<'
-                // or '&' make it throw. A null result leaves the node untouched.
-                fNode.InnerXml = retstr;
+                // Text that came from the request is set as plain text. Any other resolved text is
+                // set as InnerXml, so markup in it becomes nodes. A null result leaves the node
+                // untouched.
+                if (IsRequestSource(dat, fNode))
+                {
+                    fNode.InnerText = retstr;
+                }
+                else
+                {
+                    fNode.InnerXml = retstr;
+                }
             }
             return retstr;
+        }
+
+        // Tells whether the alternative that ConvertData picks for dat reads from the request.
+        private bool IsRequestSource(string dat, XmlNode fNode)
+        {
+            foreach (string d in dat.Replace("->", "\t").Split('\t'))
+            {
+                if (ConvertDataSub(d, fNode, null, 0) != null)
+                {
+                    return d.StartsWith("#");
+                }
+            }
+            return false;
         }
 
         // SetAttributeText: 属性に設定データのセット
