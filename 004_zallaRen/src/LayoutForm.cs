@@ -445,7 +445,7 @@ namespace zallaRen
 		/// </summary>
 		public void DispLayout(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
-			MainInfo mi =(MainInfo)this.treeView1.SelectedNode.Tag;
+			MainInfo mi = GetSelectionMainInfo();
 			if (mi != null){
 				m_page = 1;
 				m_dpi = null;
@@ -580,7 +580,7 @@ namespace zallaRen
 		/// </summary>
 		public void ShowPage()
 		{
-			if (this.treeView1.SelectedNode != null){
+			if (this.treeView1.SelectedNode != null && this.treeView1.SelectedNode.Tag != null){
 				MainInfo mi =(MainInfo)this.treeView1.SelectedNode.Tag;
 				DocPageInfo dpi = null;
 				string[] Sdos = GetDispSDO();
@@ -1007,7 +1007,7 @@ namespace zallaRen
 					// The profile key used to find the layout file depends on whether a login is
 					// set.
 					if (this.m_login != ""){
-						lfile = m_pfile.GetProfileString("Lay3","LayoutPrint","共有/Layout.xml");
+						lfile = m_pfile.GetProfileString("Lay3","LayoutPrint","共有/Layout");
 					}
 					else{
 						lfile = m_pfile.GetProfileString("SLayoutPrint","LayoutFileDvd","Layout");
@@ -1223,9 +1223,9 @@ namespace zallaRen
 		public void ZuDisp(myLayout.myLayoutRec mdr)
 		{
 			if (mdr.zuLink == 1){
-				MainInfo mi = (MainInfo)this.treeView1.SelectedNode.Tag;
+				MainInfo mi = GetSelectionMainInfo();
 				myLayout.SubDrawInfo subr = GetZuInfo(mdr.zuText);
-				if (subr != null){
+				if (subr != null && mi != null){
 					byte[] b = null;
 					if (m_idx != null){
 						xdbrtlib.RtObject rtmain = m_xserver.GetMyObject(m_idx[mi.Id],"main");
@@ -1265,7 +1265,7 @@ namespace zallaRen
 					}
 				}
 			}
-			else if (mdr.zuLink == 2){
+			else if (mdr.zuLink == 2 && GetSelectionMainInfo() != null){
 				// An existing MDI child named "Sansyous" is reused and brought forward. A new one
 				// is created only when none is open.
 				m_ssform = (Sansyous)GetForm("Sansyous");

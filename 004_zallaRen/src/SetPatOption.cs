@@ -55,7 +55,7 @@ namespace zallaRen
 			m_prfont.Text = m_pfile.GetProfileString("LayoutPrint","FontName","ＭＳ 明朝");
 			m_slfont.Text = m_pfile.GetProfileString("SLayoutPrint","FontName","ＭＳ 明朝");
 			m_slfile.Text = m_pfile.GetProfileString("SLayoutPrint","LayoutFileDvd","Layout");
-			m_lay3.Text = m_pfile.GetProfileString("Lay3","LayoutPrint","共有/Layout.xml");
+			m_lay3.Text = m_pfile.GetProfileString("Lay3","LayoutPrint","共有/Layout");
 			m_lay3.Enabled = m_login != "";
 			m_lafont.Text = m_pfile.GetProfileString("LayoutForm","FontName","ＭＳ 明朝");
 			m_wheel.Value = Math.Max(1,Math.Min(10,m_pfile.GetProfileInt("LayoutForm","WhellJump",1)));
@@ -63,7 +63,7 @@ namespace zallaRen
 		}
 		private void button1_Click(object sender, System.EventArgs e)
 		{
-			m_chglay3 = m_lay3.Text != m_pfile.GetProfileString("Lay3","LayoutPrint","共有/Layout.xml");
+			m_chglay3 = m_lay3.Text != m_pfile.GetProfileString("Lay3","LayoutPrint","共有/Layout");
 			m_pfile.WriteProfileString("LayoutPrint","FontName",m_prfont.Text);
 			m_pfile.WriteProfileString("SLayoutPrint","FontName",m_slfont.Text);
 			m_pfile.WriteProfileString("SLayoutPrint","LayoutFileDvd",m_slfile.Text);
