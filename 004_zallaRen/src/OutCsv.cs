@@ -563,15 +563,16 @@ namespace zallaRen
 			string kugiri = ",";
 			if (oci.Kugiri == 1)
 				kugiri = "\t";
-			if (mdat != null)
+			string[][] rdat = (mdat != null) ? mdat : kdat;
+			if (rdat != null)
 			{
-				for (int i = 0; i < mdat.Length; i++)
+				for (int i = 0; i < rdat.Length; i++)
 				{
 					int mno = 0;
 					int kno = 0;
 					int jno = 0;
-					// kno and jno advance only for items from their own source, while mno advances
-					// for every item, so the main value used follows the item's overall position.
+					// mno, kno and jno each advance only for items from their own source, so each
+					// value used follows the item's position within that source.
 					for (int j = 0; j < oci.Items.Count; j++)
 					{
 						if (j > 0)
@@ -590,6 +591,7 @@ namespace zallaRen
 									ss = GetMultData(mdat[i][mno], ",");
 								m_ws.Write("\"" + ss + "\"");
 							}
+							mno++;
 						}
 						else if (oi.Source == "keys")
 						{
@@ -605,8 +607,9 @@ namespace zallaRen
 						else if (oi.Source == "jcode")
 						{
 							string jd = "";
-							if (jdat[i][jno] != null)
-								jd = jdat[i][jno];
+							int jcol = GetKeyNoByPath(jpaths, oi.Key);
+							if (jcol > -1 && jdat[i][jcol] != null)
+								jd = jdat[i][jcol];
 							if (oi.Type == "")
 								m_ws.Write("\"" + jd + "\"");
 							else
@@ -616,7 +619,6 @@ namespace zallaRen
 							}
 							jno++;
 						}
-						mno++;
 					}
 					m_ws.Write("\r\n");
 					m_lines++;
@@ -673,7 +675,8 @@ namespace zallaRen
 			int mult = GetMultDataNo(oci.Items);
 			if (mult > -1)
 			{
-				for (int i = 0; i < mdat.Length; i++)
+				string[][] rdat = (mdat != null) ? mdat : kdat;
+				for (int i = 0; i < rdat.Length; i++)
 				{
 					int mno = 0;
 					int kno = 0;
@@ -711,8 +714,9 @@ namespace zallaRen
 						else if (oi.Source == "jcode")
 						{
 							string ss = "";
-							if (jdat[i][jno] != null)
-								ss = jdat[i][jno];
+							int jcol = GetKeyNoByPath(jpaths, oi.Key);
+							if (jcol > -1 && jdat[i][jcol] != null)
+								ss = jdat[i][jcol];
 							if (oi.Type == "")
 								jds[j] = ss;
 							else
