@@ -349,6 +349,19 @@ namespace zallaRen
 			return (byte[][])pp[i];
 		}
 
+		private byte[][] CloneBitmaps(byte[][] src)
+		{
+			byte[][] dst=(byte[][])src.Clone();
+			for (int k=0;k<dst.Length;k++)
+			{
+				if (dst[k]!=null)
+				{
+					dst[k]=(byte[])dst[k].Clone();
+				}
+			}
+			return dst;
+		}
+
 		/// <summary>
 		/// Folds a single-operator chain from left to right. With flg 0 it splits only on "*"
 		/// (AND); with flg 1 it splits only on "+" (OR).
@@ -384,7 +397,7 @@ namespace zallaRen
 							{
 								// The first operand is cloned so that the following in-place
 								// AND/OR does not overwrite the bitmap array stored in pp.
-								s=(byte[][])ss.Clone();
+								s=CloneBitmaps(ss);
 							}
 							else if (oprt==1)
 							{
@@ -415,8 +428,8 @@ namespace zallaRen
 				}
 				else
 				{
-					// The operand after the final operator is looked up but never merged into s;
-					// only a lone operand, where oprt is still -1, is used.
+					// The operand after the final operator is merged into s; a lone operand,
+					// where oprt is still -1, is cloned.
 					if (fp<ronri.Length)
 					{
 						si=ronri.Substring(fp);
@@ -425,16 +438,21 @@ namespace zallaRen
 						{
 							if (oprt==-1)
 							{
-								s=(byte[][])ss.Clone();
+								s=CloneBitmaps(ss);
 							}
 							else if (oprt==1)
 							{
 								if (s!=null)
 								{
+									bf.Cdrom_bm_and(s, ss, 0);
 								}
 							}
 							else if (oprt==2)
 							{
+								if (s!=null)
+								{
+									bf.Cdrom_bm_or(s, ss, 0);
+								}
 							}
 						}
 					}
@@ -446,8 +464,8 @@ namespace zallaRen
 
 		/// <summary>
 		/// Recursive evaluator for bracketed expressions: results are stored in pp under fresh slot
-		/// numbers starting at np, and each bracket or term is replaced by its slot number before
-		/// evaluation continues.
+		/// numbers starting at np, and each bracket or term is replaced by its 1-based operand
+		/// number (slot plus one) before evaluation continues.
 		/// </summary>
 		private object CalcKenItem(string ronri,Hashtable pp,int np)
 		{
@@ -465,9 +483,9 @@ namespace zallaRen
 					m=StringUtil.GetTojiKakko(ronri,p+1);
 					ri=ronri.Substring(p+1,m-p-1);
 					pp[np]=CalcKenItem(ri,pp,np);
-					// The whole bracket text is replaced by its slot number, so every identical
+					// The whole bracket text is replaced by its operand number, so every identical
 					// copy of that bracket is rewritten with the same number in one step.
-					ronri=ronri.Replace("("+ri+")",np.ToString());
+					ronri=ronri.Replace("("+ri+")",(np+1).ToString());
 					np++;
 				}
 				else
@@ -488,7 +506,7 @@ namespace zallaRen
 					{
 						s=ronri.Substring(p,m-p);
 						pp[np]=CalcKenItem(s,pp,np);
-						ri+=np.ToString();
+						ri+=(np+1).ToString();
 						ri+=ronri.Substring(m,1);
 						np++;
 					}
@@ -500,7 +518,7 @@ namespace zallaRen
 					{
 						s=ronri.Substring(p);
 						pp[np]=CalcKenItemSub(s,pp,np,0);
-						ri+=np.ToString();
+						ri+=(np+1).ToString();
 						np++;
 					}
 					p=-1;
