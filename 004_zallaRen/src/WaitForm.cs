@@ -361,9 +361,8 @@ namespace zallaRen
                         SikiInfo sva = new SikiInfo(m_rrx);
                         sva.m_xserver = m_xserver;
                         sva.m_cdroms = m_cdroms;
-                        // The progress label names only the first disc, and this line throws if
-                        // m_cdroms[0] is null.
-                        m_msg = m_cdroms[0].cdtype + m_cdroms[0].hdate + m_cdroms[0].nban + ": 検索 ・・・";
+                        // The progress label names only the first disc, when that slot holds one.
+                        m_msg = (m_cdroms[0] != null ? m_cdroms[0].cdtype + m_cdroms[0].hdate + m_cdroms[0].nban + ": " : "") + "検索 ・・・";
                         mWriteStatDelegate = new WaitForm.WriteStatDelegate(this.WriteStat);
                         this.Invoke(mWriteStatDelegate);
 
@@ -389,11 +388,13 @@ namespace zallaRen
                             else
                             {
                                 mis_total = 0;
-                                // This loop dereferences every entry of m_cdroms, so a null slot
-                                // throws here even though the outer loop skips null discs.
+                                // Null slots are skipped here, as in the outer loop.
                                 for (int j = 0; j < m_cdroms.Length; j++)
                                 {
-                                    mis_total += m_cdroms[j].m_cdlst.Count;
+                                    if (m_cdroms[j] != null)
+                                    {
+                                        mis_total += m_cdroms[j].m_cdlst.Count;
+                                    }
                                 }
                             }
 
@@ -460,8 +461,8 @@ namespace zallaRen
         private void backgroundWorker1_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             // The form has no control box, so finishing the work is what closes it. It returns OK
-            // even when DoWork threw, and callers can tell only by the fields it filled.
-            DialogResult = DialogResult.OK;
+            // when DoWork completed, and Abort when DoWork threw.
+            DialogResult = (e.Error != null) ? DialogResult.Abort : DialogResult.OK;
         }
 
     }
