@@ -593,8 +593,8 @@ namespace PDvdMaker
                     {
                         PatCopy(ppath + ".xml", m_pdn + @"\Work\" + mi.ks + @"\" + mi.file + ".xml");
                         PatCopy(ppath + ".tif", m_pdn + @"\Work\" + mi.ks + @"\" + mi.file + ".tif");
-                        // The .pos file is copied third; if a later copy throws, the .pos already
-                        // in place makes a retry skip this document while no Doc node was written.
+                        // The .pos file is copied third; if a later copy throws, the handler below
+                        // removes the files copied so far, the .pos among them.
                         PatCopy(ppath + ".pos", m_pdn + @"\Work\" + mi.ks + @"\" + mi.file + ".pos");
                         PatCopy(ppath + ".txt", m_pdn + @"\Work\" + mi.ks + @"\" + mi.file + ".txt");
                         PatCopy(ppath + ".img", m_pdn + @"\Work\" + mi.ks + @"\" + mi.file + ".img");
@@ -662,8 +662,18 @@ namespace PDvdMaker
                 }
                 catch (IOException)
                 {
-                    // Files copied before the failure stay in the work folder and are not rolled
-                    // back.
+                    // Files copied before the failure are removed again, so a later attempt
+                    // starts from an empty slot.
+                    string wf = m_pdn + @"\Work\" + mi.ks + @"\" + mi.file;
+                    PatDel(wf + ".pos");
+                    PatDel(wf + ".xml");
+                    PatDel(wf + ".tif");
+                    PatDel(wf + ".txt");
+                    PatDel(wf + ".img");
+                    PatDel(wf + ".pdf");
+                    PatDel(wf + ".key");
+                    PatDelDir(wf);
+                    PatDelAmen(wf);
                     return "その他登録に失敗しました。";
                 }
             }
