@@ -131,6 +131,9 @@ namespace xdbrtlib
 					}
 				}
 				catch {
+					remotear.Clear();
+					portar.Clear();
+					m_cotables.Clear();
 				}
 			}
 			else {
@@ -448,13 +451,15 @@ namespace xdbrtlib
 		///////////////////////////////////////////////////////////////////////////
 		public int AddCo( string nco, string nname, int binary )
 		{
+			int rt = -1;
 			if ( remotear.Count > 0 ) {
 				RtObject remote = (RtObject)remotear[0];
 				if ( remote != null ) {
 					remote.AddCo( nco, nname, binary );
+					rt = 0;
 				}
 			}
-			return 0;
+			return rt;
 		}
 		///////////////////////////////////////////////////////////////////////////
 		public int AddTable( string co, string table, string node, string [] nai, string mkey, int no )
@@ -495,13 +500,15 @@ namespace xdbrtlib
 		///////////////////////////////////////////////////////////////////////////
 		public int UpdCoName( string co, string nname )
 		{
+			int rt = -1;
 			if ( remotear.Count > 0 ) {
 				RtObject remote = (RtObject)remotear[0];
 				if ( remote != null ) {
 					remote.UpdCoName( co, nname );
+					rt = 0;
 				}
 			}
-			return 0;
+			return rt;
 		}
 		///////////////////////////////////////////////////////////////////////////
 		public ArrayList GetTableInfos( string co )
@@ -834,8 +841,9 @@ namespace xdbrtlib
 		///////////////////////////////////////////////////////////////////////////
 		public RtObject GetPortRemote( XdbServer xdbs, string port )
 		{
-			for ( int i = 0; i < xdbs.m_ports.Length; i++ ) {
-				if ( xdbs.m_ports[i] == port ) {
+			for ( int i = 0; i < xdbs.portar.Count; i++ ) {
+				string [] pp = ((string)xdbs.portar[i]).Split( new char [] {':'} );
+				if ( pp[1] == port ) {
 					return (RtObject)xdbs.remotear[i];
 				}
 			}
