@@ -51,13 +51,14 @@ public class cMailTests
 			Form f = FormsExample.Program.MailHost(c, ms.Dir, "mail.xml");
 			f.Show();
 			int n = 0;
-			for (int i = 0; i < 400 && n < 2; i++)
+			// until the round has ended: h2's message shown, then both mails kept under the lock
+			for (int i = 0; i < 400 && n < 4; i++)
 			{
 				Application.DoEvents();
 				Thread.Sleep(50);
 				lock (c.m_doc)
 				{
-					n = c.m_doc.SelectNodes("/top/Hosts/Host/lists/list").Count;
+					n = c.m_mbox.Visible ? c.m_doc.SelectNodes("/top/Hosts/Host/lists/list | /top/Hosts/Host[id='h1']/recs/rec").Count : 0;
 				}
 			}
 			f.Close();
