@@ -157,7 +157,7 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		File.WriteAllText(Path.Combine(cdn, "JCode.xml"), "<top><SelectJCodes/><SetJCodes><SetJCode><Code>J1</Code><Title>社内分類</Title></SetJCode></SetJCodes></top>");
 		File.WriteAllText(Path.Combine(cdn, "JCode", "A20050304.xml"), "<top><Docs><Doc><dockey>A@2005012346</dockey><JCodes><JCode><Code>J1</Code><Data>X1</Data></JCode></JCodes></Doc></Docs></top>");
 		File.WriteAllText(Path.Combine(cdn, "Def", "OutCsv.xml"), "<top><OutInfo><OutDir/></OutInfo><OutCsvs><OutCsv><Title>一覧</Title><File>list</File>"
-			+ "<Header>True</Header><Kugiri>0</Kugiri><Items><Item>main:wpn</Item><Item>keys:IC</Item><Item>jcode:J1</Item></Items></OutCsv></OutCsvs></top>");
+			+ "<Header>True</Header><Kugiri>0</Kugiri><Items><Item>keys:IC</Item><Item>main:wpn</Item><Item>jcode:J1</Item></Items></OutCsv></OutCsvs></top>");
 		// WaitType 2 reads the discs
 		WaitForm wf = new WaitForm();
 		wf.m_pfile = m_pfile;
@@ -183,8 +183,8 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		oc.GoOutCsv(lv);
 		oc.Close();
 		host.Close();
-		Assert.Equal(new string[] { "文献番号,国際特許分類,社内分類", "\"特開2005-012346\",\"G06F  12/00    20060101A,G06F  17/30    20060101A\",\"X1\"",
-			"\"特開2005-012347\",\"B65H   5/06    20060101A\",\"\"" },
+		Assert.Equal(new string[] { "国際特許分類,文献番号,社内分類", "\"G06F  12/00    20060101A,G06F  17/30    20060101A\",\"特開2005-012346\",\"X1\"",
+			"\"B65H   5/06    20060101A\",\"特開2005-012347\",\"\"" },
 			File.ReadAllLines(Path.Combine(cdn, "list.csv"), Encoding.GetEncoding("shift_jis")));
 	}
 

@@ -150,6 +150,9 @@ public class FullTextTests : IClassFixture<XdbServerFixture>
 		string[][] paths = pc.GetPathInfo("main", new string[] { "file" }, 0);
 		string[][] rows = pc.GetDatasByMap(paths, pc.KaniKensaku(dn, "東京精機"));
 		Assert.Equal("2005012345,2005012347", string.Join(",", Array.ConvertAll(rows, r => r[0])));
+		// the documents of each kind, as the graphs ask
+		rows = pc.GetDatasByMap(paths, pc.Kensaku("全文", "東京精機", null));
+		Assert.Equal("2005012345,2005012347", string.Join(",", Array.ConvertAll(rows, r => r[0])));
 		Assert.Empty(pc.GetDatasByMap(paths, pc.Kensaku("全文", "該当なし")));
 		pc.Close();
 		Directory.Delete(dn, true);

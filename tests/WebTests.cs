@@ -200,6 +200,12 @@ public class WebTests : IClassFixture<WebServiceFixture>
 		Assert.Contains("value=\"1*2\"", p);
 		Assert.Contains("id=\"cnt\">1<", p);
 		Assert.Equal("特開2005-012345", Docs(p));
+		// steps that narrow the last one ("nao=1"), the first of them in a new session
+		c = m_fx.Post("/Patent/Siki.myu", "", "sample:sample", "x")[1];
+		Assert.Contains("value=\"1\"", Page2(c, "key=IC&nao=1&val=G06F*&add=1&ronri="));
+		p = Page2(c, "key=PA&nao=1&val=" + Enc("東京*") + "&add=1&ronri=1");
+		Page2(c, "ronri=" + Enc(Regex.Match(p, "name=\"ronri\" value=\"([^\"]*)\"").Groups[1].Value) + "&title=f2&write=1");
+		Assert.Equal("特開2005-012345", Docs(Page("/Patent/Siki.myu", "title=f2&read=1")));
 	}
 	string Page2(string cookie, string body)
 	{

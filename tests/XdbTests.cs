@@ -151,6 +151,8 @@ public class XdbTests : IClassFixture<XdbServerFixture>
 		Assert.Equal("B1", Codes(m_rt.GetDatas("sample", "save", paths, "note", "x")));
 		byte[] map = m_rt.GetMap("sample", "save", "name", "み*");
 		Assert.Equal("A2", Codes(m_rt.GetDatasByMap("sample", "save", paths, map)));
+		// both sides of "and" must hold
+		Assert.Equal(0, new ByteFunc().bm_count(m_rt.GetMap("sample", "save", "note", "x and z"), 0));
 		Assert.Equal(new int[] { 0, 1, 3 }, m_rt.GetNos("sample", "save", "code", "A*", 10)[0]);
 		Assert.Equal("ぶどう", m_rt.GetDataByNo("sample", "save", paths, 2)[4]);
 		Assert.Equal("<doc id=\"2\"><code>B1</code><name>ぶどう</name><note>x</note></doc>", m_rt.GetNode("sample", "save", "code", "B1"));
@@ -161,6 +163,7 @@ public class XdbTests : IClassFixture<XdbServerFixture>
 	{
 		string[][] paths = NewTable("node");
 		Assert.Equal(3, m_rt.AddNode("sample", "node", "<doc><code>C1</code><name>もも</name></doc>"));
+		Assert.Equal(4, m_rt.AddNode("sample", "node", "<doc><code>R&amp;D</code></doc>"));
 		m_rt.UpdNode("sample", "node", "<doc id=\"1\"><code>A2</code><name>いちご</name></doc>");
 		m_rt.DelNode("sample", "node", "<doc id=\"2\"/>");
 		m_rt.Commit("sample", "node");
@@ -170,7 +173,8 @@ public class XdbTests : IClassFixture<XdbServerFixture>
 		Assert.Null(m_rt.GetDatas("sample", "node", paths, "code", "B1"));
 		m_rt.DeleteByNos("sample", "node", new int[][] { new int[] { 0 } });
 		m_rt.Commit("sample", "node");
-		Assert.Equal("A2 C1", Codes(m_rt.GetDatas("sample", "node", paths, null, null)));
+		// values come back as the XML text they are kept in
+		Assert.Equal("A2 C1 R&amp;D", Codes(m_rt.GetDatas("sample", "node", paths, null, null)));
 		Assert.Null(m_rt.GetDataByNo("sample", "node", paths, 0));
 	}
 
