@@ -39,7 +39,7 @@ namespace EvsaVik
 		}
 
 		/// <summary>
-		/// Where a cd of idcount.dat names a sub host, gProDB.2.cs asks it through CdMapInfo.
+		/// Where a cd of idcount.dat names a sub host, gProDB.CdMapInfo.cs asks it through CdMapInfo.
 		/// </summary>
 		partial void GetSubPCode(string sub,Hashtable ht,int cdid,int count,int lvl,int pcode,ref byte[] rb);
 
