@@ -1026,35 +1026,27 @@ namespace WelleLix
         // dat   : 参照データ
         public string SetNodeText(XmlNode fNode, string dat)
         {
-            string retstr = ConvertData(dat, fNode, null);
-            if (retstr != null)
-            {
-                // Text that came from the request is set as plain text. Any other resolved text is
-                // set as InnerXml, so markup in it becomes nodes. A null result leaves the node
-                // untouched.
-                if (IsRequestSource(dat, fNode))
-                {
-                    fNode.InnerText = retstr;
-                }
-                else
-                {
-                    fNode.InnerXml = retstr;
-                }
-            }
-            return retstr;
-        }
-
-        // Tells whether the alternative that ConvertData picks for dat reads from the request.
-        private bool IsRequestSource(string dat, XmlNode fNode)
-        {
+            // The alternatives are tried as ConvertData tries them: the first that is not null
+            // wins. Text that came from the request is set as plain text. Any other resolved text
+            // is set as InnerXml, so markup in it becomes nodes. A null result leaves the node
+            // untouched.
             foreach (string d in dat.Replace("->", "\t").Split('\t'))
             {
-                if (ConvertDataSub(d, fNode, null, 0) != null)
+                string retstr = ConvertDataSub(d, fNode, null, 0);
+                if (retstr != null)
                 {
-                    return d.StartsWith("#");
+                    if (d.StartsWith("#"))
+                    {
+                        fNode.InnerText = retstr;
+                    }
+                    else
+                    {
+                        fNode.InnerXml = retstr;
+                    }
+                    return retstr;
                 }
             }
-            return false;
+            return null;
         }
 
         // SetAttributeText: 属性に設定データのセット
