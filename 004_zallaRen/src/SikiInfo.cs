@@ -369,7 +369,6 @@ namespace zallaRen
 		private object CalcKenItemSub(string ronri,Hashtable pp,int np,int flg)
 		{
 			byte[][] s=null;
-			byte[][] ss=null;
 			ByteFunc bf=new EvsaVik.ByteFunc();
 			string si;
 			int fp,m;
@@ -390,30 +389,7 @@ namespace zallaRen
 					if (m>fp)
 					{
 						si=ronri.Substring(fp,m-fp);
-						ss=GetPPKenItem(si,pp);
-						if (ss!=null)
-						{
-							if (oprt==-1)
-							{
-								// The first operand is cloned so that the following in-place
-								// AND/OR does not overwrite the bitmap array stored in pp.
-								s=CloneBitmaps(ss);
-							}
-							else if (oprt==1)
-							{
-								if (s!=null)
-								{
-									bf.Cdrom_bm_and(s, ss, 0);
-								}
-							}
-							else if (oprt==2)
-							{
-								if (s!=null)
-								{
-									bf.Cdrom_bm_or(s, ss, 0);
-								}
-							}
-						}
+						s=MergeOperand(s,GetPPKenItem(si,pp),oprt,bf);
 						si=ronri.Substring(m,1);
 						if (si=="*")
 						{
@@ -433,30 +409,40 @@ namespace zallaRen
 					if (fp<ronri.Length)
 					{
 						si=ronri.Substring(fp);
-						ss=GetPPKenItem(si,pp);
-						if (ss!=null)
-						{
-							if (oprt==-1)
-							{
-								s=CloneBitmaps(ss);
-							}
-							else if (oprt==1)
-							{
-								if (s!=null)
-								{
-									bf.Cdrom_bm_and(s, ss, 0);
-								}
-							}
-							else if (oprt==2)
-							{
-								if (s!=null)
-								{
-									bf.Cdrom_bm_or(s, ss, 0);
-								}
-							}
-						}
+						s=MergeOperand(s,GetPPKenItem(si,pp),oprt,bf);
 					}
 					fp=-1;
+				}
+			}
+			return s;
+		}
+
+		/// <summary>
+		/// Merges the operand ss into s by oprt: -1 (the first operand) sets s to a copy of ss, so
+		/// that the following in-place AND/OR does not overwrite the bitmap array stored in pp; 1
+		/// ANDs and 2 ORs. A missing operand leaves s as it is.
+		/// </summary>
+		private byte[][] MergeOperand(byte[][] s,byte[][] ss,int oprt,ByteFunc bf)
+		{
+			if (ss!=null)
+			{
+				if (oprt==-1)
+				{
+					s=CloneBitmaps(ss);
+				}
+				else if (oprt==1)
+				{
+					if (s!=null)
+					{
+						bf.Cdrom_bm_and(s, ss, 0);
+					}
+				}
+				else if (oprt==2)
+				{
+					if (s!=null)
+					{
+						bf.Cdrom_bm_or(s, ss, 0);
+					}
 				}
 			}
 			return s;
