@@ -570,8 +570,7 @@ namespace zallaRen
 				{
 					int mno = 0;
 					int kno = 0;
-					int jno = 0;
-					// mno, kno and jno each advance only for items from their own source, so each
+					// mno and kno each advance only for items from their own source, so each
 					// value used follows the item's position within that source.
 					for (int j = 0; j < oci.Items.Count; j++)
 					{
@@ -617,7 +616,6 @@ namespace zallaRen
 								string ss = GetMultData(jd, ",");
 								m_ws.Write("\"" + ss + "\"");
 							}
-							jno++;
 						}
 					}
 					m_ws.Write("\r\n");
@@ -680,7 +678,6 @@ namespace zallaRen
 				{
 					int mno = 0;
 					int kno = 0;
-					int jno = 0;
 					int j;
 					for (j = 0; j < oci.Items.Count; j++)
 					{
@@ -721,7 +718,6 @@ namespace zallaRen
 								jds[j] = ss;
 							else
 								mds = ss.Split('\t');
-							jno++;
 						}
 					}
 					// jds keeps only the single-valued items by position, and mds holds the most
