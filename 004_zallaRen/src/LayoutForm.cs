@@ -1222,8 +1222,8 @@ namespace zallaRen
 		/// </summary>
 		public void ZuDisp(myLayout.myLayoutRec mdr)
 		{
+			MainInfo mi = GetSelectionMainInfo();
 			if (mdr.zuLink == 1){
-				MainInfo mi = GetSelectionMainInfo();
 				myLayout.SubDrawInfo subr = GetZuInfo(mdr.zuText);
 				if (subr != null && mi != null){
 					byte[] b = null;
@@ -1265,7 +1265,7 @@ namespace zallaRen
 					}
 				}
 			}
-			else if (mdr.zuLink == 2 && GetSelectionMainInfo() != null){
+			else if (mdr.zuLink == 2 && mi != null){
 				// An existing MDI child named "Sansyous" is reused and brought forward. A new one
 				// is created only when none is open.
 				m_ssform = (Sansyous)GetForm("Sansyous");
@@ -1281,7 +1281,7 @@ namespace zallaRen
 					m_ssform.Activate();
 				}
 				string[] zd = mdr.zuText.Split('\t');
-				m_ssform.m_mi = (MainInfo)this.treeView1.SelectedNode.Tag;
+				m_ssform.m_mi = mi;
 				m_ssform.m_link = zd[0];
 				m_ssform.m_sdo = zd[1];
 				m_ssform.SetLayout();
