@@ -1119,6 +1119,23 @@ namespace EvsaVik
 		}
 
 		/// <summary>
+		/// The data of block db, read once and kept in m_lastbd until another block is asked for.
+		/// The worker threads share it, so it is read and kept under this KeyDoc's lock.
+		/// </summary>
+		public BlockData GetLastBlockData(DocBlock db, Encoding enc)
+		{
+			lock(this)
+			{
+				if(db.no != m_lastbno)
+				{
+					m_lastbno = db.no;
+					m_lastbd = db.ReadKeyBlockData(m_dn,m_skey,enc);
+				}
+				return m_lastbd;
+			}
+		}
+
+		/// <summary>
 		/// With len above -1, each boundary key longer than len is cut to len bytes before
 		/// comparing, so a prefix matches blocks whose boundary starts with it. len -1 compares
 		/// full keys. Returns -1 when no boundary is at or after the key, including when there are
@@ -1150,11 +1167,7 @@ namespace EvsaVik
 					{
 						bef = Compare(datdat,t_db.buf);
 					}
-					if(bef == 0)
-					{
-						eno = ef;
-					}
-					else if(bef < 0)
+					if(bef <= 0)
 					{
 						eno = ef;
 					}
@@ -1713,16 +1726,7 @@ namespace EvsaVik
 						MemoryStream t_mp = new MemoryStream(t_kcnt / 8 + 1);
 						// m_lastbd caches the last block read, so repeated requests for the same
 						// block skip the read.
-						BlockData t_lbd = null;
-						lock(t_kd)
-						{
-							if(t_db.no != t_kd.m_lastbno)
-							{
-								t_kd.m_lastbno = t_db.no;
-								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
-							}
-							t_lbd = t_kd.m_lastbd;
-						}
+						BlockData t_lbd = t_kd.GetLastBlockData(t_db,t_enc);
 						if(t_lbd != null)
 						{
 							t_lbd.ReadKeyMPos(t_bf,t_mp,t_flg,t_dat,t_enc,t_reg);
@@ -1819,16 +1823,7 @@ namespace EvsaVik
 							byte[] t_bm = new byte[this.t_kcnt / 8 + 1];
 							t_kl.Write(t_bm,0,t_bm.Length);
 							t_kl.Seek(0,SeekOrigin.Begin);
-							BlockData t_lbd = null;
-							lock(t_kd)
-							{
-								if(t_db.no != t_kd.m_lastbno)
-								{
-									t_kd.m_lastbno = t_db.no;
-									t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
-								}
-								t_lbd = t_kd.m_lastbd;
-							}
+							BlockData t_lbd = t_kd.GetLastBlockData(t_db,t_enc);
 							if(t_lbd != null)
 							{
 								t_lbd.ReadKeyMPos(t_bf,t_kl,t_flg,t_dat,t_enc,t_reg);
@@ -1860,16 +1855,7 @@ namespace EvsaVik
 						{
 							t_db = (DocBlock)t_kd.m_bar[ino];
 						}
-						BlockData t_lbd = null;
-						lock(t_kd)
-						{
-							if(t_db.no != t_kd.m_lastbno)
-							{
-								t_kd.m_lastbno = t_db.no;
-								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
-							}
-							t_lbd = t_kd.m_lastbd;
-						}
+						BlockData t_lbd = t_kd.GetLastBlockData(t_db,t_enc);
 						if(t_lbd != null)
 						{
 							t_lbd.ReadKeyList(t_bf,t_ht,t_flg,t_dat,this.t_withmpos,this.t_kcnt,t_enc,t_reg);
@@ -1889,16 +1875,7 @@ namespace EvsaVik
 						{
 							t_db = (DocBlock)t_kd.m_bar[ino];
 						}
-						BlockData t_lbd = null;
-						lock(t_kd)
-						{
-							if(t_db.no != t_kd.m_lastbno)
-							{
-								t_kd.m_lastbno = t_db.no;
-								t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
-							}
-							t_lbd = t_kd.m_lastbd;
-						}
+						BlockData t_lbd = t_kd.GetLastBlockData(t_db,t_enc);
 						if(t_lbd != null)
 						{
 							t_lbd.ReadMapByOwnData(t_bf,t_ht,t_flg,t_dats,this.t_len,this.t_kcnt,t_enc,t_reg);
@@ -1919,16 +1896,7 @@ namespace EvsaVik
 						if(this.p_gtdbd.bhno[ii][0] == this.m_hno)
 						{
 							t_db = (DocBlock)t_kd.m_bar[this.p_gtdbd.bhno[ii][1]];
-							BlockData t_lbd = null;
-							lock(t_kd)
-							{
-								if(t_db.no != t_kd.m_lastbno)
-								{
-									t_kd.m_lastbno = t_db.no;
-									t_kd.m_lastbd = t_db.ReadKeyBlockData(t_kd.m_dn,t_kd.m_skey,t_enc);
-								}
-								t_lbd = t_kd.m_lastbd;
-							}
+							BlockData t_lbd = t_kd.GetLastBlockData(t_db,t_enc);
 							if(t_lbd != null)
 							{
 								t_lbd.ReadKeyData(t_gdb,t_bf,t_flg,this.p_gtdbd.dat[ii],t_enc,t_reg,ref ino,p_gtdbd.cid);
