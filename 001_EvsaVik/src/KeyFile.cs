@@ -481,9 +481,7 @@ namespace EvsaVik
 				}else{
 					cmp=ByteFunc.Compare(datdat,kb.m_buf);
 				}
-				if(cmp==0){
-					ep=mp;
-				}else if(cmp<0){
+				if(cmp<=0){
 					ep=mp;
 				}else{
 					sp=mp;
