@@ -1664,17 +1664,21 @@ public class KeyIndex
 				}
 			}
 			//　↑　一括反映
-			bno = 0;
-			// Every block is saved with consecutive numbers, so block files are renumbered after a
-			// split.
-			for(kib = (KeyIndexBlock)m_block.GetFirst();kib != null;
-				kib = (KeyIndexBlock)m_block.GetNext()){
-				WriteBlockHead(sw,kib.m_dat,bno);
-				SaveBlock(kib,bno);
-				bno++;
-			}
+			SaveAllBlocks(sw);
 		}
 		sw.Close();
+	}
+	/// <summary>
+	/// Every block is saved with consecutive numbers, so block files are renumbered after a split.
+	/// </summary>
+	private void SaveAllBlocks(StreamWriter sw){
+		int bno = 0;
+		for(KeyIndexBlock kib = (KeyIndexBlock)m_block.GetFirst();kib != null;
+			kib = (KeyIndexBlock)m_block.GetNext()){
+			WriteBlockHead(sw,kib.m_dat,bno);
+			SaveBlock(kib,bno);
+			bno++;
+		}
 	}
 	public void UpdateKeyDatas(MyArray lblock){
 		for(KeyIndexBlock kib = (KeyIndexBlock)lblock.GetFirst();kib != null;
@@ -1728,13 +1732,7 @@ public class KeyIndex
 					}
 				}
 			}
-			bno = 0;
-			for(tokib = (KeyIndexBlock)m_block.GetFirst();tokib != null;
-				tokib = (KeyIndexBlock)m_block.GetNext()){
-				WriteBlockHead(sw,tokib.m_dat,bno);
-				SaveBlock(tokib,bno);
-				bno++;
-			}
+			SaveAllBlocks(sw);
 		}
 		sw.Close();
 	}
