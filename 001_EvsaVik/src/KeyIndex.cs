@@ -670,23 +670,6 @@ public class KeyIndex
 		}
 		return map;
 	}
-	public ArrayList GetKeyDataMap(RtObject remote,ByteFunc bf,KeyIndexBlock kib,int kcnt){
-		ArrayList tar = new ArrayList();
-		MyArray block = kib.m_rec;
-		if(block == null){
-			block = ReadBlock(remote,kib.m_bno);
-		}
-		if(block != null){
-			for(int i=0; i < block.Count; i++){
-				KeyIndexRec kir = (KeyIndexRec)block.Get(i);
-				byte[][] temp = new byte[2][];
-				temp[0] = kir.m_dat;//データ
-				temp[1] = GetMposMap(bf,kir.m_poss,kcnt);
-				tar.Add(temp);
-			}
-		}
-		return tar;
-	}
 	/// <summary>
 	/// Returns key bytes and bitmaps alternating in one array, so entry 2n is a key and 2n+1 is its
 	/// map. Returns null when dats is given or nothing was found.
@@ -1945,18 +1928,6 @@ public class KeyIndex
 	public void WriteBlockHead(StreamWriter sw,byte[] dat,int no){
 		string t = GetString(dat);
 		sw.WriteLine(t);
-	}
-	/// <summary>
-	/// Renames every current block file to its staging name; SaveSubData or SaveBlock later moves
-	/// it back under its new number.
-	/// </summary>
-	public void RenameOldBlockData(string dn){
-		KeyIndexBlock tokib = (KeyIndexBlock)m_block.GetFirst();
-		while(tokib != null){
-			string fn = dn + "\\ki" + m_skey + "\\dat-" + tokib.m_bno.ToString() + ".dat";
-			System.IO.File.Move(fn,fn + "$$$");
-			tokib = (KeyIndexBlock)m_block.GetNext();
-		}
 	}
 	/// <summary>
 	/// Like GetHitBlock, but every block passed over is serialized into bar with the next number,
