@@ -664,16 +664,7 @@ namespace PDvdMaker
                 {
                     // Files copied before the failure are removed again, so a later attempt
                     // starts from an empty slot.
-                    string wf = m_pdn + @"\Work\" + mi.ks + @"\" + mi.file;
-                    PatDel(wf + ".pos");
-                    PatDel(wf + ".xml");
-                    PatDel(wf + ".tif");
-                    PatDel(wf + ".txt");
-                    PatDel(wf + ".img");
-                    PatDel(wf + ".pdf");
-                    PatDel(wf + ".key");
-                    PatDelDir(wf);
-                    PatDelAmen(wf);
+                    PatDelWork(m_pdn + @"\Work\" + mi.ks + @"\" + mi.file);
                     return "その他登録に失敗しました。";
                 }
             }
@@ -848,6 +839,22 @@ namespace PDvdMaker
             SelectAll();
         }
 
+        /// <summary>
+        /// Deletes a registered document's work files: the document, its image, position, text,
+        /// image index, PDF and key files, its folder and its numbered PDFs.
+        /// </summary>
+        public void PatDelWork(string wf)
+        {
+            PatDel(wf + ".xml");
+            PatDel(wf + ".tif");
+            PatDel(wf + ".pos");
+            PatDel(wf + ".txt");
+            PatDel(wf + ".img");
+            PatDel(wf + ".pdf");
+            PatDel(wf + ".key");
+            PatDelDir(wf);
+            PatDelAmen(wf);
+        }
         public void PatDel(string fname)
         {
             if (File.Exists(fname))
@@ -885,15 +892,7 @@ namespace PDvdMaker
             string file = XmlUtil.GetInnerText(xNode, "file", "");
             XmlNode docNode = m_doc.SelectSingleNode("/top/KsInfos/KsInfo[Ks='" + ks + "']/Docs");
 
-            PatDel(m_pdn + @"\Work\" + ks + @"\" + file + ".xml");
-            PatDel(m_pdn + @"\Work\" + ks + @"\" + file + ".tif");
-            PatDel(m_pdn + @"\Work\" + ks + @"\" + file + ".pos");
-            PatDel(m_pdn + @"\Work\" + ks + @"\" + file + ".txt");
-            PatDel(m_pdn + @"\Work\" + ks + @"\" + file + ".img");
-            PatDel(m_pdn + @"\Work\" + ks + @"\" + file + ".pdf");
-            PatDel(m_pdn + @"\Work\" + ks + @"\" + file + ".key");
-            PatDelDir(m_pdn + @"\Work\" + ks + @"\" + file);
-            PatDelAmen(m_pdn + @"\Work\" + ks + @"\" + file);
+            PatDelWork(m_pdn + @"\Work\" + ks + @"\" + file);
             if (docNode != null)
             {
                 // RemoveChild is only called when the Docs node is found; files are deleted above
