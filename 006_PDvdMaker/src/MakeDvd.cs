@@ -94,14 +94,6 @@ namespace PDvdMaker
             DialogResult = DialogResult.OK;
         }
 
-        public void CopyFile(string source, string dest)
-        {
-            if (File.Exists(source))
-            {
-                File.Copy(source, dest);
-            }
-        }
-
         /// <summary>
         /// The values of the document's .key file (KeyDatas/KeyData {Key, Datas/Data}), as
         /// ProjectForm.MakeKeyData wrote them.
@@ -273,16 +265,10 @@ namespace PDvdMaker
                     PatUtil.MakePatPathDir(dest);
                     foreach (string ext in ".xml,.tif,.pos,.txt,.img,.pdf".Split(','))
                     {
-                        CopyFile(src + ext, dest + ext);
+                        ProjectForm.PatCopy(src + ext, dest + ext);
                     }
-                    if (Directory.Exists(src))
-                    {
-                        dirutil.DirectoryCopy(src, dest);
-                    }
-                    for (int i = 1; File.Exists(src + i.ToString("000000") + ".pdf"); i++)
-                    {
-                        CopyFile(src + i.ToString("000000") + ".pdf", dest + i.ToString("000000") + ".pdf");
-                    }
+                    ProjectForm.PatCopyDir(src, dest);
+                    ProjectForm.PatCopyAmen(src, dest);
                 }
             }
             if (Directory.Exists(wdn + "DvdInfo"))

@@ -335,14 +335,14 @@ namespace PDvdMaker
             return this.listView1.Items.Count;
         }
 
-        public void PatCopy(string source, string dest)
+        public static void PatCopy(string source, string dest)
         {
             if (File.Exists(source))
             {
                 File.Copy(source, dest);
             }
         }
-        public void PatCopyDir(string source, string dest)
+        public static void PatCopyDir(string source, string dest)
         {
             if (Directory.Exists(source))
             {
@@ -492,7 +492,7 @@ namespace PDvdMaker
             }
             return ret;
         }
-        public void PatCopyAmen(string source, string dist)
+        public static void PatCopyAmen(string source, string dist)
         {
             for (int i = 1; i < 999999; i++)
             {
