@@ -36,20 +36,12 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 	// WaitForm's worker reports back to the forms of the test's thread, as to the one thread of
 	// Application.Run (Mono's WindowsFormsSynchronizationContext posts to the first thread that
 	// used it, which may be another test's).
-	class FormsContext : SynchronizationContext
+	static void FormsContext()
 	{
-		Control m_c = new Control();
-
-		public FormsContext()
-		{
-			WindowsFormsSynchronizationContext.AutoInstall = false;
-			m_c.CreateControl();
-			SetSynchronizationContext(this);
-		}
-		public override void Post(SendOrPostCallback d, object state)
-		{
-			m_c.BeginInvoke(d, state);
-		}
+		WindowsFormsSynchronizationContext.AutoInstall = false;
+		Control c = new Control();
+		c.CreateControl();
+		SynchronizationContext.SetSynchronizationContext(new FormContext(c));
 	}
 
 	static PCdrom Disc()
@@ -122,7 +114,7 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 	[Fact]
 	public void ChartPdfCountsTheHitsOfTheDisc()
 	{
-		new FormsContext();
+		FormsContext();
 		// a disc as the project's writer makes it for GraphForm, with its extended key index
 		string disc = Path.Combine(m_dn, "disc");
 		XdbServerFixture.CopyDir(DiscTests.Data("disc"), disc);
@@ -149,7 +141,7 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 	[Fact]
 	public void CsvHasTheChosenColumnsOfTheSelectedDocuments()
 	{
-		new FormsContext();
+		FormsContext();
 		string cdn = Path.Combine(m_dn, "common");
 		Directory.CreateDirectory(Path.Combine(cdn, "Def"));
 		Directory.CreateDirectory(Path.Combine(cdn, "JCode"));
@@ -238,7 +230,7 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 	[Fact]
 	public void ImportMakesTheDocumentsOfTheDiscFindable()
 	{
-		new FormsContext();
+		FormsContext();
 		Assert.Equal(0, m_xs.CreatePatDB("ImpDB", "特許", 0));
 		WaitForm wf = new WaitForm();
 		wf.m_pfile = m_pfile;
