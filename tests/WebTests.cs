@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using Xunit;
+using static WebServiceFixture;
 
 /// <summary>
 /// The xdb server and the web start as processes on copies of data/xdb and data/common, on free
@@ -28,14 +29,14 @@ public class WebServiceFixture : IDisposable
 		XdbServerFixture.CopyDir(Path.Combine(bin, "../../../data/common"), cdn);
 		XdbServerFixture.CopyDir(Path.Combine(bin, "../../../data/disc"), Path.Combine(m_dn, "disc"));
 		string xport = m_xport;
-		SetText(Path.Combine(xdn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", xport);
-		SetText(Path.Combine(xdn, "data/ZMapInfo.xml"), "/top/ZMapInfos/ZMapInfo/Port", xport);
-		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
-		SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
+		XdbServerFixture.SetText(Path.Combine(xdn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", xport);
+		XdbServerFixture.SetText(Path.Combine(xdn, "data/ZMapInfo.xml"), "/top/ZMapInfos/ZMapInfo/Port", xport);
+		XdbServerFixture.SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Xdb/Port", xport);
+		XdbServerFixture.SetText(Path.Combine(cdn, "myuPMain.xml"), "/top/Application/Web/Port", m_port.ToString());
 		Settings(xdn, cdn);
 		// as the README starts them: the xdb server on its folder and the common folder
-		Start(Path.Combine(bin, "XdbStart.exe"), "\"" + xdn + "\" \"" + cdn + "\"", Convert.ToInt32(xport));
-		Start(Path.Combine(bin, "WebStart.exe"), "\"" + cdn + "\"", m_port);
+		m_procs.Add(XdbServerFixture.Start(Path.Combine(bin, "XdbStart.exe"), "\"" + xdn + "\" \"" + cdn + "\"", Convert.ToInt32(xport)));
+		m_procs.Add(XdbServerFixture.Start(Path.Combine(bin, "WebStart.exe"), "\"" + cdn + "\"", m_port));
 	}
 	/// <summary>
 	/// A derived fixture's own settings in the copies, before the programs start.
@@ -43,20 +44,19 @@ public class WebServiceFixture : IDisposable
 	protected virtual void Settings(string xdn, string cdn)
 	{
 	}
-	static void SetText(string fname, string path, string val)
+	/// <summary>
+	/// The first groups of the matches of re in page, separated by spaces.
+	/// </summary>
+	public static string Matches(string page, string re)
 	{
-		XmlDocument doc = new XmlDocument();
-		doc.Load(fname);
-		doc.SelectSingleNode(path).InnerText = val;
-		doc.Save(fname);
+		string s = "";
+		foreach (Match m in Regex.Matches(page, re))
+			s += m.Groups[1].Value + " ";
+		return s.Trim();
 	}
-	void Start(string exe, string args, int port)
+	public static string Enc(string s)
 	{
-		ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
-		psi.UseShellExecute = false;
-		psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-		m_procs.Add(Process.Start(psi));
-		MailServers.Wait(port);
+		return HttpUtility.UrlEncode(s);
 	}
 	/// <summary>
 	/// Status, session cookie, page and head of a POST of body to path, logged in as login
@@ -110,20 +110,9 @@ public class WebTests : IClassFixture<WebServiceFixture>
 	{
 		return m_fx.Post(path, body, "sample:sample", "x")[2];
 	}
-	static string Matches(string page, string re)
-	{
-		string s = "";
-		foreach (Match m in Regex.Matches(page, re))
-			s += m.Groups[1].Value + " ";
-		return s.Trim();
-	}
 	static string Docs(string page)
 	{
 		return Matches(page, "class=\"(?:wpn|pn)\">([^<]+)<");
-	}
-	static string Enc(string s)
-	{
-		return HttpUtility.UrlEncode(s);
 	}
 	/// <summary>
 	/// The hidden fields that carry the steps of a search page, as form data.

@@ -21,15 +21,31 @@ public class XdbServerFixture : IDisposable
 		m_dn = Path.Combine(Path.GetTempPath(), "xdbtest" + Guid.NewGuid().ToString("N"));
 		CopyDir(Path.Combine(bin, "../../../data/xdb"), m_dn);
 		m_port = MailServers.FreePort().ToString();
+		SetText(Path.Combine(m_dn, "serviceenv.xml"), "/serviceenv/channels/channel/dat", m_port);
+		m_proc = Start(Path.Combine(bin, "XdbStart.exe"), "\"" + m_dn + "\"", Convert.ToInt32(m_port));
+	}
+
+	/// <summary>
+	/// Sets the text of the node at path in the XML file fname.
+	/// </summary>
+	public static void SetText(string fname, string path, string val)
+	{
 		XmlDocument doc = new XmlDocument();
-		doc.Load(Path.Combine(m_dn, "serviceenv.xml"));
-		doc.SelectSingleNode("/serviceenv/channels/channel/dat").InnerText = m_port;
-		doc.Save(Path.Combine(m_dn, "serviceenv.xml"));
-		ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "XdbStart.exe") + "\" \"" + m_dn + "\"");
+		doc.Load(fname);
+		doc.SelectSingleNode(path).InnerText = val;
+		doc.Save(fname);
+	}
+	/// <summary>
+	/// Starts exe under mono, as the README does, and waits until it listens on port.
+	/// </summary>
+	public static Process Start(string exe, string args, int port)
+	{
+		ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
 		psi.UseShellExecute = false;
 		psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-		m_proc = Process.Start(psi);
-		MailServers.Wait(Convert.ToInt32(m_port));
+		Process p = Process.Start(psi);
+		MailServers.Wait(port);
+		return p;
 	}
 
 	public static void CopyDir(string src, string dst)
