@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using System.Web;
 using Xunit;
+using static WebServiceFixture;
 
 /// <summary>
 /// The web jobs on the data: export and saving, workflow, record maintenance, settings and
@@ -18,13 +19,6 @@ public class WebDataTests : IClassFixture<WebServiceFixture>
 	{
 		return m_fx.Post("/Patent/" + path, body, "sample:sample", "x")[2];
 	}
-	static string Matches(string page, string re)
-	{
-		string s = "";
-		foreach (Match m in Regex.Matches(page, re))
-			s += m.Groups[1].Value + " ";
-		return s.Trim();
-	}
 	static string Cls(string page, string cls)
 	{
 		return Matches(page, "class=\"" + cls + "\">([^<]*)<");
@@ -32,10 +26,6 @@ public class WebDataTests : IClassFixture<WebServiceFixture>
 	static string Val(string page, string attr)
 	{
 		return Regex.Match(page, attr + " value=\"([^\"]*)\"").Groups[1].Value;
-	}
-	static string Enc(string s)
-	{
-		return HttpUtility.UrlEncode(s);
 	}
 
 	[Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Web;
 using Xunit;
+using static WebServiceFixture;
 
 /// <summary>
 /// The web service's document, PDF and image, graph, ranking and calendar pages over HTTP
@@ -23,10 +24,6 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 	string Page(string path, string body)
 	{
 		return m_fx.Post(path, body, "sample:sample", "x")[2];
-	}
-	static string Enc(string s)
-	{
-		return HttpUtility.UrlEncode(s);
 	}
 	/// <summary>
 	/// Content type and body of a response.
@@ -58,10 +55,11 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 	[Fact]
 	public void ADocumentIsShown()
 	{
-		Assert.Contains("【請求項１】版の番号を付けて文書を保存する文書管理方法。", Page("/Patent/Document.myu", "dvd=0&ks=A&file=2005012346&sdo=1&selsdo=CLJ"));
-		Assert.DoesNotContain("【要約】", Page("/Patent/Document.myu", "dvd=0&ks=A&file=2005012346&sdo=1&selsdo=CLJ"));
+		string p = Page("/Patent/Document.myu", "dvd=0&ks=A&file=2005012346&sdo=1&selsdo=CLJ");
+		Assert.Contains("【請求項１】版の番号を付けて文書を保存する文書管理方法。", p);
+		Assert.DoesNotContain("【要約】", p);
 		// the record that starts at byte 109 of CONTENTS1.CSV
-		string p = Page("/Patent/DocInfo.myu", "dvd=0&ks=A&pos=109");
+		p = Page("/Patent/DocInfo.myu", "dvd=0&ks=A&pos=109");
 		Assert.Contains(">特開2005-012346<", p);
 		Assert.Contains(">文書管理方法<", p);
 		Assert.Contains(">大阪電工株式会社<", p);
