@@ -2018,7 +2018,7 @@ namespace EvsaVik
 
 			if (m_INode != null)
 			{
-				XmlNode cNode = m_INode.SelectSingleNode("ImageNo[Ks=" + SdiClass.XPathLiteral(ks) + " and File=" + SdiClass.XPathLiteral(file) + "]");
+				XmlNode cNode = m_INode.SelectSingleNode("ImageNo[Ks=" + XmlUtil.XPathLiteral(ks) + " and File=" + XmlUtil.XPathLiteral(file) + "]");
 				if (cNode != null)
 				{
 					ret = XmlUtil.GetInnerInt(cNode,"No",def);

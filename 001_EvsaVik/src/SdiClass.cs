@@ -25,14 +25,6 @@ namespace EvsaVik
 			return Path.GetFullPath(path).StartsWith(b, StringComparison.OrdinalIgnoreCase);
 		}
 
-		//文字列をXPathの文字列リテラルにする
-		internal static string XPathLiteral(string v)
-		{
-			if (v.IndexOf('\'') < 0) return "'" + v + "'";
-			if (v.IndexOf('"') < 0) return "\"" + v + "\"";
-			return "concat('" + v.Replace("'", "',\"'\",'") + "')";
-		}
-
 		//指定したユーザのSDI情報をすべて取得する
 		public string[] GetSdiList(string user)
 		{
@@ -180,7 +172,7 @@ namespace EvsaVik
 									string ks = XmlUtil.GetInnerText(xf.ChildNodes[j], "KS", "");
 									string fs = XmlUtil.GetInnerText(xf.ChildNodes[j], "File", "");
 									//対応するKSJデータを探す
-									XmlNode jn = jxn.SelectSingleNode("JCode[Ks=" + XPathLiteral(ks) + " and File=" + XPathLiteral(fs) + "]/Datas");
+									XmlNode jn = jxn.SelectSingleNode("JCode[Ks=" + XmlUtil.XPathLiteral(ks) + " and File=" + XmlUtil.XPathLiteral(fs) + "]/Datas");
 									if (jn != null)
 									{
 										//見つけたらSDI文書に挿入

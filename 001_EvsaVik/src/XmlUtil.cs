@@ -11,6 +11,13 @@ namespace EvsaVik
 	/// </summary>
 	public class XmlUtil
 	{
+		//文字列をXPathの文字列リテラルにする
+		public static string XPathLiteral(string v)
+		{
+			if (v.IndexOf('\'') < 0) return "'" + v + "'";
+			if (v.IndexOf('"') < 0) return "\"" + v + "\"";
+			return "concat('" + v.Replace("'", "',\"'\",'") + "')";
+		}
 		public static string GetInnerText(XmlNode node,string path,string def)
 		{
 			XmlNode n = node == null ? null : node.SelectSingleNode(path);

@@ -410,7 +410,7 @@ namespace WelleLix
 			}
 		}
 
-		internal static string XPathLiteral(string s)
+		private static string XPathLiteral(string s)
 		{
 			if(s.IndexOf('\'') < 0)
 			{

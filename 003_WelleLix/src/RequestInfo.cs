@@ -510,7 +510,7 @@ namespace WelleLix
 				XmlNode trn = null;
 				for( int i = 0 ; i < spath.Length ; i++ ){
 					if ( topNode != null ){
-						trn = topNode.SelectSingleNode("Graph[Name=" + Funcs.XPathLiteral(spath[i]) + "]");
+						trn = topNode.SelectSingleNode("Graph[Name=" + XmlUtil.XPathLiteral(spath[i]) + "]");
 						if ( trn != null )
 							topNode = trn.SelectSingleNode("Graphs");
 					}
