@@ -35,7 +35,8 @@ namespace FormsExample
 					break;
 				case "GraphForm":
 					XdbServer xs = new XdbServer();
-					if (!xs.Open(arg.Split(':')[0], arg.Split(':')[arg.Split(':').Length - 1]))
+					string[] hp = arg.Split(':');
+					if (!xs.Open(hp[0], hp[hp.Length - 1]))
 					{
 						Console.WriteLine("no xdb server at " + arg);
 						return;
