@@ -219,6 +219,14 @@ public class WebTests : IClassFixture<WebServiceFixture>
 	}
 
 	[Fact]
+	public void PartsOfAPageAreWrittenIntoTheirElements()
+	{
+		string p = Page("/Patent/Menu.myu", "xslid=Menu,Passwd&rwid=" + Enc("m1,p'1"));
+		Assert.Contains("getElementById('m1')", p);
+		Assert.Contains("getElementById('p\\u00271')", p);
+	}
+
+	[Fact]
 	public void AWordIsFoundInTheTextOfTheDocuments()
 	{
 		string p = Page("/Patent/Keyword.myu", "q=" + Enc("特徴量") + "&lor=and");

@@ -501,6 +501,7 @@ namespace WelleLix {
                 if (Request.Params[param[0]] != null) {
                     XmlNode newnode = pNode.OwnerDocument.CreateNode(XmlNodeType.Element, "Graph", "");
                     newnode.InnerXml = (string)GetSessionValue(param[1]);
+                    pNode.AppendChild(newnode);
                 }
             }
         }

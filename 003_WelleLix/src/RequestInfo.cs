@@ -258,7 +258,7 @@ namespace WelleLix
 				for( i = 0 ; i < gtd.Datas.Count ; i++ ){
 					GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[i];
 					ws.Write("<Data>");
-					ws.Write("<Title>" + gid.Title + "</Title>");
+					ws.Write("<Title>" + System.Security.SecurityElement.Escape(gid.Title) + "</Title>");
 					ws.Write("<Value>" + vallst[i].ToString() + "</Value>");
 					ws.Write("</Data>");
 				}
@@ -272,11 +272,11 @@ namespace WelleLix
 			byte[] ba = GetDvdMap(xserver,selidx,idxno,dvdno);
 			byte[] bd = null;
 			if ( gtd.Base == false )
-				bd = GetMap(xserver,bf,selidx[lno],"keys",gtd.BaseKey,gtd.BaseValue);
+				bd = GetMap(xserver,bf,selidx[idxno],"keys",gtd.BaseKey,gtd.BaseValue);
 			for( i = 0 ; i < gtd.Datas.Count ; i++ ){
 					ws.Write("<Data>");
 					GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[i];
-					ws.Write("<Title>" + gid.Title + "</Title>");
+					ws.Write("<Title>" + System.Security.SecurityElement.Escape(gid.Title) + "</Title>");
 					string[] svals = gid.Value.Split('=');
 					bdat = GetMap(xserver,bf,selidx[idxno],"keys",svals[0],svals[1]);
 					if ( bd != null )
@@ -340,7 +340,7 @@ namespace WelleLix
 			ws.Write("<SubTitles>");
 			for ( i = 0 ; i < gtd.Datas.Count ; i++ ){
 				GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[i];
-				ws.Write("<Subtitle Color=\"" + gid.Color + "\">"+gid.Title+"</Subtitle>");
+				ws.Write("<Subtitle Color=\"" + gid.Color + "\">"+System.Security.SecurityElement.Escape(gid.Title)+"</Subtitle>");
 			}
 			ws.Write("</SubTitles>");
 			ws.Write("<ColorTables>");
@@ -835,6 +835,7 @@ namespace WelleLix
 				}else{
 					String[] sgmList = sgmlStr.Split(',');
 					String[] xslList = xslStr.Split(',');
+					string xslall = "";
 					for( int i = 0 ; i < sgmList.Length ; i++ ){
 						string docin = topNode.OuterXml;
 						string xslFile = m_xfile.m_xslpath + @"\" + flow + @"\" + sgmList[i] + ".xsl";
@@ -846,9 +847,10 @@ namespace WelleLix
 						xsltmp = xsltmp.Replace("\n","");
 						xsltmp = xsltmp.Replace("\r","");
 						string xslreturn = "<script language=\"javascript\">obj = parent.document.getElementById('" +
-							xslList[i] + "');if ( obj != null ) {obj.innerHTML=\"" + xsltmp + "\";}</script>";
+							HttpUtility.JavaScriptStringEncode(xslList[i]) + "');if ( obj != null ) {obj.innerHTML=\"" + xsltmp + "\";}</script>";
 							type = 0;
-							resp = enc.GetBytes(xslreturn);
+							xslall += xslreturn;
+							resp = enc.GetBytes(xslall);
 					}
 				}
 			}
