@@ -220,6 +220,8 @@ public class XdbTests : IClassFixture<XdbServerFixture>
 		rows = m_rt.GetTreeDatasByDatas("kd", "t", paths, new string[][] { new string[] { "A2", "" }, new string[] { "Z", "" } }, 3, 1);
 		Assert.Equal("<t id=\"1\"><code>A2</code><name>y</name></t>\r\n", rows[0][1]);
 		Assert.Equal("", rows[1][1]);
+		// an expression that names one key twice
+		Assert.Equal("A2", m_rt.GetData("kd", "t", paths, null, "code=A0 or code=A2")[3]);
 	}
 
 	[Fact]
@@ -270,5 +272,55 @@ public class XdbTests : IClassFixture<XdbServerFixture>
 		Assert.Null(m_rt.GetDatas("sample", "err", paths, "code", "Z*"));
 		Assert.Equal("", m_rt.GetNode("sample", "err", "code", "Z1"));
 		Assert.Equal(-2, m_rt.SaveData("sample", "err", paths, new string[] { "", "", "", "A1", "", "" }, "", ""));
+		// files are given from the tables' folder only
+		Assert.NotNull(m_rt.GetFileData(Path.Combine(m_fx.m_dn, "db/sample/err/ctrl.xml")));
+		Assert.Null(m_rt.GetFileData(Path.Combine(m_fx.m_dn, "serviceenv.xml")));
+	}
+
+	[Fact]
+	public void ATableWithAFullTextKeyTakesRecordsWithTheirText()
+	{
+		m_rt.WriteTableXml("sample", "zt", "<table><fname>zt</fname><tag>t</tag><mkey>a,z</mkey></table>",
+			"<top><t id=\"\"><code>a:String:c:uniq</code><body>z:String:b:zindex-g|1|n</body></t></top>");
+		string[][] paths = m_rt.GetPathInfo("sample", "zt", null, 0);
+		Assert.Equal(0, m_rt.SaveData("sample", "zt", paths, new string[] { "", "", "", "Z1", "" }, "本文", ""));
+		m_rt.Commit("sample", "zt");
+		Assert.Equal("Z1", Codes(m_rt.GetDatas("sample", "zt", paths, "code", "Z1")));
+	}
+
+	[Fact]
+	public void HashKeysFollowADeletedRecord()
+	{
+		// a company whose tables.xml asks for <new>0</new> keeps its keys in hash files
+		m_xs.AddCo("hk", "ハッシュ", 0);
+		File.WriteAllText(Path.Combine(m_fx.m_dn, "hk/tables.xml"), "<top><new>0</new><tables/></top>");
+		m_rt.WriteTableXml("hk", "t", "<table><fname>t</fname><tag>t</tag><mkey>a,b</mkey></table>",
+			"<top><t id=\"\"><code>a:String:c:uniq</code><name>b:String:n:Single</name></t></top>");
+		string[][] paths = m_rt.GetPathInfo("hk", "t", null, 0);
+		m_rt.SaveDatas("hk", "t", paths, new string[][] { new string[] { "", "", "", "A1", "" }, new string[] { "", "", "", "A2", "y" } });
+		m_rt.Commit("hk", "t");
+		// the empty name has no key to take out
+		m_rt.DelNode("hk", "t", "<t id=\"0\"/>");
+		m_rt.Commit("hk", "t");
+		Assert.Equal("<dat>y</dat><no>1</no>\r\n", File.ReadAllText(Path.Combine(m_fx.m_dn, "db/hk/t/keyb.xml")));
+	}
+
+	[Fact]
+	public void APositionIsTakenOutOfAKeyRecord()
+	{
+		KeyDoc kd = new KeyDoc();
+		byte[] key = System.Text.Encoding.ASCII.GetBytes("k");
+		byte[] r = kd.MakeBuf(null, key, 5, 0);
+		Assert.Null(kd.DeleteBuf(r, key, 5, 0));
+		r = kd.MakeBuf(r, key, 7, 0);
+		KeyDoc.ReadBufData rd = new KeyDoc.ReadBufData(kd.DeleteBuf(r, key, 5, 0), 0);
+		Assert.Equal(new int[] { 1, 7 }, new int[] { rd.cnt, ByteFunc.SubInt(rd.rb, 0) });
+		// past 100 positions the record is kept as a list of bytes
+		for (int i = 8; i < 110; i++)
+			r = kd.MakeBuf(r, key, i, 0);
+		rd = new KeyDoc.ReadBufData(kd.DeleteBuf(r, key, 50, 0), 0);
+		Assert.Equal(2, rd.type);
+		Assert.Equal(103, ByteFunc.GetIntArray(rd.rb, 0).Count);
+		Assert.DoesNotContain(50, ByteFunc.GetIntArray(rd.rb, 0).ToArray());
 	}
 }

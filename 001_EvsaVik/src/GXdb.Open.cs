@@ -742,10 +742,10 @@ namespace EvsaVik
 									}
 								}
 							} else {
-								if (m_keydoc[f].m_keytype == 3) {
+								if (m_keyindex[f].m_keytype == 3) {
 									UpdateZIndex(3, txt, actxt, mi, f) ;
 								}
-								if (m_keydoc[f].m_keytype == 4) {
+								if (m_keyindex[f].m_keytype == 4) {
 									UpdateZIndex(4, txt, actxt, mi, f) ;
 								}
 								

@@ -352,8 +352,8 @@ namespace EvsaVik
                 HTable ht = GetHTable(tag);
                 if (ht != null)
                 {
-                    // A tag named twice in dat makes Hashtable.Add throw ArgumentException.
-                    rethts.Add(tag, ht);
+                    // A tag named twice in dat is kept once.
+                    rethts[tag] = ht;
                 }
                 else
                 {
@@ -390,12 +390,12 @@ namespace EvsaVik
                 KeyDoc kd = GetKeyDoc(tag);
                 if (kd != null)
                 {
-                    rethts.Add(tag, kd);
+                    rethts[tag] = kd;
                 }
                 else
                 {
                     // null means some tag in dat has no KeyDoc. The same parsing as GetHTables is
-                    // used, including the rule that a repeated tag throws.
+                    // used, including the rule that a repeated tag is kept once.
                     return null;
                 }
             }

@@ -615,17 +615,11 @@ namespace EvsaVik{
                             num++;
                         }
                         else if(cc>0){
-                            ws.Write("<dat>"+dat+"</dat><no>"+id+"</no>\r\n");
-                            num++;
+                            // dat has no line, so there is nothing to take id out of.
                             dat=null;
                             ws.Write(s+"\r\n");
                             num++;
                         }
-                    }
-                    // A dat still pending sorts after every line, so its line goes last.
-                    if(dat!=null){
-                        ws.Write("<dat>"+dat+"</dat><no>"+id+"</no>\r\n");
-                        num++;
                     }
                     sr.Close();
                     ms.Close();
@@ -642,13 +636,6 @@ namespace EvsaVik{
                         ht.HTableAddObject(curs,kk[1]);
                     }
                 }
-            }
-            else{
-                // With no bucket at all, a new one-line bucket is made and keyed by dat itself.
-                WsString ws=new WsString();
-                ws.Write("<dat>"+dat+"</dat><no>"+id+"</no>\r\n");
-                KyRec kr=new KyRec(0,0,ws.GetBuffer(),this);
-                ht.HTableAddObject(dat,kr);
             }
 
         }

@@ -49,6 +49,7 @@ namespace EvsaVik
 						}
 						al = sr.ReadLine();
 					}
+					sr.Close();
 				} else i = 9999999;
 			}
 			string rtxt = GetTableKeyData(ht, tcnt);
@@ -73,6 +74,7 @@ namespace EvsaVik
 						}
 						al = sr.ReadLine();
 					}
+					sr.Close();
 				} else i = 9999999;
 			}
 			// カウントテーブルの作成
@@ -116,6 +118,7 @@ namespace EvsaVik
 						}
 						al = sr.ReadLine();
 					}
+					sr.Close();
 				} else i = 9999999;
 
 			}

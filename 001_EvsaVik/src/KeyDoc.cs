@@ -1343,66 +1343,41 @@ namespace EvsaVik
 				}
 				return ret;
 			}
+			/// <summary>
+			/// Returns a new record without mpos, or null when no position is left. Types 1, 2
+			/// and 3 keep their forms.
+			/// </summary>
 			public byte[] Delete(byte[] buf, byte[] datdat, int mpos, int minpos)
 			{
 				byte[] ret = null;
 				int ii = 0;
-				if(type == -1)
+				if(type == 0)
 				{
-					ret = new byte[3 + datdat.Length + 4];
-					ByteFunc.SetByte((byte)0,ret,ii);
-					ii++;
-					ByteFunc.SetShort(datdat.Length,ret,ii);
-					ii += 2;
-					ByteFunc.SetByte(datdat,ret,ii,datdat.Length);
-					ii += datdat.Length;
-					ByteFunc.SetInt(mpos,ret,ii);
-				}
-				else if(type == 0)
-				{
-					ret = new byte[3 + len + 4 + 4 + 4];
-					ByteFunc.SetByte((byte)1,ret,ii);
-					ii++;
-					ByteFunc.SetByte(buf,1,ret,ii,(2 + len));
-					ii += (2 + len);
-					ByteFunc.SetInt(2,ret,ii);
-					ii += 4;
-					ByteFunc.SetInt(rpos,ret,ii);
-					ii += 4;
-					ByteFunc.SetInt(mpos,ret,ii);
+					if(rpos != mpos)
+						ret = buf;
 				}
 				else if(type == 1)
 				{
-					if(cnt > 100)
+					MemoryStream ms = new MemoryStream();
+					for(int k = 0; k < cnt; k++)
 					{
-						byte[] wbb = ByteFunc.MakeIntByte(rb,mpos,minpos);
+						if(ByteFunc.SubInt(rb,k * 4) != mpos)
+							ms.Write(rb,k * 4,4);
+					}
+					byte[] wbb = ms.ToArray();
+					if(wbb.Length > 0)
+					{
 						ret = new byte[3 + len + 4 + wbb.Length];
-						ByteFunc.SetByte((byte)2,ret,ii);
-						ii++;
-						ByteFunc.SetByte(buf,1,ret,ii,(2 + len));
-						ii += (2 + len);
-						ByteFunc.SetInt(wbb.Length,ret,ii);
+						ByteFunc.SetByte(buf,ret,ii,(3 + len));
+						ii += (3 + len);
+						ByteFunc.SetInt(wbb.Length / 4,ret,ii);
 						ii += 4;
 						ByteFunc.SetByte(wbb,ret,ii,wbb.Length);
 					}
-					else
-					{
-						ret = new byte[3 + len + 4 + (cnt + 1) * 4];
-						ByteFunc.SetByte((byte)type,ret,ii);
-						ii++;
-						ByteFunc.SetByte(buf,1,ret,ii,(2 + len));
-						ii += (2 + len);
-						ByteFunc.SetInt(cnt+1,ret,ii);
-						ii += 4;
-						ByteFunc.SetByte(rb,ret,ii,rb.Length);
-						ii += rb.Length;
-						ByteFunc.SetInt(mpos,ret,ii);
-					}
-
 				}
 				else if(type == 2)
 				{
-					byte[] wbb = ByteFunc.AddIntByte(rb,mpos,minpos);
+					byte[] wbb = ByteFunc.GetIntByte(ByteFunc.GetIntArrayEx(rb,minpos,mpos),minpos);
 					ret = new byte[3 + len + 4 + wbb.Length];
 					ByteFunc.SetByte(buf,ret,ii,(3 + len));
 					ii += (3 + len);
@@ -1412,7 +1387,7 @@ namespace EvsaVik
 				}
 				else if(type == 3)
 				{
-					byte[] wbb = ByteFunc.AddIntByte(rb,mpos);
+					byte[] wbb = ByteFunc.GetIntByte(ByteFunc.GetIntArrayEx(rb,0,mpos));
 					ret = new byte[3 + len + 4 + wbb.Length];
 					ByteFunc.SetByte(buf,ret,ii,(3 + len));
 					ii += (3 + len);

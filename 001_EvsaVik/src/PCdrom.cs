@@ -4313,7 +4313,7 @@ namespace EvsaVik
 		/// Appending the separator keeps "C:\A" from matching "C:\AB\x". Comparison ignores case,
 		/// and any path error gives false.
 		/// </summary>
-		private static bool IsUnderFolder(string baseDir, string path)
+		public static bool IsUnderFolder(string baseDir, string path)
 		{
 			try
 			{

@@ -660,7 +660,8 @@ namespace EvsaVik
 			}
 			else
 			{
-				// Bits past DivCount-divs[0] in each new row move to bit 0 onward of a fresh file.
+				// Bits past DivCount-divs[0] in each new row (shifted by AddAdjust, as the n 0 copy
+				// reads them) move to bit 0 onward of a fresh file.
 				fsw = new FileStream(fname,FileMode.Create,FileAccess.ReadWrite);
 				inb = new byte[100*((divs[4]-1)/8+1)];
 				for (int i = 0;i < 229;i++)
@@ -670,7 +671,7 @@ namespace EvsaVik
 					{
 						for (int k = 0;k < no-(DivCount-divs[0]);k++)
 						{
-							if (bf.bm_qus(buf,(i*100+j)*((count-1)/8+1),DivCount-divs[0]+k) == 1)
+							if (bf.bm_qus(buf,(i*100+j)*((AddAdjust+count-1)/8+1),AddAdjust+DivCount-divs[0]+k) == 1)
 							{
 								bf.bm_set(inb,j*((divs[4]-1)/8+1),k);	
 							}

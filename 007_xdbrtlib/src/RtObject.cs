@@ -377,7 +377,7 @@ namespace xdbrtlib
 		public byte[] GetFileData(string fname)
 		{
 			byte[] rba=null;
-			if(File.Exists(fname))
+			if(File.Exists(fname) && PCdrom.IsUnderFolder(xtool.m_db,fname))
 			{
 				FileStream fs = new FileStream(fname,FileMode.Open);
 				rba = new byte[fs.Length];

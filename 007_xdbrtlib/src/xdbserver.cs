@@ -876,7 +876,9 @@ namespace xdbrtlib
 			byte[] rt = null;
 			for ( int i = 0; i < zmi.zmar.Count; i++ ) {
 				ZMapRec zmr = (ZMapRec)zmi.zmar[i];
-				rt = zmr.remote.GetMap( co, table, key, dat );
+				byte[] map = zmr.remote.GetMap( co, table, key, dat );
+				if ( rt == null ) rt = map;
+				else if ( map != null ) new ByteFunc().bm_or( rt, map );
 			}
 			return rt;
 		}
