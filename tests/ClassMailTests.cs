@@ -56,6 +56,18 @@ public class ClassMailTests : IClassFixture<MailServiceFixture>
 		Assert.Equal(0, g.SendMail("127.0.0.1", m_ms.Smtp, "", "", "cmd@localhost", from,
 			g.MakeSendMailData("cmd@localhost", from, "コマンド", "", "", body, null, "", "SN", 0, "test")));
 	}
+	/// <summary>
+	/// Mails from from, put into the box together.
+	/// </summary>
+	void Deliver(string from, params string[] bodies)
+	{
+		gMail g = new gMail();
+		string dn = Path.Combine(m_ms.Dir, "Maildir"), id = Guid.NewGuid().ToString("N");
+		for (int i = 0; i < bodies.Length; i++)
+			File.WriteAllText(Path.Combine(dn, "tmp", id + i), g.MakeSendMailData("cmd@localhost", from, "コマンド", "", "", bodies[i], null, "", "SN", 0, "test"));
+		for (int i = 0; i < bodies.Length; i++)
+			File.Move(Path.Combine(dn, "tmp", id + i), Path.Combine(dn, "new", id + i));
+	}
 	ArrayList Box(string cmd)
 	{
 		ArrayList al = new ArrayList();
@@ -91,7 +103,9 @@ public class ClassMailTests : IClassFixture<MailServiceFixture>
 	[Fact]
 	public void GetpdfIsAnsweredWithThePdf()
 	{
-		Send("sample@localhost", "cmd getpdf 0 A 2005012345 1");
+		// two commands in one round: a disc number that is no number gets no answer, and the
+		// next command is still answered
+		Deliver("sample@localhost", "cmd getpdf x A 2005012345 1", "cmd getpdf 0 A 2005012345 1");
 		gMail.RecMail a = (gMail.RecMail)Assert.Single(Answers("getpdf"));
 		MailFile.TempFileRec r = (MailFile.TempFileRec)Assert.Single(a.tar);
 		Assert.Equal("A-2005012345.pdf", r.fname);

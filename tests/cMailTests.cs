@@ -83,6 +83,24 @@ public class cMailTests
 	}
 
 	[Fact]
+	public void AMailGoneFromAHostWithoutRecsIsForgotten()
+	{
+		string dn = Path.Combine(Path.GetTempPath(), "recs" + Path.GetRandomFileName());
+		Directory.CreateDirectory(dn);
+		cMail c = Open(dn, "<Hosts><Host><id>h1</id><stat>0</stat></Host></Hosts>");
+		c.InitDeliHosts();
+		c.GetDeliHosts();
+		DeliHostInfo dhi = c.DeliHostInfos(0);
+		// seen in an earlier round (its file kept), not on the server in this one
+		dhi.ht.HTableAddObject("<m1@x>", new RecMailInfo() { fid = "f1" });
+		string fn = Path.Combine(dn, "h1", "Recive", "f1.dat");
+		File.WriteAllText(fn, "");
+		c.DeleteRecMail(dhi, 1);
+		Assert.False(File.Exists(fn));
+		Directory.Delete(dn, true);
+	}
+
+	[Fact]
 	public void AMailFileIsShownDecoded()
 	{
 		// as the forms example opens it in MailView: a 7-bit ISO-2022-JP mail

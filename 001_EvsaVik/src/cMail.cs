@@ -519,7 +519,7 @@ namespace EvsaVik {
 							}
 						}
 
-						XmlNode rNode = midNode.SelectSingleNode("rec[.='" + htmp.key + "']");
+						XmlNode rNode = midNode == null ? null : midNode.SelectSingleNode("rec[.='" + htmp.key + "']");
 						if (rNode != null) {
 							midNode.RemoveChild(rNode);
 						}

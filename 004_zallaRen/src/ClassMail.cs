@@ -363,9 +363,9 @@ namespace zallaRen
 					bstart = 1;
 				if( bstart == 1)
 				{
-					try
+					for( int i = 0; i < al.Count; i++ )
 					{
-						for( int i = 0; i < al.Count; i++ )
+						try
 						{
 							CommandMailInfo cmi = (CommandMailInfo)al[i];
 							if( IsReStart(cmi.rmail.date) )
@@ -385,9 +385,9 @@ namespace zallaRen
 								}
 							}
 						}
+						catch
+						{}
 					}
-					catch
-					{}
 				}
 			}
 			return m_humi.m_result;
