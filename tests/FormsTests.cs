@@ -97,6 +97,7 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 	{
 		GraphForm f = ShowGraphForm("user1");
 		GraphUtil.GraphTagData gtd = Chart();
+		gtd.Name = "R&D";
 		gtd.GetXYRWHT().X = 321;
 		gtd.GetXYRWHT().Height = 900;
 		Tree(f).Nodes[0].Nodes.Add(new TreeNode(gtd.Name) { Tag = gtd });
@@ -104,11 +105,17 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		f.Close();
 		f = ShowGraphForm("user1");
 		GraphUtil.GraphTagData g2 = (GraphUtil.GraphTagData)Tree(f).Nodes[0].Nodes[0].Tag;
+		// the root holds no definition: it is neither changed nor deleted
+		Tree(f).SelectedNode = Tree(f).Nodes[0];
+		Tree(f).ContextMenuStrip.Show(f, 0, 0);
+		Assert.False(Tree(f).ContextMenuStrip.Items[1].Enabled || Tree(f).ContextMenuStrip.Items[2].Enabled);
+		Tree(f).ContextMenuStrip.Close();
 		f.Close();
 		GraphUtil.GraphTagData.LocationSize ls = g2.GetXYRWHT();
 		Assert.Equal(new int[] { 321, 2200, 1200, 900 }, new int[] { ls.X, ls.Y, ls.Width, ls.Height });
 		Assert.Equal("PA=大阪電工株式会社", ((GraphUtil.GraphItemData)g2.Datas[1]).Value);
 		Assert.False(g2.ByDVD);
+		Assert.Equal("R&D", g2.Name);
 	}
 
 	[Fact]
@@ -130,12 +137,19 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		string[] before = Directory.GetFiles(Path.GetTempPath(), "*.pdf");
 		// グラフ作成: the disc read through WaitForm, the PDF from GraphUtil into a temp file
 		Tree(f).ContextMenuStrip.Items[4].PerformClick();
+		// the root, as a group of all charts
+		Tree(f).SelectedNode = Tree(f).Nodes[0];
+		Tree(f).ContextMenuStrip.Items[4].PerformClick();
 		f.Close();
-		string pdf = Directory.GetFiles(Path.GetTempPath(), "*.pdf").Except(before).Single();
-		string txt = PdfFileTests.Run("pdftotext", "-enc UTF-8 \"" + pdf + "\" -");
-		File.Delete(pdf);
-		// the scale 0 to 2, the bars 2 (東京) and 1 (大阪)
-		Assert.Equal("2 2 1 1 0 東京 大阪", String.Join(" ", txt.Split(new char[] { ' ', '\n', '\f' }, StringSplitOptions.RemoveEmptyEntries)));
+		string[] pdfs = Directory.GetFiles(Path.GetTempPath(), "*.pdf").Except(before).ToArray();
+		Assert.Equal(2, pdfs.Length);
+		foreach (string pdf in pdfs)
+		{
+			string txt = PdfFileTests.Run("pdftotext", "-enc UTF-8 \"" + pdf + "\" -");
+			File.Delete(pdf);
+			// the scale 0 to 2, the bars 2 (東京) and 1 (大阪)
+			Assert.Equal("2 2 1 1 0 東京 大阪", String.Join(" ", txt.Split(new char[] { ' ', '\n', '\f' }, StringSplitOptions.RemoveEmptyEntries)));
+		}
 	}
 
 	[Fact]

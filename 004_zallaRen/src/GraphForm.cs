@@ -7,6 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using System.IO;
+using System.Security;
 
 using EvsaVik;
 using xdbrtlib;
@@ -159,8 +160,8 @@ namespace zallaRen
 
         /// <summary>
         /// Enables the menu for the selected node. New is allowed only on the untagged root or on a
-        /// group, so charts never get children. Update and delete are on for any selection,
-        /// including the root.
+        /// group, so charts never get children. Update and delete are on for any selection but
+        /// the root, which holds no definition and is never saved.
         /// </summary>
         private void contextMenuStrip1_Opening(object sender, CancelEventArgs e)
         {
@@ -179,21 +180,21 @@ namespace zallaRen
             } else {
                 this.新規作成NToolStripMenuItem.Enabled = false;
             }
-            this.更新UToolStripMenuItem.Enabled = true;
-            this.削除ToolStripMenuItem.Enabled = true;
+            this.更新UToolStripMenuItem.Enabled = gtd != null;
+            this.削除ToolStripMenuItem.Enabled = gtd != null;
         }
 
         /// <summary>
         /// Writes one tree node back as a &lt;Graph&gt; element in the same shape that SetGraphData
-        /// reads, recursing into the children of groups. Text is written as is, without escaping.
-        /// The tag must not be null.
+        /// reads, recursing into the children of groups. Text is escaped, as the reader takes the
+        /// inner text. The tag must not be null.
         /// </summary>
         public void SaveXmlGraph(TreeNode tNode, WsString ws)
         {
             GraphUtil.GraphTagData gtd = (GraphUtil.GraphTagData)tNode.Tag;
             ws.Write("<Graph>");
             ws.Write("<Node>" + gtd.Node + "</Node>");
-            ws.Write("<Name>" + gtd.Name + "</Name>");
+            ws.Write("<Name>" + SecurityElement.Escape(gtd.Name) + "</Name>");
             if (gtd.Node == "Group") {
                 ws.Write("<Graphs>");
                 for (int pageno = 0; pageno < tNode.Nodes.Count; pageno++) {
@@ -261,24 +262,24 @@ namespace zallaRen
                 for (int i = 0; i < gtd.ClassSeries.Count; i++) {
                     GraphUtil.ClassSerieInfo cs = (GraphUtil.ClassSerieInfo)gtd.ClassSeries[i];
                     ws.Write("<ClassSeries>");
-                    ws.Write("<Title>" + cs.Title + "</Title>");
-                    ws.Write("<Siki>" + cs.Siki + "</Siki>");
+                    ws.Write("<Title>" + SecurityElement.Escape(cs.Title) + "</Title>");
+                    ws.Write("<Siki>" + SecurityElement.Escape(cs.Siki) + "</Siki>");
                     ws.Write("</ClassSeries>");
                 }
                 ws.Write("</ClassSeriess>");
                 ws.Write("<BaseInfo>");
                 ws.Write("<Base>" + gtd.Base.ToString() + "</Base>");
-                ws.Write("<Key>" + gtd.BaseKey + "</Key>");
-                ws.Write("<Value>" + gtd.BaseValue + "</Value>");
+                ws.Write("<Key>" + SecurityElement.Escape(gtd.BaseKey) + "</Key>");
+                ws.Write("<Value>" + SecurityElement.Escape(gtd.BaseValue) + "</Value>");
                 ws.Write("</BaseInfo>");
 
                 ws.Write("<Datas>");
                 for (int i = 0; i < gtd.Datas.Count; i++) {
                     GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[i];
                     ws.Write("<Data>");
-                    ws.Write("<Title>" + gid.Title + "</Title>");
-                    ws.Write("<Value>" + gid.Value + "</Value>");
-                    ws.Write("<Color>" + gid.Color + "</Color>");
+                    ws.Write("<Title>" + SecurityElement.Escape(gid.Title) + "</Title>");
+                    ws.Write("<Value>" + SecurityElement.Escape(gid.Value) + "</Value>");
+                    ws.Write("<Color>" + SecurityElement.Escape(gid.Color) + "</Color>");
                     ws.Write("</Data>");
                 }
                 ws.Write("</Datas>");
@@ -559,7 +560,7 @@ namespace zallaRen
             ws.Write("<SubTitles>");
             for (int i = 0; i < gtd.Datas.Count; i++) {
                 GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[i];
-                ws.Write("<Subtitle Color=\"" + gid.Color + "\">" + gid.Title + "</Subtitle>");
+                ws.Write("<Subtitle Color=\"" + gid.Color + "\">" + SecurityElement.Escape(gid.Title) + "</Subtitle>");
             }
             ws.Write("</SubTitles>");
 
@@ -785,7 +786,7 @@ namespace zallaRen
                         GraphUtil.ClassSerieInfo cs = (GraphUtil.ClassSerieInfo)gtd.ClassSeries[i];
 
                         ws.Write("<Data>");
-                        ws.Write("<Title>" + cs.Title + "</Title>");
+                        ws.Write("<Title>" + SecurityElement.Escape(cs.Title) + "</Title>");
 
                         ws.Write("<Values>");
                         for (int value1no = 0; value1no < sumMt[i].Length; value1no++) {
@@ -814,7 +815,7 @@ namespace zallaRen
                         string[] spcsvalue = s.Split(c);
                         byte[] cbm = GetMap(bf, this.m_idx[idxno], "keys", spcsvalue[0], spcsvalue[1]);
 
-                        ws.Write("<Title>" + cs.Title + "</Title>");
+                        ws.Write("<Title>" + SecurityElement.Escape(cs.Title) + "</Title>");
                         ws.Write("<Values>");
 
                         for (int value1no = 0; value1no < gtd.Datas.Count; value1no++) {
@@ -858,7 +859,7 @@ namespace zallaRen
                             string[] spcsvalue = s.Split(c);
                             ArrayList ar = cdrom.Kensaku(spcsvalue[0], spcsvalue[1], null);
 
-                            ws.Write("<Title>" + cs.Title + "</Title>");
+                            ws.Write("<Title>" + SecurityElement.Escape(cs.Title) + "</Title>");
                             ws.Write("<Values>");
 
                             for (int value1no = 0; value1no < gtd.Datas.Count; value1no++) {
@@ -1047,7 +1048,7 @@ namespace zallaRen
                 for (int i = 0; i < gtd.Datas.Count; i++) {
                     GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[i];
                     ws.Write("<Data>");
-                    ws.Write("<Title>" + gid.Title + "</Title>");
+                    ws.Write("<Title>" + SecurityElement.Escape(gid.Title) + "</Title>");
                     ws.Write("<Value>" + sumvalue[i].ToString() + "</Value>");
                     ws.Write("</Data>");
                 }
@@ -1073,7 +1074,7 @@ namespace zallaRen
                     for (int value1no = 0; value1no < gtd.Datas.Count; value1no++) {
                         ws.Write("<Data>");
                         GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[value1no];
-                        ws.Write("<Title>" + gid.Title + "</Title>");
+                        ws.Write("<Title>" + SecurityElement.Escape(gid.Title) + "</Title>");
                         string s = gid.Value;
                         char[] c = { '=' };
                         string[] spvalue = s.Split(c);
@@ -1109,7 +1110,7 @@ namespace zallaRen
                         for (int value1no = 0; value1no < gtd.Datas.Count; value1no++) {
                             ws.Write("<Data>");
                             GraphUtil.GraphItemData gid = (GraphUtil.GraphItemData)gtd.Datas[value1no];
-                            ws.Write("<Title>" + gid.Title + "</Title>");
+                            ws.Write("<Title>" + SecurityElement.Escape(gid.Title) + "</Title>");
                             string s1 = gid.Value;
                             char[] c1 = { '=' };
                             string[] spvalue = s1.Split(c1);
@@ -1192,8 +1193,8 @@ namespace zallaRen
         /// Builds the whole report document: an &lt;Environment&gt; block, then every page of the
         /// selected chart or group, which is handed to CreatePdfFileData. The PDF bytes go to a new
         /// temp file that the browser pane then shows. When CreatePdfFileData returns null, the
-        /// pane is left as it was. When the root node with a null tag is selected, reading gtd.Node
-        /// throws.
+        /// pane is left as it was. The root node, whose tag is null, is taken as a group of all
+        /// charts.
         /// </summary>
         private void グラフ作成CToolStripMenuItem_Click(object sender, EventArgs e)
         {
@@ -1210,7 +1211,7 @@ namespace zallaRen
                 xmlstr += "<Pages>";
 
                 GraphUtil.GraphTagData gtd = (GraphUtil.GraphTagData)treeView1.SelectedNode.Tag;
-                if (gtd.Node == "Group") {
+                if (gtd == null || gtd.Node == "Group") {
                     string wkstr = CreateGraphs(treeView1.SelectedNode.Nodes);
                     xmlstr += wkstr;
                 } else if (gtd.Node == "Graph") {
@@ -1298,6 +1299,7 @@ namespace zallaRen
             // treeView1
             // 
             this.treeView1.ContextMenuStrip = this.contextMenuStrip1;
+            this.treeView1.AllowDrop = true;
             this.treeView1.Dock = System.Windows.Forms.DockStyle.Fill;
             this.treeView1.HideSelection = false;
             this.treeView1.ImageIndex = 0;

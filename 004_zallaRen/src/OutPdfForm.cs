@@ -580,7 +580,7 @@ namespace zallaRen
 						mpdf.Open(fontname);
 						SLayoutPdf(mpdf);
 						MainInfo mi = (MainInfo) m_ppi.m_mis[m_ppi.CurDoc];
-						MakingPdf(mpdf, m_ppi.OutDn +"\\" + mi.wpn +".pdf");
+						MakingPdf(mpdf, m_ppi.OutDn +"\\" + mi.wpn.Replace('/', '-') +".pdf");
 						mpdf = null;
 						m_ppi.CurDoc ++;
 					}
