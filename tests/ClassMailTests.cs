@@ -52,19 +52,20 @@ public class ClassMailTests : IClassFixture<MailServiceFixture>
 	}
 	void Send(string from, string body)
 	{
-		gMail g = new gMail();
-		Assert.Equal(0, g.SendMail("127.0.0.1", m_ms.Smtp, "", "", "cmd@localhost", from,
-			g.MakeSendMailData("cmd@localhost", from, "コマンド", "", "", body, null, "", "SN", 0, "test")));
+		Assert.Equal(0, new gMail().SendMail("127.0.0.1", m_ms.Smtp, "", "", "cmd@localhost", from, Mail(from, body)));
+	}
+	static string Mail(string from, string body)
+	{
+		return new gMail().MakeSendMailData("cmd@localhost", from, "コマンド", "", "", body, null, "", "SN", 0, "test");
 	}
 	/// <summary>
 	/// Mails from from, put into the box together.
 	/// </summary>
 	void Deliver(string from, params string[] bodies)
 	{
-		gMail g = new gMail();
 		string dn = Path.Combine(m_ms.Dir, "Maildir"), id = Guid.NewGuid().ToString("N");
 		for (int i = 0; i < bodies.Length; i++)
-			File.WriteAllText(Path.Combine(dn, "tmp", id + i), g.MakeSendMailData("cmd@localhost", from, "コマンド", "", "", bodies[i], null, "", "SN", 0, "test"));
+			File.WriteAllText(Path.Combine(dn, "tmp", id + i), Mail(from, bodies[i]));
 		for (int i = 0; i < bodies.Length; i++)
 			File.Move(Path.Combine(dn, "tmp", id + i), Path.Combine(dn, "new", id + i));
 	}

@@ -850,8 +850,9 @@ namespace WelleLix
 							HttpUtility.JavaScriptStringEncode(xslList[i]) + "');if ( obj != null ) {obj.innerHTML=\"" + xsltmp + "\";}</script>";
 							type = 0;
 							xslall += xslreturn;
-							resp = enc.GetBytes(xslall);
 					}
+					if ( xslall != "" )
+						resp = enc.GetBytes(xslall);
 				}
 			}
 			string par = Request.Params["sform"];
