@@ -163,7 +163,8 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		File.WriteAllText(Path.Combine(cdn, "JCode.xml"), "<top><SelectJCodes/><SetJCodes><SetJCode><Code>J1</Code><Title>社内分類</Title></SetJCode></SetJCodes></top>");
 		File.WriteAllText(Path.Combine(cdn, "JCode", "A20050304.xml"), "<top><Docs><Doc><dockey>A@2005012346</dockey><JCodes><JCode><Code>J1</Code><Data>X1</Data></JCode></JCodes></Doc></Docs></top>");
 		File.WriteAllText(Path.Combine(cdn, "Def", "OutCsv.xml"), "<top><OutInfo><OutDir/></OutInfo><OutCsvs><OutCsv><Title>一覧</Title><File>list</File>"
-			+ "<Header>True</Header><Kugiri>0</Kugiri><Items><Item>keys:IC</Item><Item>main:wpn</Item><Item>jcode:J1</Item></Items></OutCsv></OutCsvs></top>");
+			+ "<Header>True</Header><Kugiri>0</Kugiri><Items><Item>keys:IC</Item><Item>main:wpn</Item><Item>jcode:J1</Item></Items></OutCsv>"
+			+ "<OutCsv><Title>行</Title><File>lines</File><Header>False</Header><MultLine>True</MultLine><Items><Item>keys:IC</Item><Item>main:wpn</Item><Item>keys:PA</Item></Items></OutCsv></OutCsvs></top>");
 		// WaitType 2 reads the discs
 		WaitForm wf = new WaitForm();
 		wf.m_pfile = m_pfile;
@@ -187,8 +188,15 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		lv.Items[1].Selected = true;
 		lv.Items[2].Selected = true;
 		oc.GoOutCsv(lv);
+		// MultLine: a row for each class, the other multi-valued column joined
+		oc.listView3.Items[0].Selected = false;
+		oc.listView3.Items[1].Selected = true;
+		oc.GoOutCsv(lv);
 		oc.Close();
 		host.Close();
+		Assert.Equal(new string[] { "\"G06F  12/00    20060101A\",\"特開2005-012346\",\"大阪電工株式会社\"",
+			"\"G06F  17/30    20060101A\",\"特開2005-012346\",\"大阪電工株式会社\"", "\"B65H   5/06    20060101A\",\"特開2005-012347\",\"東京精機株式会社\"" },
+			File.ReadAllLines(Path.Combine(cdn, "lines.csv"), Encoding.GetEncoding("shift_jis")));
 		Assert.Equal(new string[] { "国際特許分類,文献番号,社内分類", "\"G06F  12/00    20060101A,G06F  17/30    20060101A\",\"特開2005-012346\",\"X1\"",
 			"\"B65H   5/06    20060101A\",\"特開2005-012347\",\"\"" },
 			File.ReadAllLines(Path.Combine(cdn, "list.csv"), Encoding.GetEncoding("shift_jis")));
@@ -269,18 +277,20 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 		// a chart over IPC on the disc counts the same on both
 		Assert.Equal("2 1 1", IpcChart("PatDB"));
 		Assert.Equal(IpcChart("PatDB"), IpcChart("ImpDB"));
+		// summed over two discs of one index, each disc counts its own documents
+		Assert.Equal("2 1 1", IpcChart("PatDB", "0,0,20050304", "0,1,20050305"));
 	}
 	string[] Row(string co, string table, int no)
 	{
 		RtObject rt = m_xs.GetMyObject(co, table);
 		return rt.GetDataByNo(co, table, rt.GetPathInfo(co, table, null, 0), no);
 	}
-	string IpcChart(string idx)
+	string IpcChart(string idx, params string[] seldvd)
 	{
 		GraphForm f = new GraphForm();
 		f.m_xserver = m_xs;
 		f.m_idx = new string[] { idx };
-		f.m_seldvd = new string[] { "0,0,20050304" };
+		f.m_seldvd = seldvd.Length > 0 ? seldvd : new string[] { "0,0,20050304" };
 		GraphUtil.GraphTagData gtd = new GraphUtil.GraphTagData();
 		gtd.Type = "BarGraph";
 		foreach (string v in new string[] { "IC=G06F*", "IC=B65H*", "IC=B43K*" })
@@ -290,7 +300,10 @@ public class FormsTests : IClassFixture<XdbServerFixture>, IDisposable
 			gtd.Datas.Add(gid);
 		}
 		WsString ws = new WsString();
-		f.CreateGraphSub(ws, gtd, -1);
+		if (seldvd.Length > 0)
+			f.CreateGraphSubS(ws, gtd, -1);
+		else
+			f.CreateGraphSub(ws, gtd, -1);
 		return String.Join(" ", System.Text.RegularExpressions.Regex.Matches(ws.GetString(), "<Value>(\\d+)<").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
 	}
 }

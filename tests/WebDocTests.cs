@@ -113,6 +113,8 @@ public class WebDocTests : IClassFixture<WebServiceFixture>
 		Assert.Contains("東京精機", txt);
 		Assert.Contains("大阪電工", txt);
 		Assert.DoesNotContain("山田", txt);
+		// summed over two discs of the index, each disc counts its own documents
+		Assert.Equal(txt, PdfText("/Patent/Graph.myu", "idx=PatDB&dvd=" + Enc("0-0-20050304,0-1-20050305") + "&path=" + Enc("出願,出願人別")));
 		// edited in a session: a group added, a graph's data added and put back, then saved
 		string c = m_fx.Post("/Patent/GraphEdit.myu", "", "sample:sample", "x")[1];
 		Assert.Contains(">分類<", Edit(c, "addgroup=1&path=&orgname=&newname=" + Enc("分類")));

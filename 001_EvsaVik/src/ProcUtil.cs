@@ -260,7 +260,7 @@ namespace EvsaVik
 			bool ret=true;
 			try{
 				ServiceController sc=new ServiceController(sname);
-				if(sc.Status == ServiceControllerStatus.Running){
+				if(sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.Paused){
 					sc.Stop();
 				}
 				sc.WaitForStatus(ServiceControllerStatus.Stopped);

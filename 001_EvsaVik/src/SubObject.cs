@@ -194,6 +194,8 @@ namespace EvsaVik
 			{
 				cor=(CoRtData)coar[i];
 				idr=cor.GetMyRecData(table,id);
+				if(idr!=null)
+					return idr;
 			}
 			cor=new CoRtData();
 			SubObject.TblRtData tbl=new SubObject.TblRtData();

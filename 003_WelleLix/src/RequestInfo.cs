@@ -242,6 +242,7 @@ namespace WelleLix
 						dvdno = -1;
 						hdate = "";
 						idxno = GetIdxNoDvdNo(seldvd[i],ref dvdno,ref hdate);
+						byte[] bn = GetDvdMap(xserver,selidx,idxno,dvdno);
 						byte[] bd = null;
 						if ( gtd.Base == false )
 							bd = GetMap(xserver,bf,selidx[idxno],"keys",gtd.BaseKey,gtd.BaseValue);
@@ -251,6 +252,8 @@ namespace WelleLix
 							bdat = GetMap(xserver,bf,selidx[idxno],"keys",svals[0],svals[1]);
 							if ( bd != null )
 								bf.bm_and(bdat,bd,0);
+							if ( bn != null )
+								bf.bm_and(bdat,bn,0);
 							vallst[j] += bf.bm_count(bdat,0);
 						}
 					}
@@ -361,6 +364,7 @@ namespace WelleLix
 					dvdno = -1;
 					hdate = "";
 					idxno = GetIdxNoDvdNo(seldvd[lno],ref dvdno,ref hdate);
+					byte[] bn = GetDvdMap(xserver,selidx,idxno,dvdno);
 					for( i = 0 ; i < gtd.ClassSeries.Count ; i++ ){
 						ws.Write("<Data>");
 						GraphUtil.ClassSerieInfo csi = (GraphUtil.ClassSerieInfo)gtd.ClassSeries[i];
@@ -374,6 +378,8 @@ namespace WelleLix
 							bdat = GetMap(xserver,bf,selidx[idxno],"keys",svals[0],svals[1]);
 							if ( bc != null )
 								bf.bm_and(bdat,bc,0);
+							if ( bn != null )
+								bf.bm_and(bdat,bn,0);
 							ct = bf.bm_count(bdat,0);
 							ws.Write("<Value>" + ct.ToString() + "</Value>");
 						}
@@ -425,6 +431,7 @@ namespace WelleLix
 						dvdno = -1;
 						hdate = "";
 						idxno = GetIdxNoDvdNo(seldvd[i],ref dvdno,ref hdate);
+						byte[] bn = GetDvdMap(xserver,selidx,idxno,dvdno);
 						bwk[i] = new byte[gtd.ClassSeries.Count][];
 						for( int j = 0 ; j < gtd.ClassSeries.Count ; j++ ){
 							GraphUtil.ClassSerieInfo csi = (GraphUtil.ClassSerieInfo)gtd.ClassSeries[j];
@@ -435,6 +442,8 @@ namespace WelleLix
 								string[] svals = gid.Value.Split('=');
 								bdat = GetMap(xserver,bf,selidx[idxno],"keys",svals[0],svals[1]);
 								bf.bm_and(bdat,bwk[i][j],0);
+								if ( bn != null )
+									bf.bm_and(bdat,bn,0);
 								vallsr[j][k] += bf.bm_count(bdat,0);
 							}
 						}

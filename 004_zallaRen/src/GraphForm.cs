@@ -710,6 +710,7 @@ namespace zallaRen
                             int dvdno = -1;
                             string hdate = "";
                             int idxno = GetIdxNoDvdNo(this.m_seldvd[cddnno], ref dvdno, ref hdate);
+                            byte[] dvdbm = GetDvdMap(idxno, dvdno);
 
                             csbitmaps[cddnno] = new byte[gtd.ClassSeries.Count][];
                             for (int csno = 0; csno < gtd.ClassSeries.Count; csno++) {
@@ -731,6 +732,9 @@ namespace zallaRen
                                     // Narrows each data item's hits to those that also match this
                                     // class series, so each cell counts records that match both.
                                     bf.bm_and(wkbm, csbitmaps[cddnno][csno], 0);
+                                    if (dvdbm != null) {
+                                        bf.bm_and(wkbm, dvdbm, 0);
+                                    }
                                     sumMt[csno][value1no] += bf.bm_count(wkbm, 0);
                                 }
                             }
@@ -806,6 +810,7 @@ namespace zallaRen
                     // lno indexes m_seldvd here and m_cddn in the period branch. CreateGraph
                     // bounds it by whichever array is in use.
                     int idxno = GetIdxNoDvdNo(this.m_seldvd[lno], ref dvdno, ref hdate);
+                    byte[] dvdbm = GetDvdMap(idxno, dvdno);
                     for (int csno = 0; csno < gtd.ClassSeries.Count; csno++) {
                         ws.Write("<Data>");
                         GraphUtil.ClassSerieInfo cs = (GraphUtil.ClassSerieInfo)gtd.ClassSeries[csno];
@@ -829,6 +834,9 @@ namespace zallaRen
                             // whole index without the class restriction.
                             if (cbm != null) {
                                 bf.bm_and(andbm, cbm, 0);
+                            }
+                            if (dvdbm != null) {
+                                bf.bm_and(andbm, dvdbm, 0);
                             }
                             int cnt = bf.bm_count(andbm, 0);
                             ws.Write("<Value>" + cnt.ToString() + "</Value>");
@@ -983,14 +991,15 @@ namespace zallaRen
                 }
                 //------------------------------------------------ @DVD単位検索 --------------------------------
                 if (this.m_seldvd != null) { // DVD選択
-                    // In this all-disc sum, the selected disc map is not applied, so each disc
-                    // entry counts its whole index through idxno.
+                    // Each disc entry counts only the records of its disc, through the disc map
+                    // of its index.
                     for (int cddnno = 0; cddnno < this.m_seldvd.Length; cddnno++) {
                         ByteFunc bf = new ByteFunc();
 
                         int dvdno = -1;
                         string hdate = "";
                         int idxno = GetIdxNoDvdNo(this.m_seldvd[cddnno], ref dvdno, ref hdate);
+                        byte[] dvdbm = GetDvdMap(idxno, dvdno);
                         byte[] andbm = null;
                         if (gtd.Base == false) {
                             andbm = GetMap(bf, this.m_idx[idxno], "keys", gtd.BaseKey, gtd.BaseValue);
@@ -1006,6 +1015,9 @@ namespace zallaRen
 
                             if (andbm != null) {
                                 bf.bm_and(wkbm, andbm, 0);
+                            }
+                            if (dvdbm != null) {
+                                bf.bm_and(wkbm, dvdbm, 0);
                             }
                             sumvalue[value1no] += bf.bm_count(wkbm, 0);
 

@@ -696,7 +696,10 @@ namespace zallaRen
 									ss = GetMultData(mdat[i][mno], "\t");
 								// Values are joined with a tab and then split on it, so each value
 								// becomes one entry of mds.
-								mds = ss.Split('\t');
+								if (j == mult)
+									mds = ss.Split('\t');
+								else
+									jds[j] = GetMultData(ss, ",");
 							}
 							mno++;
 						}
@@ -704,8 +707,10 @@ namespace zallaRen
 						{
 							if (oi.Type == "")
 								jds[j] = kdat[i][kno];
-							else
+							else if (j == mult)
 								mds = kdat[i][kno].Split('\t');
+							else
+								jds[j] = GetMultData(kdat[i][kno], ",");
 							kno++;
 						}
 						else if (oi.Source == "jcode")
@@ -716,12 +721,14 @@ namespace zallaRen
 								ss = jdat[i][jcol];
 							if (oi.Type == "")
 								jds[j] = ss;
-							else
+							else if (j == mult)
 								mds = ss.Split('\t');
+							else
+								jds[j] = GetMultData(ss, ",");
 						}
 					}
-					// jds keeps only the single-valued items by position, and mds holds the most
-					// recently read multi-valued item.
+					// jds keeps the other items by position, further multi-valued items joined
+					// with commas, and mds holds the values of the item at mult.
 					for (j = 0; j < mds.Length; j++)
 					{
 						for (int k = 0; k < oci.Items.Count; k++)
