@@ -98,13 +98,16 @@ public class MailTests
 			tf.tdat = new byte[] { 0x25, 0x50, 0x44, 0x46, 0, 0xff };
 			string data = g.MakeSendMailData("cmd@localhost", "送信者 <me@localhost>", "回答 (help)", "", "",
 				"本文です\n.で始まる行", new ArrayList { tf }, "", "SN1", 0, "test");
+			// two mails made at once differ in their Message-IDs
+			Assert.NotEqual(g.MakeSendMailData("cmd@localhost", "me@localhost", "x", "", "", "x", null, "", "SN1", 0, "test"),
+				g.MakeSendMailData("cmd@localhost", "me@localhost", "x", "", "", "x", null, "", "SN1", 0, "test"));
 			Assert.Equal(0, g.SendMail("127.0.0.1", ms.Smtp, "", "", "cmd@localhost", "送信者 <me@localhost>", data));
 
 			MailFile mf = new MailFile();
 			Assert.Equal(0, mf.Open("127.0.0.1", ms.Pop, "cmd@localhost", "secret", MailFile.POP, 0));
 			ArrayList al = mf.GetMailInfo();
 			MailFile.MailInfo mi = (MailFile.MailInfo)Assert.Single(al);
-			Assert.Matches("^<\\d{17}\\.SN1@.+>$", mi.m_messageid);
+			Assert.Matches("^<\\d{17}\\.\\d+\\.SN1@.+>$", mi.m_messageid);
 			gMail.RecMail top = new gMail.RecMail(mf.ReadTopMail(mi));
 			Assert.True(mf.IsTopRead());
 			Assert.Equal("回答 (help)", top.subject);

@@ -39,6 +39,7 @@ namespace EvsaVik
 
 		private static Encoding m_jis = Encoding.GetEncoding("iso-2022-jp");
 		private static Encoding m_latin = Encoding.GetEncoding(28591);
+		private static int m_mailno = 0;
 		private TcpClient	m_tc = null ;
 		private Stream		m_st = null ;
 		private bool		m_top = false ;
@@ -273,8 +274,9 @@ namespace EvsaVik
 		}
 		/// <summary>
 		/// A mail to send: ISO-2022-JP text, with the files of tfiles (TempFileRec, or null) as
-		/// base64 parts. sn goes into the Message-ID and mailer into X-Mailer; cc, bcc and reply
-		/// are given empty by the callers and not written; type 0 is plain text, the only kind.
+		/// base64 parts. sn and a count of the mails made go into the Message-ID, so two mails of one
+		/// millisecond differ; mailer goes into X-Mailer; cc, bcc and reply are given empty by the
+		/// callers and not written; type 0 is plain text, the only kind.
 		/// </summary>
 		public string MakeSendMailData(string to,string from,string subject,string cc,string bcc,string body,
 			ArrayList tfiles,string reply,string sn,int type,string mailer)
@@ -284,7 +286,7 @@ namespace EvsaVik
 			StringBuilder sb = new StringBuilder();
 			sb.Append("From: " + EncodeHeader(from) + "\r\nTo: " + EncodeHeader(to) + "\r\nSubject: " + EncodeHeader(subject) + "\r\n");
 			sb.Append("Date: " + dt.ToString("ddd, d MMM yyyy HH:mm:ss ",CultureInfo.InvariantCulture) + dt.ToString("zzz").Replace(":","") + "\r\n");
-			sb.Append("Message-ID: <" + dt.ToString("yyyyMMddHHmmssfff") + "." + sn + "@" + Dns.GetHostName() + ">\r\n");
+			sb.Append("Message-ID: <" + dt.ToString("yyyyMMddHHmmssfff") + "." + System.Threading.Interlocked.Increment(ref m_mailno) + "." + sn + "@" + Dns.GetHostName() + ">\r\n");
 			sb.Append("MIME-Version: 1.0\r\nX-Mailer: " + mailer + "\r\n");
 			string text = "Content-Type: text/plain; charset=ISO-2022-JP\r\nContent-Transfer-Encoding: 7bit\r\n\r\n"
 				+ m_latin.GetString(m_jis.GetBytes(body.Replace("\r\n","\n").Replace("\n","\r\n"))) + "\r\n";
